@@ -1,0 +1,36 @@
+// Stand-in for the shared shell CY (CY.Arayuz): the start. Prepares the database and the sector's
+// registrations (headless), runs the self-tests, or opens the window.
+using System.IO;
+using CY.Veri;
+
+namespace CY.Arayuz;
+
+public static class Baslat
+{
+    /// <summary>Veri klasöründe veritabanını açar, şemayı kurar ve sektörün kayıtlarını motora verir.</summary>
+    public static Uygulama Hazirla(ArayuzSektoru sektor, string klasor)
+    {
+        Directory.CreateDirectory(klasor);
+        var d = new Davranis();
+        sektor.Davranislar(d);
+        var app = new Uygulama(klasor, VarlikTanimi.Oku(sektor.GetType().Assembly), d);
+        Gezgin.Uygulama = app;
+        return app;
+    }
+
+    /// <summary>Varsayılan veri klasörü: %LOCALAPPDATA%\AsciiAd.</summary>
+    public static string VeriKlasoru(ArayuzSektoru sektor)
+        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), sektor.Marka.AsciiAd);
+
+    public static int Calistir(ArayuzSektoru sektor, string[] args)
+    {
+        if (args.Length > 0 && args[0] == "test") return TestleriCalistir(sektor);
+        throw new NotImplementedException("Pencere (issue 6)");
+    }
+
+    /// <summary>Boş geçici klasörde tanıtım verisiyle her öz testi çalıştırır; çıkış kodu başarısız sayısıdır.</summary>
+    static int TestleriCalistir(ArayuzSektoru sektor)
+    {
+        throw new NotImplementedException("issue 4");
+    }
+}

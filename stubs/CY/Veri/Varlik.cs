@@ -1,0 +1,61 @@
+// Stand-in for the shared shell CY (CY.Veri): the sector's entity definitions, read from its Varliklar.json.
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace CY.Veri;
+
+/// <summary>Bir tablonun tanımı (Varliklar.json'daki bir giriş).</summary>
+public sealed class VarlikTanimi
+{
+    [JsonIgnore] public string Ad { get; set; } = "";
+    [JsonPropertyName("baslik")] public string Baslik { get; set; } = "";
+    /// <summary>GorunumAdi'nın gösterdiği alan.</summary>
+    [JsonPropertyName("gorunum")] public string? Gorunum { get; set; }
+    /// <summary>Eklemede otomatik numara alan alan ve öneki (ÖNEK-yyyy-00001).</summary>
+    [JsonPropertyName("numara")] public string? Numara { get; set; }
+    [JsonPropertyName("onek")] public string? Onek { get; set; }
+    /// <summary>Kalemlerin tablosu; bağ kolonu "&lt;bu tablo&gt;_id".</summary>
+    [JsonPropertyName("kalem")] public string? Kalem { get; set; }
+    /// <summary>Yazabilen roller (yönetici her zaman yazar).</summary>
+    [JsonPropertyName("yazanlar")] public List<string> Yazanlar { get; set; } = [];
+    /// <summary>Belge adı → başlık.</summary>
+    [JsonPropertyName("belgeler")] public OrderedDictionary<string, string> Belgeler { get; set; } = new();
+    /// <summary>Kayıt işlemleri; sıra numarası IslemKosulu'nun numarasıdır.</summary>
+    [JsonPropertyName("islemler")] public List<IslemTanimi> Islemler { get; set; } = [];
+    [JsonPropertyName("alanlar")] public OrderedDictionary<string, AlanTanimi> Alanlar { get; set; } = new();
+
+    public AlanTanimi? Alan(string alan) => Alanlar.TryGetValue(alan, out var a) ? a : null;
+
+    /// <summary>Programın gömülü Varliklar.json kaynağını okur.</summary>
+    public static OrderedDictionary<string, VarlikTanimi> Oku(System.Reflection.Assembly derleme)
+    {
+        using var akis = derleme.GetManifestResourceStream("Varliklar.json")
+            ?? throw new InvalidOperationException("Varliklar.json kaynağı bulunamadı.");
+        var sonuc = JsonSerializer.Deserialize<OrderedDictionary<string, VarlikTanimi>>(akis)!;
+        foreach (var (ad, v) in sonuc)
+        {
+            v.Ad = ad;
+            foreach (var (alanAd, a) in v.Alanlar) a.Ad = alanAd;
+        }
+        return sonuc;
+    }
+}
+
+/// <summary>Bir kolonun tanımı. Tür: metin, tam, ondalik, tarih, tarihsaat, onay, ref (tablo ile), secim, coklu, dosya.</summary>
+public sealed class AlanTanimi
+{
+    [JsonIgnore] public string Ad { get; set; } = "";
+    [JsonPropertyName("etiket")] public string Etiket { get; set; } = "";
+    [JsonPropertyName("tur")] public string Tur { get; set; } = "metin";
+    /// <summary>ref alanının gösterdiği tablo.</summary>
+    [JsonPropertyName("tablo")] public string? Tablo { get; set; }
+    /// <summary>secim ve coklu alanların kod → etiket listesi.</summary>
+    [JsonPropertyName("secenekler")] public OrderedDictionary<string, string>? Secenekler { get; set; }
+}
+
+/// <summary>Kayıt ekranındaki işlem düğmesi. Hedef: "sayfa:ad", "rapor:ad", "liste:tablo" ya da "yeni:tablo".</summary>
+public sealed class IslemTanimi
+{
+    [JsonPropertyName("etiket")] public string Etiket { get; set; } = "";
+    [JsonPropertyName("hedef")] public string Hedef { get; set; } = "";
+}
