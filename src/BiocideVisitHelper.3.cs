@@ -252,6 +252,7 @@ public static partial class BiocideVisitHelper
         var borc = tur is "tahakkuk" or "ek_is" or "iade" or "devir";
         h["borc"] = borc ? brutTutar : 0m;
         h["alacak"] = borc ? 0m : brutTutar;
+        h["kdv_tutar"] = kdv; h["genel_toplam"] = brutTutar;
         if (borc && Cevir.Bos(h["vade"]) && !Cevir.Bos(h["musteri_id"]))
         {
             var vade = app.Db.DegerTam("SELECT `odeme_vadesi_gun` FROM `musteri` WHERE `id` = ?", h.Tam("musteri_id"));
@@ -334,7 +335,7 @@ public static partial class BiocideVisitHelper
                 var iBas = string.CompareOrdinal(basl, bas) > 0 ? basl : bas;
                 var gun = GunFark(iBas, bitis) + 1;
                 if (gun <= 0) continue;
-                tutar = RoundHalfAway(s.Ondalik("aylik_bedel") * gun / gunSayisi, 2);
+                tutar = RoundHalfAway(app.Db.DegerOndalik("SELECT COALESCE(SUM(`aylik_tutar`), 0) FROM `sozlesme_kalem` WHERE `sozlesme_id` = ?", s.Id) * gun / gunSayisi, 2);
                 aciklama = adi + " periyodik haşere kontrol hizmet bedeli" + (gun < gunSayisi ? " (kıst: " + gun + "/" + gunSayisi + " gün)" : ""); gunBilgi = gun < gunSayisi ? gun + "/" + gunSayisi + " gün" : "tam ay";
             }
             if (tutar <= 0) continue;

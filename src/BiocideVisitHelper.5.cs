@@ -209,7 +209,7 @@ public static partial class BiocideVisitHelper
                     ["ucretli"] = 0,
                     ["planlanan_sure_dk"] = z.Tam("sure_dk") != 0 ? z.Tam("sure_dk") : 60,
                     ["notlar"] = "İkinci uygulama — " + z.Metin("ziyaret_no") + " garantisi kapsamında, ücretsiz.",
-                }, kaydetSecenek: KaydetSecenek.SessizSecenek);
+                }, secenek: KaydetSecenek.SessizSecenek);
             }
 
             // Eşik aşımı bulgusu: kemirgen aktivite oranı sözleşme eşiğini aştıysa.

@@ -270,18 +270,18 @@ public sealed class BiyoKrokiSektoru : ArayuzSektoru
         // Each scenario is yielded only when matching data exists, so an empty database produces
         // no screens rather than pages opened with id 0.
         var basladi = app.Listele("ziyaret", new Kosul { ["durum"] = "basladi" }, "id DESC", 1).FirstOrDefault();
-        if (basladi is not null) yield return new EkranSenaryosu("sayfa-saha-ziyaret", "s:saha", new { ziyaret = basladi.Id });
+        if (basladi is not null) yield return new EkranSenaryosu("sayfa-saha-ziyaret", "s:saha", new { id = basladi.Id });
         // The condition "form_no !=" with null selects only completed visits that have a form
         // number.
         var tamam = app.Listele("ziyaret", new Kosul { ["durum"] = "tamamlandi", ["form_no !="] = null }, "id DESC", 1).FirstOrDefault();
-        if (tamam is not null) yield return new EkranSenaryosu("sayfa-saha-tamamlandi", "s:saha", new { ziyaret = tamam.Id });
+        if (tamam is not null) yield return new EkranSenaryosu("sayfa-saha-tamamlandi", "s:saha", new { id = tamam.Id });
         // Picks the facility with the most active stations so that the map and heat views have the
         // most to draw.
         var tesis = app.Db.DegerTam("SELECT `tesis_id` FROM `istasyon` WHERE `durum` = 'aktif' GROUP BY `tesis_id` ORDER BY COUNT(*) DESC LIMIT 1");
         if (tesis != 0)
         {
             yield return new EkranSenaryosu("sayfa-kroki-tesis", "s:kroki", new { tesis });
-            yield return new EkranSenaryosu("sayfa-kroki-isi", "s:kroki", new { tesis, gorunum = "isi" });
+            yield return new EkranSenaryosu("sayfa-kroki-isi", "s:kroki", new { tesis, mod = "isi" });
             yield return new EkranSenaryosu("rapor-aktivite-trend-tesis", "r:aktivite-trend", new { tesis });
         }
         // The lot most often used in consumption slips; rows with a null lot are excluded.

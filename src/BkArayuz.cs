@@ -120,7 +120,7 @@ public static class BkArayuz
         return Ui.Tablo(
             [new("Sıra"), new("Saat"), new("Tesis", O: "3*"), new("Uygulayıcı", O: "2*"), new("Durum"), new("")],
             satirlar,
-            noktaAt: i => Gezgin.Ac("ziyaret", rows[i].Id),
+            onSatir: i => Gezgin.Ac("ziyaret", rows[i].Id),
             bos: "Bugün planlı ziyaret yok.");
     }
 
@@ -206,11 +206,11 @@ public static class BkArayuz
         panel.Children.Add(Ui.ZenginYazi("Etiket kodu: ", (kod, true)));
         // The field button is offered only when there is a code to open the field screen with.
         if (kod.Length > 0)
-            panel.Children.Add(Ui.Buton("Saha ekranında aç", "ikincil", "hedef", () => Gezgin.Sayfa("saha", new { kod })));
+            panel.Children.Add(Ui.Buton("Saha ekranında aç", "ikincil", "hedef", () => Gezgin.Sayfa("saha", new { qr = kod })));
         panel.Children.Add(Ui.Tablo(
             [new("Zaman", O: "2*"), new("Sonuç"), new("Tüketim"), new("Yakalanan", Sayi: true), new("Yem")],
             satirlar,
-            noktaAt: i => Gezgin.Ac("ziyaret", rows[i].Tam("ziyaret_id")),
+            onSatir: i => Gezgin.Ac("ziyaret", rows[i].Tam("ziyaret_id")),
             bos: "Henüz kontrol yok."));
         return Ui.Bolum("Son kontroller", panel);
     }
@@ -298,7 +298,7 @@ public static class BkArayuz
             satirlar.Add([u?.Metin("ticari_ad") ?? "", l.LotNo.Length > 0 ? l.LotNo : "—", skt, BiocideVisitHelper.FormatNumber(l.Miktar, 3) + " " + u?.Metin("birim")]);
         }
         return Ui.Tablo([new("Ürün", O: "2*"), new("Lot"), new("SKT"), new("Miktar", true)], satirlar,
-            noktaAt: i => Gezgin.Ac("urun", urunler[i]), bos: "Bu depoda stok yok.");
+            onSatir: i => Gezgin.Ac("urun", urunler[i]), bos: "Bu depoda stok yok.");
     }
 
     /// <summary>Kroki görünümü: plan resmi (yoksa yer tutucu) + renkli istasyon noktaları. <paramref name="tikla"/> verilirse tuvale tıklama oran koordinatı göndererek nokta ekleme interaktifleşir.</summary>

@@ -105,7 +105,7 @@ public static class BkTestler
         d.Test("Tamamlanan ziyaret form numarası alır, kilitlenir ve araç stoğundan FEFO ile düşer", app =>
         {
             var tesis = YeniTesis(app, ad: "FEFO testi");
-            var tekn = Bul(app, "personel", "ad_soyad", "Deniz Kaya");
+            var tekn = Bul(app, "personel", "ad_soyad", "Murat Çelik");
             var depo = app.Db.DegerTam("SELECT `arac_depo_id` FROM `personel` WHERE `id` = ?", tekn);
             var urun = Bul(app, "urun", "ticari_ad", "Blatta Jel %2,15");
             var zararli = Bul(app, "zararli", "ad", "Alman hamamböceği");

@@ -4,8 +4,8 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ALMERO.Arayuz;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Veri;
 
 namespace BiyoKroki;
 
@@ -55,17 +55,17 @@ public static class MmMasasiSayfasi
                 secimler.Add((zid, cb));
                 chk = cb;
             }
-            var ust = Ui.Dikey(2, Ui.Kalin(BiocideVisitHelper.Metin(z["form_no"]).Length > 0 ? z.Metin("form_no") : z.Metin("ziyaret_no")), Ui.Yazi(TextFormat.TarihSaatBicim(z["bitis_zamani"]), muted: true, size: 11.5), gec ? Ui.Rozet($"{mmHours} saati geçti", "kirmizi") : null);
-            var tes = Ui.Dikey(2, Ui.Yazi(app.GorunumAdi("tesis", z.Tam("tesis_id")), size: 12.8), app.Db.DegerTam("SELECT `gida_alani` FROM `tesis` WHERE `id` = ?", z.Tam("tesis_id")) != 0 ? Ui.Rozet("Gıda alanı", "turuncu") : null);
+            var ust = Ui.Dikey(2, Ui.Kalin(BiocideVisitHelper.Metin(z["form_no"]).Length > 0 ? z.Metin("form_no") : z.Metin("ziyaret_no")), Ui.Yazi(TextFormat.TarihSaatBicim(z["bitis_zamani"]), gri: true, boyut: 11.5), gec ? Ui.Rozet($"{mmHours} saati geçti", "kirmizi") : null);
+            var tes = Ui.Dikey(2, Ui.Yazi(app.GorunumAdi("tesis", z.Tam("tesis_id")), boyut: 12.8), app.Db.DegerTam("SELECT `gida_alani` FROM `tesis` WHERE `id` = ?", z.Tam("tesis_id")) != 0 ? Ui.Rozet("Gıda alanı", "turuncu") : null);
             var kal = Ui.Dikey(2);
             foreach (var k in kalemler)
             {
                 kal.Children.Add(Ui.IkiSatir(k.Metin("ticari_ad"), BiocideVisitHelper.FormatNumber(k["preparat_miktar"], 1) + " ml/g · " + BiocideVisitHelper.YontemAdi(k["yontem"]), false));
             }
-            if (kalemler.Count == 0) kal.Children.Add(Ui.Yazi("—", muted: true));
+            if (kalemler.Count == 0) kal.Children.Add(Ui.Yazi("—", gri: true));
             var uy = Ui.Dikey(2);
             if (gerekceli) uy.Children.Add(Ui.Rozet("MM gerekçesiyle geçildi", "kirmizi"));
-            uy.Children.Add(BiocideVisitHelper.Metin(z["uyarilar"]).Length > 0 ? Ui.Yazi(TextFormat.Kisalt(z.Metin("uyarilar"), 220), size: 11.5) : Ui.Yazi("—", muted: true));
+            uy.Children.Add(BiocideVisitHelper.Metin(z["uyarilar"]).Length > 0 ? Ui.Yazi(TextFormat.Kisalt(z.Metin("uyarilar"), 220), boyut: 11.5) : Ui.Yazi("—", gri: true));
             zRows.Add(new object[] { chk, ust, tes, Cevir.Bos(z["teknisyen_id"]) ? "—" : app.GorunumAdi("personel", z.Tam("teknisyen_id")), kal, uy, Ui.Buton("Form", "hayalet", "yazdir", () => Gezgin.Yazdir("ziyaret", zid, "uygulama-formu")) });
         }
         var zTab = Ui.Tablo(new[] { new TabloSutunu("", false, "34"), new TabloSutunu("Form"), new TabloSutunu("Tesis", false, "2*", 140), new TabloSutunu("Uygulayıcı"), new TabloSutunu("Ürün / miktar", false, "2*", 150), new TabloSutunu("Uyarılar", false, "3*", 180, true), new TabloSutunu("") }, zRows, onSatir: i => Gezgin.Ac("ziyaret", bekleyen[i].Id), bos: "Onay bekleyen uygulama işlem formu yok.");
@@ -213,7 +213,7 @@ public static class MmMasasiSayfasi
                     : null
             };
         }).ToList();
-        var revKart = Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Tesis", false, "2*"), new TabloSutunu("Revizyon"), new TabloSutunu("Neden", false, "3*", 0, true), new TabloSutunu("") }, revRows, onSatir: i => Gezgin.Sayfa("kroki", new TesisArg<long>(revler[i].Id)), bos: "Onay bekleyen kroki revizyonu yok."), "Kroki revizyonları");
+        var revKart = Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("Tesis", false, "2*"), new TabloSutunu("Revizyon"), new TabloSutunu("Neden", false, "3*", 0, true), new TabloSutunu("") }, revRows, onSatir: i => Gezgin.Sayfa("kroki", new { tesis = revler[i].Id }), bos: "Onay bekleyen kroki revizyonu yok."), "Kroki revizyonları");
         // Stations with the longest run of consecutive activity are listed first, capped at 30.
         var kronikler = app.Db.Satirlar("SELECT i.*, t.`ad` AS tesis FROM `istasyon` i JOIN `tesis` t ON t.`id` = i.`tesis_id` WHERE i.`kronik` = 1 AND i.`durum` = 'aktif' ORDER BY i.`ardisik_aktivite` DESC, t.`ad`, i.`no` LIMIT 30");
         var kronKart = Ui.Kart(Ui.Tablo(new[] { new TabloSutunu("İstasyon"), new TabloSutunu("Tesis", false, "2*"), new TabloSutunu("Bölüm", false, "2*"), new TabloSutunu("Ardışık", true), new TabloSutunu("Son kontrol") }, kronikler.Select(i =>

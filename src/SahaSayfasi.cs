@@ -127,7 +127,7 @@ public static class SahaSayfasi
                 BiocideVisitHelper.FormatNumber(r["doz"], 3) + " " + BiocideVisitHelper.DozBirimAdi(r["doz_birim"]), BiocideVisitHelper.FormatNumber(r["preparat_miktar"], 1),
                 BiocideVisitHelper.Metin(r["uyari"]).Length > 0 ? Ui.IkiSatir("Uyarı", r.Metin("uyari"), false, "WarnBrush") : null
             ]),
-            bosMetin: "Henüz uygulama kalemi yok. İstasyonlara eklenen yemler ziyaret tamamlanınca kendiliğinden kaleme dönüşür.");
+            bos: "Henüz uygulama kalemi yok. İstasyonlara eklenen yemler ziyaret tamamlanınca kendiliğinden kaleme dönüşür.");
         icerik.Children.Add(Ui.Kart(Ui.Dikey(10,
             tablo,
             Ui.Yatay(8, Ui.Buton("Uygulama kalemi ekle / düzenle", "ikincil", "ekle", () => { if (Gezgin.Duzenle("ziyaret", id)) b.Yenile(); })),
@@ -275,7 +275,7 @@ public static class SahaSayfasi
             eylemler.Children.Add(Ui.Buton("Harita", "hayalet", "konum", () => Ileti.Baglanti("https://www.google.com/maps/search/?api=1&query=" + konum)));
         }
         var tesisId = z.Tam("tesis_id");
-        eylemler.Children.Add(Ui.Buton("Krokiyi aç", "hayalet", "harita", () => Gezgin.Sayfa("kroki", new { id = tesisId })));
+        eylemler.Children.Add(Ui.Buton("Krokiyi aç", "hayalet", "harita", () => Gezgin.Sayfa("kroki", new { tesis = tesisId })));
         eylemler.Children.Add(Ui.Buton("Ziyaret kaydı", "hayalet", "belge", () => Gezgin.Ac("ziyaret", id)));
         foreach (System.Windows.FrameworkElement eylemOge in eylemler.Children) eylemOge.Margin = new Thickness(0, 4, 8, 0);
         panel.Children.Add(eylemler);

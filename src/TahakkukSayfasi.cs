@@ -106,7 +106,7 @@ public static class TahakkukSayfasi
         var tablo = Ui.Tablo(new[] { new TabloSutunu("", false, "34"), new TabloSutunu("Müşteri", false, "2*", 160), new TabloSutunu("Tür", false, "Auto"),
             new TabloSutunu("Açıklama", false, "3*", 220, true), new TabloSutunu("Hesap", false, "Auto"), new TabloSutunu("Tutar", true, "Auto"),
             new TabloSutunu("İskonto", true, "Auto"), new TabloSutunu("KDV", true, "Auto"), new TabloSutunu("KDV dahil", true, "Auto") }, hucreler,
-            toplam: new object[] { Bkz.EmptyText(), Bkz.EmptyText(), Bkz.EmptyText(), Bkz.EmptyText(), Ui.Kalin("Toplam"), Ui.Kalin(TextFormat.ParaBicim(toplam)), TextFormat.ParaBicim(iskonto), Bkz.EmptyText(), Ui.Kalin(TextFormat.ParaBicim(genel)) }, satirTiklama: null);
+            altBilgi: new object[] { Bkz.EmptyText(), Bkz.EmptyText(), Bkz.EmptyText(), Bkz.EmptyText(), Ui.Kalin("Toplam"), Ui.Kalin(TextFormat.ParaBicim(toplam)), TextFormat.ParaBicim(iskonto), Bkz.EmptyText(), Ui.Kalin(TextFormat.ParaBicim(genel)) }, onSatir: null);
         dikey.Children.Add(Ui.Kart(Ui.GenisTablo(tablo), "Önizleme · " + BiocideVisitHelper.DonemAdi(donem), aktar));
         dikey.Children.Add(Ui.Ipucu("Aylık sabit sözleşmede tutar = aylık bedel × sözleşmenin dönem içindeki gün sayısı / ayın gün sayısı (kıst). Ziyaret başı sözleşmede dönemde tamamlanan ziyaretler (garanti ziyaretleri ücretsiz) ziyaretteki ücretle ya da sözleşme kalemlerindeki ziyaret başı ücretlerin toplamıyla hesaplanır. Müşterinin sürekli iskontosu uygulanır; tutarı elle düzeltebilirsiniz."));
         return new SayfaIcerigi(dikey) { Aksiyonlar = { ustAksiyon }, AltBaslik = BiocideVisitHelper.DonemAdi(donem) };
