@@ -31,6 +31,15 @@ public static class Baslat
     /// <summary>Boş geçici klasörde tanıtım verisiyle her öz testi çalıştırır; çıkış kodu başarısız sayısıdır.</summary>
     static int TestleriCalistir(ArayuzSektoru sektor)
     {
-        throw new NotImplementedException("issue 4");
+        var app = Hazirla(sektor, Path.Combine(Path.GetTempPath(), sektor.Marka.AsciiAd + "-test-" + Guid.NewGuid().ToString("N")));
+        foreach (var demo in app.Davranis.Demolar) demo(app);
+        int gecen = 0, kalan = 0;
+        foreach (var (ad, govde) in app.Davranis.Testler)
+        {
+            try { govde(app); gecen++; Console.WriteLine("geçti: " + ad); }
+            catch (Exception e) { kalan++; Console.WriteLine("KALDI: " + ad + " — " + e.Message); }
+        }
+        Console.WriteLine($"{gecen} passed, {kalan} failed");
+        return kalan;
     }
 }
