@@ -52,6 +52,8 @@ public static class Gezgin
     public static bool Duzenle(string tablo, long id) => Pencere?.Duzenle(tablo, id) ?? false;
     public static void YeniKayit(string tablo, IDictionary<string, object?>? varsayilanlar = null)
         => Pencere?.YeniKayit(tablo, varsayilanlar ?? new Dictionary<string, object?>());
+    /// <summary>Kaydın belgesini yazar; pencere açıksa açar (BelgeServisi.Yaz).</summary>
+    public static void Yazdir(string tablo, long id, string belge) { if (Uygulama is { } app) BelgeServisi.Yaz(app, tablo, id, belge); }
 }
 
 /// <summary>Kayıt değişikliği duyurusu ve hata gösteren işlem çalıştırıcı.</summary>
