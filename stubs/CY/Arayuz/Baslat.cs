@@ -1,6 +1,7 @@
 // Stand-in for the shared shell CY (CY.Arayuz): the start. Prepares the database and the sector's
 // registrations (headless), runs the self-tests, or opens the window.
 using System.IO;
+using System.Runtime.CompilerServices;
 using CY.Veri;
 
 namespace CY.Arayuz;
@@ -25,8 +26,16 @@ public static class Baslat
     public static int Calistir(ArayuzSektoru sektor, string[] args)
     {
         if (args.Length > 0 && args[0] == "test") return TestleriCalistir(sektor);
-        throw new NotImplementedException("Pencere (issue 6)");
+        if (args.Length > 1 && args[0] == "ekran") return EkranKaydet(sektor, args[1]);
+        return Pencere(sektor);
     }
+
+    // The window's code is reached only through these two methods, so the headless paths never load WPF.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    static int Pencere(ArayuzSektoru sektor) => PencereUygulamasi.Ac(sektor, VeriKlasoru(sektor));
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    static int EkranKaydet(ArayuzSektoru sektor, string cikis) => PencereUygulamasi.EkranKaydet(sektor, VeriKlasoru(sektor), cikis);
 
     /// <summary>Boş geçici klasörde tanıtım verisiyle her öz testi çalıştırır; çıkış kodu başarısız sayısıdır.</summary>
     static int TestleriCalistir(ArayuzSektoru sektor)

@@ -59,9 +59,28 @@ static class PencereOrtak
     public static UIElement Icerik(object? sonuc) => sonuc switch
     {
         UIElement e => e,
+        SayfaIcerigi s => SayfaPaneli(s),
         null => new TextBlock(),
         _ => Yazi(sonuc.ToString() ?? ""),
     };
+
+    /// <summary>SayfaIcerigi: başlık ve alt başlık, sağda aksiyonlar, altında gövde.</summary>
+    static UIElement SayfaPaneli(SayfaIcerigi s)
+    {
+        var ust = new DockPanel { Margin = new Thickness(0, 0, 0, 12) };
+        var aksiyonlar = new StackPanel { Orientation = Orientation.Horizontal };
+        foreach (var a in s.Aksiyonlar) aksiyonlar.Children.Add(a);
+        DockPanel.SetDock(aksiyonlar, Dock.Right);
+        ust.Children.Add(aksiyonlar);
+        var basliklar = new StackPanel();
+        if (s.Baslik is { Length: > 0 } b) basliklar.Children.Add(new TextBlock { Text = b, FontSize = 20, FontWeight = FontWeights.SemiBold });
+        if (s.AltBaslik is { Length: > 0 } a2) basliklar.Children.Add(Yazi(a2));
+        ust.Children.Add(basliklar);
+        var panel = new StackPanel();
+        panel.Children.Add(ust);
+        panel.Children.Add(s.Govde);
+        return panel;
+    }
 
     /// <summary>Kayıtlı sayfa ya da rapor adından başlık: "mm-masasi" → "Mm masasi".</summary>
     public static string Baslik(string ad)
