@@ -12,7 +12,7 @@ public class KuralTestleri
     [Fact]
     public void Cari_hareket_KDV_brut_borc_alacak_ve_vade_hesaplar()
     {
-        var app = Ortam.Kurallarla();
+        var app = Ortam.Sektor();
         var m15 = app.Kaydet("musteri", new Kayit { ["unvan"] = "On beş gün", ["odeme_vadesi_gun"] = 15 });
         var m0 = app.Kaydet("musteri", new Kayit { ["unvan"] = "Vadesiz", ["odeme_vadesi_gun"] = 0 });
         Kayit Hareket(long musteri, string tur, decimal tutar, decimal iskonto = 0) => app.Bul("cari_hareket", app.Kaydet("cari_hareket", new Kayit
@@ -33,9 +33,9 @@ public class KuralTestleri
     [Fact]
     public void Stok_sonrasi_lotun_SKTsini_doldurur_ve_agirlikli_maliyeti_yazar()
     {
-        var app = Ortam.Kurallarla();
+        var app = Ortam.Sektor();
         var depo = app.Kaydet("depo", new Kayit { ["ad"] = "Ana", ["tur"] = "ana_depo", ["aktif"] = 1 });
-        var urun = app.Kaydet("urun", new Kayit { ["ticari_ad"] = "Jel", ["tur"] = "biyosidal" });
+        var urun = app.Kaydet("urun", new Kayit { ["ticari_ad"] = "Jel", ["tur"] = "biyosidal", ["ruhsat_no"] = "R-1" });
         Kayit Alis(decimal miktar, decimal fiyat, string? skt) => new() { ["urun_id"] = urun, ["lot_no"] = "L1", ["skt"] = skt, ["miktar"] = miktar, ["birim_fiyat"] = fiyat };
         app.Kaydet("stok_fis", new Kayit { ["tur"] = "alis", ["tarih"] = Bugun, ["hedef_depo_id"] = depo }, kalemler: [Alis(10, 5, "2027-05-01")]);
         var ikinci = app.Kaydet("stok_fis", new Kayit { ["tur"] = "alis", ["tarih"] = Bugun, ["hedef_depo_id"] = depo }, kalemler: [Alis(30, 7, null)]);
@@ -47,9 +47,9 @@ public class KuralTestleri
     [Fact]
     public void Ziyaret_sarfi_ve_kullanilmis_giris_silinmez_bos_ambalaj_sayilir()
     {
-        var app = Ortam.Kurallarla();
+        var app = Ortam.Sektor();
         var depo = app.Kaydet("depo", new Kayit { ["ad"] = "Araç", ["tur"] = "arac", ["aktif"] = 1 });
-        var urun = app.Kaydet("urun", new Kayit { ["ticari_ad"] = "Sıvı", ["tur"] = "biyosidal", ["ambalaj_miktari"] = 0.5m });
+        var urun = app.Kaydet("urun", new Kayit { ["ticari_ad"] = "Sıvı", ["tur"] = "biyosidal", ["ruhsat_no"] = "R-2", ["ambalaj_miktari"] = 0.5m });
         var monitor = app.Kaydet("urun", new Kayit { ["ticari_ad"] = "Blok", ["tur"] = "monitor_blok", ["ambalaj_miktari"] = 0.5m });
         long Fis(string tur, string lot, decimal miktar, long? ziyaret = null, int? ambalaj = null, long? u = null) => app.Kaydet("stok_fis",
             new Kayit { ["tur"] = tur, ["tarih"] = Bugun, ["hedef_depo_id"] = depo, ["kaynak_depo_id"] = depo, ["ziyaret_id"] = ziyaret },
@@ -73,7 +73,7 @@ public class KuralTestleri
     [Fact]
     public void Istasyon_numarasi_tesis_icinde_sirali_ve_benzersiz()
     {
-        var app = Ortam.Kurallarla();
+        var app = Ortam.Sektor();
         var t1 = app.Kaydet("tesis", new Kayit { ["ad"] = "Bir" });
         var t2 = app.Kaydet("tesis", new Kayit { ["ad"] = "İki" });
         Kayit Istasyon(long tesis, string? no = null, Kayit? ek = null)
