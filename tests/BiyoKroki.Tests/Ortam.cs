@@ -1,6 +1,10 @@
 using BiyoKroki;
 using CY.Arayuz;
 using CY.Veri;
+using Xunit;
+
+// Gezgin.Uygulama is one static: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BiyoKroki.Tests;
 
@@ -20,3 +24,18 @@ static class Ortam
         return new Uygulama(Klasor(), VarlikTanimi.Oku(typeof(BiyoKrokiSektoru).Assembly), d);
     }
 }
+
+/// <summary>Programın hazırlığı tanıtım verisiyle, bir kez (Baslat'ın test komutunun yaptığı gibi).</summary>
+public sealed class DemoOrtami
+{
+    public Uygulama App { get; }
+
+    public DemoOrtami()
+    {
+        App = Baslat.Hazirla(new BiyoKrokiSektoru(), Path.Combine(Path.GetTempPath(), "bk-demo-" + Guid.NewGuid().ToString("N")));
+        foreach (var demo in App.Davranis.Demolar) demo(App);
+    }
+}
+
+[CollectionDefinition("demo")]
+public sealed class DemoKoleksiyonu : ICollectionFixture<DemoOrtami>;
