@@ -95,7 +95,7 @@ public class KuralTestleri
     [Fact]
     public void Form_no_is_gunu_ve_fark_kurallari()
     {
-        var app = Ortam.Yeni();
+        var app = Ortam.Sektor();
         Assert.Equal("UIF-2026-00001", BiocideVisitHelper.FormNo(app, "2026-02-03"));
         app.Db.Ekle("ziyaret", new Dictionary<string, object?> { ["form_no"] = "UIF-2026-00041" });
         app.Db.Ekle("ziyaret", new Dictionary<string, object?> { ["form_no"] = "UIF-2025-00007" });

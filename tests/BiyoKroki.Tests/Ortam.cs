@@ -15,14 +15,6 @@ static class Ortam
 
     /// <summary>Programın hazırlığı (Baslat.Hazirla): sektörün tanımları ve kuralları, tanıtım verisi yok.</summary>
     public static Uygulama Sektor() => Baslat.Hazirla(new BiyoKrokiSektoru(), Klasor());
-
-    /// <summary>Motor tek başına: sektörün tanımları, yalnızca verilen kayıtlar.</summary>
-    public static Uygulama Yeni(Action<Davranis>? kur = null)
-    {
-        var d = new Davranis();
-        kur?.Invoke(d);
-        return new Uygulama(Klasor(), VarlikTanimi.Oku(typeof(BiyoKrokiSektoru).Assembly), d);
-    }
 }
 
 /// <summary>Programın hazırlığı tanıtım verisiyle, bir kez (Baslat'ın test komutunun yaptığı gibi).</summary>
