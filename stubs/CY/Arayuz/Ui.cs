@@ -82,22 +82,9 @@ public static class Ui
     public static UIElement SecimRozeti(Uygulama app, string tablo, string alan, object? deger)
     {
         if (Cevir.NullVeyaBos(deger)) return Yazi("—", gri: true);
-        var kod = Cevir.Metin(deger);
-        return Rozet(app.Goster(tablo, alan, deger), KodRenkleri.TryGetValue(kod, out var r) ? r : "gri", true);
+        var renkler = app.Varlik(tablo).Alan(alan)?.Renkler;
+        return Rozet(app.Goster(tablo, alan, deger), renkler?.GetValueOrDefault(Cevir.Metin(deger)) ?? "gri", true);
     }
-
-    /// <summary>Seçim kodlarının rozet rengi; listede olmayan gri.</summary>
-    static readonly Dictionary<string, string> KodRenkleri = new()
-    {
-        ["tamamlandi"] = "yesil", ["onaylandi"] = "yesil", ["aktif"] = "yesil", ["gecerli"] = "yesil", ["temiz"] = "yesil",
-        ["kapali"] = "yesil", ["kesildi"] = "yesil", ["alis"] = "yesil", ["sayim_arti"] = "yesil",
-        ["planlandi"] = "mavi", ["transfer"] = "mavi", ["teklif"] = "mavi", ["bildirildi"] = "mavi",
-        ["basladi"] = "turuncu", ["hasarli"] = "turuncu", ["sarf"] = "turuncu", ["kesilecek"] = "turuncu",
-        ["bekliyor"] = "sari", ["onay_bekliyor"] = "sari", ["yer_degismis"] = "sari", ["askida"] = "sari", ["yapildi_beyan"] = "sari",
-        ["gecikti"] = "kirmizi", ["reddedildi"] = "kirmizi", ["aktivite"] = "kirmizi", ["acik"] = "kirmizi",
-        ["imha"] = "kirmizi", ["sayim_eksi"] = "kirmizi",
-        ["kayip"] = "mor", ["bos_ambalaj_teslim"] = "mor",
-    };
 
     // ── düğmeler ────────────────────────────────────────────────────────────
 

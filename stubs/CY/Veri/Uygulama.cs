@@ -225,7 +225,7 @@ public sealed class Uygulama
         return d;
     }
 
-    /// <summary>Tanımlardan tablolar (CREATE TABLE IF NOT EXISTS, eksik kolonlar eklenir) ve motorun kendi tabloları.</summary>
+    /// <summary>Tanımlardan tablolar (CREATE TABLE IF NOT EXISTS) ve motorun kendi tabloları.</summary>
     void SemaKur()
     {
         Tablo("sistem_kullanici", [("ad", "TEXT"), ("eposta", "TEXT"), ("rol", "TEXT"), ("sifre", "TEXT"), ("aktif", "INTEGER")]);
@@ -244,8 +244,5 @@ public sealed class Uygulama
         var hepsi = kolonlar.Concat<(string Ad, string Tur)>([("olusturma", "TEXT"), ("guncelleme", "TEXT"), ("olusturan_id", "INTEGER")])
             .Where(k => k.Ad != "id").DistinctBy(k => k.Ad).ToList();
         Db.Sorgu($"CREATE TABLE IF NOT EXISTS `{ad}` (`id` INTEGER PRIMARY KEY{string.Concat(hepsi.Select(k => $", `{k.Ad}` {k.Tur}"))})");
-        var mevcut = Db.Sutunlar(ad);
-        foreach (var k in hepsi.Where(k => !mevcut.Contains(k.Ad))) Db.Sorgu($"ALTER TABLE `{ad}` ADD COLUMN `{k.Ad}` {k.Tur}");
-        Db.SutunlariUnut();
     }
 }

@@ -51,6 +51,8 @@ public sealed class AlanTanimi
     [JsonPropertyName("tablo")] public string? Tablo { get; set; }
     /// <summary>secim ve coklu alanların kod → etiket listesi.</summary>
     [JsonPropertyName("secenekler")] public OrderedDictionary<string, string>? Secenekler { get; set; }
+    /// <summary>Seçim rozetinin kod → renk (kirmizi, sari, turuncu, yesil, mavi, mor); olmayan gri.</summary>
+    [JsonPropertyName("renkler")] public Dictionary<string, string>? Renkler { get; set; }
 }
 
 /// <summary>Kayıt ekranındaki işlem düğmesi. Hedef: "sayfa:ad", "rapor:ad", "liste:tablo" ya da "yeni:tablo".</summary>

@@ -17,7 +17,7 @@ public sealed class ListeSonucu
 /// <summary>Liste ekranının sorgusu: tablonun ListeKosul'u ve sanal alanlar eklenir.</summary>
 public sealed class VeriMotoru
 {
-    static readonly string[] Islecler = ["=", "!=", "<", "<=", ">", ">="];
+    static readonly string[] Islecler = ["=", "!=", "<", "<=", ">"];
     readonly Uygulama _app;
 
     internal VeriMotoru(Uygulama app) => _app = app;
