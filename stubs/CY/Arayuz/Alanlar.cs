@@ -29,27 +29,36 @@ public sealed class SecimAlani : AlanTemeli
     {
         if (!doldurma) HorizontalAlignment = HorizontalAlignment.Left;
         _liste.ToolTip = ipucu;
+        // İçerik metindir: seçim kutusu hazır bir öğeyi ancak açılır liste bir kez çizildikten sonra gösterebilir.
         if (altyazi is not null)
         {
-            var bos = new TextBlock { Text = altyazi };
-            bos.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
-            _liste.Items.Add(new ComboBoxItem { Content = bos });
+            var bos = new ComboBoxItem { Content = altyazi };
+            bos.SetResourceReference(Control.ForegroundProperty, "MutedBrush");
+            _liste.Items.Add(bos);
         }
         foreach (var o in ogeler)
-        {
-            var icerik = new StackPanel { Orientation = Orientation.Horizontal };
-            if (o.Renk is not null)
-                icerik.Children.Add(new Ellipse
-                {
-                    Width = 9, Height = 9, Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center,
-                    Fill = new System.Windows.Media.SolidColorBrush(RenkAraclari.Coz(o.Renk)),
-                });
-            icerik.Children.Add(new TextBlock { Text = o.Metin });
-            _liste.Items.Add(new ComboBoxItem { Content = icerik, Tag = o.Deger });
-        }
+            _liste.Items.Add(new ComboBoxItem { Content = o.Metin, Tag = o.Deger, ContentTemplate = o.Renk is null ? null : RenkliSablon(o.Renk) });
         SeciliDeger = secili;
         if (degisince is not null) _liste.SelectionChanged += (_, _) => degisince(SeciliDeger);
         Children.Add(_liste);
+    }
+
+    /// <summary>Renkli öğe: metnin solunda renk noktası; şablon olduğundan seçim kutusunda da çizilir.</summary>
+    static DataTemplate RenkliSablon(string renk)
+    {
+        var nokta = new FrameworkElementFactory(typeof(Ellipse));
+        nokta.SetValue(WidthProperty, 9d);
+        nokta.SetValue(HeightProperty, 9d);
+        nokta.SetValue(MarginProperty, new Thickness(0, 0, 6, 0));
+        nokta.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
+        nokta.SetValue(Shape.FillProperty, new System.Windows.Media.SolidColorBrush(RenkAraclari.Coz(renk)));
+        var yazi = new FrameworkElementFactory(typeof(TextBlock));
+        yazi.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding());
+        var satir = new FrameworkElementFactory(typeof(StackPanel));
+        satir.SetValue(OrientationProperty, Orientation.Horizontal);
+        satir.AppendChild(nokta);
+        satir.AppendChild(yazi);
+        return new DataTemplate { VisualTree = satir };
     }
 
     /// <summary>Seçili öğenin değeri; boş seçimde null. Listede olmayan değer seçimi kaldırır.</summary>

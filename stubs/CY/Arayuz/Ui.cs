@@ -343,11 +343,13 @@ public static class Ui
     /// <summary>Geniş tablo: en az minGenislik genişlikte, sığmazsa yatay kaydırılır.</summary>
     public static UIElement GenisTablo(UIElement tablo, double minGenislik = 900)
     {
-        if (tablo is FrameworkElement f) f.MinWidth = minGenislik;
         var kaydirici = new ScrollViewer
         {
             Content = tablo, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
         };
+        // Kaydırıcı içeriği sınırsız genişlikte ölçer (yıldızlı sütunlar paylaşılmaz, Sar sütunları kaymaz): tablo
+        // görünen genişliğe, en az minGenislik'e sabitlenir.
+        if (tablo is FrameworkElement f) kaydirici.SizeChanged += (_, e) => f.Width = Math.Max(minGenislik, e.NewSize.Width);
         // İç kaydırıcı fare tekerini yutmasın: sayfa dikey kayabilsin.
         kaydirici.PreviewMouseWheel += (_, e) =>
         {
@@ -423,8 +425,8 @@ public static class Ui
         bool doldurma = true, Action<string?>? degisince = null, string? ipucu = null)
         => new(etiket, ogeler, secili, altyazi, doldurma, degisince, ipucu);
 
-    public static SecimAlani Secim(string? etiket, IEnumerable<KeyValuePair<string, string>> ogeler, string? secili = null, string? altyazi = null)
-        => Secim(etiket, ogeler.Select(kv => new SecimOgesi(kv.Key, kv.Value)), secili, altyazi);
+    public static SecimAlani Secim(string? etiket, IEnumerable<KeyValuePair<string, string>> ogeler, string? secili = null)
+        => Secim(etiket, ogeler.Select(kv => new SecimOgesi(kv.Key, kv.Value)), secili);
 
     /// <summary>Sayı alanı: basamak ondalık hane, birim kutunun sağında, min/maks sınırları.</summary>
     public static SayiAlani Sayi(string? etiket, decimal? deger = null, int basamak = 0, string? birim = null, bool zorunlu = false,
