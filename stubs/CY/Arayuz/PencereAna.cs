@@ -231,7 +231,7 @@ sealed class PencereAna : Window, IPencere
 
     public void Ac(string tablo, long id) => Git(_app.Varlik(tablo).Baslik + " · " + _app.GorunumAdi(tablo, id), () => KayitGorunumu(tablo, id));
 
-    /// <summary>Kayıt görünümü: işlemler ve belgeler, etiketli alanlar, DetayEk panelleri, kalemler.</summary>
+    /// <summary>Kayıt görünümü: işlemler ("sayfa:ad", v=tablo ve id ile) ve belgeler, etiketli alanlar, DetayEk panelleri, kalemler.</summary>
     UIElement KayitGorunumu(string tablo, long id)
     {
         var v = _app.Varlik(tablo);
@@ -241,14 +241,14 @@ sealed class PencereAna : Window, IPencere
         var arac = new WrapPanel { Margin = new Thickness(0, 0, 0, 4) };
         if (_app.Kimlik.Izin(tablo, "yaz"))
         {
-            arac.Children.Add(Buton("Düzenle", () => { if (Duzenle(tablo, id)) Ciz(); }));
+            arac.Children.Add(Buton("Düzenle", () => Duzenle(tablo, id)));
             arac.Children.Add(Buton("Sil", () => Sil(tablo, id)));
         }
         for (int i = 0; i < v.Islemler.Count; i++)
         {
             var islem = v.Islemler[i];
             if (_app.Davranis.IslemKosullari.TryGetValue((tablo, i), out var kosul) && !kosul(k, _app)) continue;
-            arac.Children.Add(Buton(islem.Etiket, () => Hedef(islem.Hedef, tablo, id)));
+            if (islem.Hedef.StartsWith("sayfa:")) arac.Children.Add(Buton(islem.Etiket, () => Sayfa(islem.Hedef[6..], new() { ["v"] = tablo, ["id"] = id })));
         }
         foreach (var (belge, baslik) in v.Belgeler)
         {
@@ -263,7 +263,7 @@ sealed class PencereAna : Window, IPencere
         foreach (var a in v.Alanlar.Values)
         {
             var deger = k[a.Ad];
-            UIElement d = a.Tur == "ref" && a.Tablo is { } hedef && !Cevir.Bos(deger)
+            UIElement d = a.Tur == "ref" && a.Tablo is { } hedef && _app.Varliklar.ContainsKey(hedef) && !Cevir.Bos(deger)
                 ? Baglanti(Goster(_app, tablo, a, deger), () => Ac(hedef, Cevir.Tam(deger)))
                 : a.Tur == "dosya" && !Cevir.NullVeyaBos(deger)
                     ? Baglanti(Cevir.Metin(deger), () => DosyaAc(_app.DosyaYolu(Cevir.Metin(deger))))
@@ -292,22 +292,6 @@ sealed class PencereAna : Window, IPencere
             kok.Children.Add(Kart(p));
         }
         return Kaydir(kok);
-    }
-
-    /// <summary>Kayıt işleminin hedefi: "sayfa:ad" ve "rapor:ad" v=tablo ve id ile, "liste:tablo" bu kayda bağlı
-    /// satırlar, "yeni:tablo" bu kayda bağlı yeni kayıt.</summary>
-    void Hedef(string hedef, string tablo, long id)
-    {
-        var p = hedef.Split(':', 2);
-        var ad = p.Length > 1 ? p[1] : "";
-        var bag = tablo + "_id";
-        switch (p[0])
-        {
-            case "sayfa": Sayfa(ad, new() { ["v"] = tablo, ["id"] = id }); break;
-            case "rapor": Rapor(ad, new() { ["v"] = tablo, ["id"] = id }); break;
-            case "liste": Liste(ad, _app.Varlik(ad).Alan(bag) is null ? null : new Kosul { [bag] = id }); break;
-            case "yeni": YeniKayit(ad, new Dictionary<string, object?> { [bag] = id }); break;
-        }
     }
 
     void Sil(string tablo, long id)

@@ -183,8 +183,7 @@ sealed class PencereDuzenleyici : Window
     {
         if (metin.Length == 0) return null;
         if (a.Tur == "tam" && long.TryParse(metin, NumberStyles.Integer, Tr, out var tam)) return tam;
-        if (a.Tur == "ondalik" && (decimal.TryParse(metin, NumberStyles.Number, Tr, out var d)
-            || decimal.TryParse(metin, NumberStyles.Number, CultureInfo.InvariantCulture, out d))) return d;
+        if (a.Tur == "ondalik" && decimal.TryParse(metin, NumberStyles.Number, metin.Contains(',') ? Tr : CultureInfo.InvariantCulture, out var d)) return d;
         throw new Hata(a.Etiket + ": sayı girin.");
     }
 
@@ -222,7 +221,7 @@ sealed class PencereDuzenleyici : Window
             foreach (var (alan, oku) in _girdiler)
             {
                 var d = oku();
-                if (_id is null && d is null) continue;
+                if (_id is null && d is null) { veri.Remove(alan); continue; }
                 veri[alan] = d;
             }
             var kalemler = _kalemler?.Select(s =>
