@@ -55,7 +55,7 @@ public sealed class AlanTanimi
     [JsonPropertyName("renkler")] public Dictionary<string, string>? Renkler { get; set; }
 }
 
-/// <summary>Kayıt ekranındaki işlem düğmesi. Hedef: "sayfa:ad", "rapor:ad", "liste:tablo" ya da "yeni:tablo".</summary>
+/// <summary>Kayıt ekranındaki işlem düğmesi. Hedef: "sayfa:ad"; sayfa v = tablo ve id = kayıt ile açılır.</summary>
 public sealed class IslemTanimi
 {
     [JsonPropertyName("etiket")] public string Etiket { get; set; } = "";
