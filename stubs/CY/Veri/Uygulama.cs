@@ -154,11 +154,11 @@ public sealed class Uygulama
     /// <summary>Saklı göreli dosya yolunu veri klasörü altında çözer.</summary>
     public string DosyaYolu(string goreliYol) => Path.GetFullPath(Path.Combine(Klasor, goreliYol));
 
-    /// <summary>Satırın görünen adı (tanımdaki görünüm alanı, yoksa numara alanı).</summary>
+    /// <summary>Satırın görünen adı (tanımdaki görünüm alanı, yoksa numara alanı; kullanıcıda ad).</summary>
     public string GorunumAdi(string tablo, long id)
     {
         var v = Varlik(tablo);
-        return (v.Gorunum ?? v.Numara) is { } alan ? Db.DegerMetin($"SELECT `{alan}` FROM `{tablo}` WHERE `id` = ?", id) ?? "" : "#" + id.ToString(Inv);
+        return (tablo == "sistem_kullanici" ? "ad" : v.Gorunum ?? v.Numara) is { } alan ? Db.DegerMetin($"SELECT `{alan}` FROM `{tablo}` WHERE `id` = ?", id) ?? "" : "#" + id.ToString(Inv);
     }
 
     /// <summary>Seçenekli alanda kodun etiketi (çoklu alanda her öğenin); değilse değerin kendisi.</summary>
