@@ -215,6 +215,7 @@ public static partial class BiocideVisitHelper
                 var m = mevcut.TryGetValue(kimlik, out var o) ? o : 0m;
                 if (m - k.Ondalik("miktar") < -0.00005m)
                     throw new Hata("Bu fişle giren ürünün bir kısmı kullanılmış ya da transfer edilmiş; silinirse stok eksiye düşer. Sayım farkı fişi kullanın.");
+                mevcut[kimlik] = m - k.Ondalik("miktar");
             }
         }
         // The item lines are removed here, before the slip row itself is deleted.

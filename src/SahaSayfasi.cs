@@ -55,6 +55,7 @@ public static class SahaSayfasi
                 // Writing the found visit into the parameters lets the normal id path below open
                 // it, and the scanned station is highlighted in the check list.
                 b.Parametreler["id"] = z.Id.ToString(Inv);
+                b.Parametreler.Remove("qr");
                 vurguIstasyonId = ist.Id;
             }
         }

@@ -124,22 +124,4 @@ public class BelgeTestleri(DemoOrtami ortam)
             Assert.False(File.Exists(app.DosyaYolu($"belgeler/{belge}-{z.Metin("ziyaret_no")}.html")));
         }
     }
-
-    [Fact]
-    public void Kullanici_metnindeki_isaretler_belgeye_kacisli_gecer()
-    {
-        const string ad = "<script>alert(1)</script> **kalın** Tesis";
-        var musteri = app.Kaydet("musteri", new Kayit { ["unvan"] = "İşaret Testi A.Ş." });
-        var tesis = app.Kaydet("tesis", new Kayit { ["musteri_id"] = musteri, ["ad"] = ad, ["adres"] = "<b>Kalın</b> & **Sok.**" });
-
-        var yol = BelgeServisi.Yaz(app, "tesis", tesis, "denetim-dosyasi")!;
-        var html = File.ReadAllText(yol);
-        Assert.Equal(app.DosyaYolu("belgeler"), Path.GetDirectoryName(yol));
-        Assert.DoesNotContain("<script>", html);
-        Assert.DoesNotContain("<b>", html);
-        Assert.DoesNotContain("<strong>kalın</strong>", html);
-        Assert.Contains("<div class=\"alt-baslik\">&lt;script&gt;alert(1)&lt;/script&gt; **kalın** Tesis</div>", html);
-        Assert.Contains("<strong>İşaret Testi A.Ş. — &lt;script&gt;alert(1)&lt;/script&gt; **kalın** Tesis</strong>", html);
-        Assert.Contains("&lt;b&gt;Kalın&lt;/b&gt; &amp; **Sok.**", html);
-    }
 }

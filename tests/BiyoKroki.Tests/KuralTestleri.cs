@@ -68,6 +68,12 @@ public class KuralTestleri
         Assert.Equal((0, 0L), (app.Kalemler("stok_fis", alis2).Count, app.Say("stok_fis", new Kosul { ["id"] = alis2 })));
         Assert.DoesNotContain(BiocideVisitHelper.StokBakiye(app, depo, urun), l => l.LotNo == "L2");
         Assert.Equal((7L, 0L), (BiocideVisitHelper.BosAmbalaj(app, urun), BiocideVisitHelper.BosAmbalaj(app, monitor)));
+
+        // Bir lot iki satırda: satırlar lotun kalanından birlikte düşülür.
+        Kayit L3(decimal miktar) => new() { ["urun_id"] = urun, ["lot_no"] = "L3", ["miktar"] = miktar };
+        var ikiSatir = app.Kaydet("stok_fis", new Kayit { ["tur"] = "alis", ["tarih"] = Bugun, ["hedef_depo_id"] = depo }, kalemler: [L3(5), L3(5)]);
+        Fis("sarf", "L3", 3);
+        Assert.Contains("eksiye", Assert.Throws<Hata>(() => app.Sil("stok_fis", ikiSatir)).Message);
     }
 
     [Fact]

@@ -11,7 +11,6 @@ public static class Baslat
     /// <summary>Veri klasöründe veritabanını açar, şemayı kurar ve sektörün kayıtlarını motora verir.</summary>
     public static Uygulama Hazirla(ArayuzSektoru sektor, string klasor)
     {
-        Directory.CreateDirectory(klasor);
         var d = new Davranis();
         sektor.Davranislar(d);
         var app = new Uygulama(klasor, VarlikTanimi.Oku(sektor.GetType().Assembly), d);

@@ -2,7 +2,6 @@
 // the registered pages and reports, a list per entity and the settings page; it answers Gezgin's calls (IPencere):
 // pages and reports with their parameters, lists, the record view, the editor, files and refreshes.
 // WPF; reached only from PencereUygulamasi.
-using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -323,11 +322,7 @@ sealed class PencereAna : Window, IPencere
         return false;
     }
 
-    public void DosyaAc(string yol)
-    {
-        try { Process.Start(new ProcessStartInfo(yol) { UseShellExecute = true }); }
-        catch (Exception e) { _app.Bildir("hata", "Dosya açılamadı: " + e.Message); }
-    }
+    public void DosyaAc(string yol) => Ileti.Baglanti(yol);
 
     public void Yenile(string tablo, long id) => Ciz();
 }

@@ -152,13 +152,15 @@ sealed class PencereDuzenleyici : Window
                 return Secim(a.Tablo is null ? [] : RefSatirlari(a.Tablo), Cevir.Bos(deger) ? null : Cevir.Tam(deger));
             case "coklu":
             {
-                var secili = Cevir.Metin(deger).Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToHashSet();
+                var secili = Cevir.Metin(deger).Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList();
                 var w = new WrapPanel();
                 foreach (var (kod, etiket) in a.Secenekler ?? new())
                     w.Children.Add(new CheckBox { Content = etiket, Tag = kod, IsChecked = secili.Contains(kod), Margin = new Thickness(0, 2, 12, 2) });
                 return (w, () =>
                 {
-                    var kodlar = w.Children.OfType<CheckBox>().Where(c => c.IsChecked == true).Select(c => (string)c.Tag).ToList();
+                    // Saklı kodlar saklı sırasını korur (dokunulmayan alan aynen geri okunur); yeni işaretlenenler arkaya eklenir.
+                    var isaretli = w.Children.OfType<CheckBox>().Where(c => c.IsChecked == true).Select(c => (string)c.Tag).ToList();
+                    var kodlar = secili.Where(isaretli.Contains).Concat(isaretli.Except(secili)).ToList();
                     return kodlar.Count == 0 ? null : string.Join(",", kodlar);
                 });
             }

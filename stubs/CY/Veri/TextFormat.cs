@@ -18,12 +18,11 @@ public static class TextFormat
     public static string TarihBicim(object? deger) => Cevir.Tarih(deger)?.ToString("dd.MM.yyyy", Inv) ?? Cevir.Metin(deger);
     public static string TarihSaatBicim(object? deger) => Cevir.Tarih(deger)?.ToString("dd.MM.yyyy HH:mm", Inv) ?? Cevir.Metin(deger);
 
-    /// <summary>yyyy-MM-dd tarihe gün (ya da "month", "year") ekler; tarih değilse "".</summary>
+    /// <summary>yyyy-MM-dd tarihe gün ekler; tarih değilse "".</summary>
     public static string TarihEkle(string tarih, int miktar, string birim = "day")
     {
         if (Cevir.Tarih(tarih) is not { } t) return "";
-        t = birim switch { "month" => t.AddMonths(miktar), "year" => t.AddYears(miktar), _ => t.AddDays(miktar) };
-        return t.ToString(tarih.Length > 10 ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd", Inv);
+        return t.AddDays(miktar).ToString(tarih.Length > 10 ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd", Inv);
     }
 
     /// <summary>a'dan b'ye gün sayısı (b − a).</summary>

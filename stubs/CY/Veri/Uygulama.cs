@@ -56,7 +56,7 @@ public sealed class Uygulama
                 if (Davranis.Varsayilanlar.TryGetValue(tablo, out var varsayilanlar))
                     foreach (var (alan, deger) in varsayilanlar)
                         if (Cevir.NullVeyaBos(k[alan])) k[alan] = deger(this);
-                if (v.Numara is { } numara && Cevir.NullVeyaBos(k[numara])) k[numara] = SonrakiNumara(tablo, numara, v.Onek ?? tablo.ToUpperInvariant());
+                if (v.Numara is { } numara && Cevir.NullVeyaBos(k[numara])) k[numara] = SonrakiNumara(tablo, numara, v.Onek!);
                 k["olusturma"] = simdi;
                 k["olusturan_id"] = Kimlik.KullaniciId;
             }
@@ -233,10 +233,8 @@ public sealed class Uygulama
         foreach (var (ad, v) in Varliklar)
         {
             var kolonlar = v.Alanlar.Values.Select(a => (a.Ad, a.Tur switch { "tam" or "onay" or "ref" => "INTEGER", "ondalik" => "NUMERIC", _ => "TEXT" })).ToList();
-            foreach (var ust in Varliklar.Values.Where(u => u.Kalem == ad)) kolonlar.Add((ust.Ad + "_id", "INTEGER"));
             Tablo(ad, kolonlar);
         }
-        Db.SutunlariUnut();
     }
 
     void Tablo(string ad, List<(string Ad, string Tur)> kolonlar)

@@ -4,9 +4,7 @@ namespace CY.Veri;
 public sealed class ListeIstegi
 {
     public Kosul? Kosul { get; set; }
-    public string? Sira { get; set; }
-    /// <summary>0: sınırsız.</summary>
-    public int Adet { get; set; } = 100;
+    public int Adet { get; set; }
 }
 
 public sealed class ListeSonucu
@@ -26,7 +24,7 @@ public sealed class VeriMotoru
     {
         var kosul = istek.Kosul ?? new Kosul();
         if (_app.Davranis.ListeKosullari.TryGetValue(tablo, out var ek)) kosul += ek(_app);
-        return new ListeSonucu { Kayitlar = _app.Listele(tablo, kosul, istek.Sira ?? "id DESC", istek.Adet > 0 ? istek.Adet : null) };
+        return new ListeSonucu { Kayitlar = _app.Listele(tablo, kosul, "id DESC") };
     }
 
     /// <summary>" WHERE …" (koşul yoksa ""); değerler args'a eklenir. Dizi IN, null IS NULL, "!=" NULL'ları da kapsar.</summary>
@@ -44,8 +42,7 @@ public sealed class VeriMotoru
             {
                 var ogeler = dizi.Cast<object?>().ToList();
                 args.AddRange(ogeler);
-                var liste = string.Join(", ", ogeler.Select(_ => "?"));
-                parcalar.Add(ogeler.Count == 0 ? (op == "!=" ? "1" : "0") : op == "!=" ? $"{alan} NOT IN ({liste})" : $"{alan} IN ({liste})");
+                parcalar.Add($"{alan} IN ({string.Join(", ", ogeler.Select(_ => "?"))})");
             }
             else if (deger is null && op is "=" or "!=") parcalar.Add(op == "=" ? $"{alan} IS NULL" : $"{alan} IS NOT NULL");
             else

@@ -1,7 +1,6 @@
 // Stand-in for the shared shell CY (CY.Veri): the SQLite connection. "?" parameters, rows as Kayit, raw insert/update, nesting transactions (savepoints).
 using System.Globalization;
 using System.Text;
-using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
 namespace CY.Veri;
@@ -10,7 +9,6 @@ namespace CY.Veri;
 public sealed class Veritabani
 {
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    static readonly Regex TSaat = new(@"^(\d{4}-\d{2}-\d{2})T(\d{2}:\d{2})(:\d{2})?", RegexOptions.Compiled);
     readonly SqliteConnection _baglanti;
     readonly Dictionary<string, HashSet<string>> _sutunlar = new(StringComparer.Ordinal);
     int _derinlik;
@@ -49,9 +47,7 @@ public sealed class Veritabani
     public long DegerTam(string sql, params object?[] args) => Cevir.Tam(Deger(sql, args));
     public long DegerTam(string sql, IEnumerable<object?> args) => Cevir.Tam(Deger(sql, args));
     public string? DegerMetin(string sql, params object?[] args) => Deger(sql, args) is { } v ? Cevir.Metin(v) : null;
-    public string? DegerMetin(string sql, IEnumerable<object?> args) => Deger(sql, args) is { } v ? Cevir.Metin(v) : null;
     public decimal DegerOndalik(string sql, params object?[] args) => Cevir.Ondalik(Deger(sql, args));
-    public decimal DegerOndalik(string sql, IEnumerable<object?> args) => Cevir.Ondalik(Deger(sql, args));
     public List<object?> Kolon(string sql, params object?[] args) => Kolon(sql, (IEnumerable<object?>)args);
     public List<object?> Kolon(string sql, IEnumerable<object?> args)
     {
@@ -62,7 +58,6 @@ public sealed class Veritabani
         return liste;
     }
     public List<long> KolonTam(string sql, params object?[] args) => Kolon(sql, args).Select(Cevir.Tam).ToList();
-    public List<long> KolonTam(string sql, IEnumerable<object?> args) => Kolon(sql, args).Select(Cevir.Tam).ToList();
     public int Sorgu(string sql, params object?[] args) => Sorgu(sql, (IEnumerable<object?>)args);
     public int Sorgu(string sql, IEnumerable<object?> args)
     {
@@ -74,8 +69,7 @@ public sealed class Veritabani
     public long Ekle(string tablo, IDictionary<string, object?> veri)
     {
         var alanlar = veri.Keys.Where(a => a != "id").ToList();
-        var sql = alanlar.Count == 0 ? $"INSERT INTO `{tablo}` DEFAULT VALUES"
-            : $"INSERT INTO `{tablo}` ({string.Join(", ", alanlar.Select(a => $"`{a}`"))}) VALUES ({string.Join(", ", alanlar.Select(_ => "?"))})";
+        var sql = $"INSERT INTO `{tablo}` ({string.Join(", ", alanlar.Select(a => $"`{a}`"))}) VALUES ({string.Join(", ", alanlar.Select(_ => "?"))})";
         Sorgu(sql, alanlar.Select(a => Yazilir(veri[a])));
         return DegerTam("SELECT last_insert_rowid()");
     }
@@ -116,13 +110,10 @@ public sealed class Veritabani
         return s;
     }
 
-    internal void SutunlariUnut() => _sutunlar.Clear();
-
     /// <summary>Yazılan değer: tarih metni (T ayırıcısız), çoklu değer virgüllü metin.</summary>
     static object? Yazilir(object? v) => v switch
     {
         DateTime t => t.ToString(t.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", Inv),
-        string s when TSaat.Match(s) is { Success: true } m => m.Groups[1].Value + " " + m.Groups[2].Value + (m.Groups[3].Success ? m.Groups[3].Value : ":00") + s[m.Length..],
         IEnumerable<string> dizi => string.Join(",", dizi),
         _ => v,
     };
