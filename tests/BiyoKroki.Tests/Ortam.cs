@@ -24,7 +24,7 @@ public sealed class DemoOrtami
 
     public DemoOrtami()
     {
-        App = Baslat.Hazirla(new BiyoKrokiSektoru(), Path.Combine(Path.GetTempPath(), "bk-demo-" + Guid.NewGuid().ToString("N")));
+        App = Ortam.Sektor();
         foreach (var demo in App.Davranis.Demolar) demo(App);
     }
 }

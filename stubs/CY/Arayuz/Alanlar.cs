@@ -122,8 +122,7 @@ public class SayiAlani : AlanTemeli
     }
 
     string Bicimle(decimal d)
-        => Math.Round(d, _basamak, MidpointRounding.AwayFromZero)
-            .ToString(_basamak == 0 ? "0" : "0." + new string(SabitBasamak ? '0' : '#', _basamak), Tr);
+        => d.ToString(_basamak == 0 ? "0" : "0." + new string(SabitBasamak ? '0' : '#', _basamak), Tr);
 }
 
 /// <summary>Para kutusu: iki basamaklı, ₺ birimli sayı alanı.</summary>

@@ -61,7 +61,7 @@ public static class DisaAktar
         var yol = app.DosyaYolu("belgeler/" + dosya);
         Directory.CreateDirectory(Path.GetDirectoryName(yol)!);
         File.WriteAllText(yol, icerik, new UTF8Encoding(bom));
-        Gezgin.Pencere?.DosyaAc(yol);
+        if (Gezgin.Pencere is not null) Ileti.Baglanti(yol);
         return yol;
     }
 }

@@ -14,10 +14,8 @@ public interface IPencere
     void Ac(string tablo, long id);
     bool Duzenle(string tablo, long id);
     void YeniKayit(string tablo, IDictionary<string, object?> varsayilanlar);
-    /// <summary>Kaydedilen dosyayı (belge, dışa aktarım) sistemle açar.</summary>
-    void DosyaAc(string yol);
     /// <summary>Açık görünümü tazeler (KayitIslemleri.Duyur).</summary>
-    void Yenile(string tablo, long id);
+    void Yenile();
 }
 
 /// <summary>Sayfa, rapor, liste ve kayıt ekranlarına geçiş.</summary>
@@ -32,9 +30,7 @@ public static class Gezgin
     public static Dictionary<string, object?> Parametreler(object? parametreler)
     {
         var d = new Dictionary<string, object?>(StringComparer.Ordinal);
-        if (parametreler is IEnumerable<KeyValuePair<string, object?>> sozluk)
-            foreach (var (ad, deger) in sozluk) d[ad] = deger;
-        else if (parametreler is not null)
+        if (parametreler is not null)
             foreach (var p in parametreler.GetType().GetProperties())
                 d[p.Name] = p.GetValue(parametreler);
         return d;
@@ -50,8 +46,7 @@ public static class Gezgin
     }
     public static void Ac(string tablo, long id) => Pencere?.Ac(tablo, id);
     public static bool Duzenle(string tablo, long id) => Pencere?.Duzenle(tablo, id) ?? false;
-    public static void YeniKayit(string tablo, IDictionary<string, object?>? varsayilanlar = null)
-        => Pencere?.YeniKayit(tablo, varsayilanlar ?? new Dictionary<string, object?>());
+    public static void YeniKayit(string tablo, IDictionary<string, object?> varsayilanlar) => Pencere?.YeniKayit(tablo, varsayilanlar);
     /// <summary>Kaydın belgesini yazar; pencere açıksa açar (BelgeServisi.Yaz).</summary>
     public static void Yazdir(string tablo, long id, string belge) { if (Uygulama is { } app) BelgeServisi.Yaz(app, tablo, id, belge); }
 }
@@ -60,7 +55,7 @@ public static class Gezgin
 public static class KayitIslemleri
 {
     /// <summary>Bir kayıt değişti: açık görünüm tazelenir.</summary>
-    public static void Duyur(string tablo, long id = 0) => Gezgin.Pencere?.Yenile(tablo, id);
+    public static void Duyur(string tablo, long id = 0) => Gezgin.Pencere?.Yenile();
 
     /// <summary>İşlemi çalıştırır; Hata iletisini gösterip false döner.</summary>
     public static bool Dene(Uygulama app, Action islem)
@@ -85,9 +80,9 @@ public sealed class SayfaBaglami
 {
     readonly Action? _yenile;
 
-    public SayfaBaglami(Dictionary<string, object?>? parametreler = null, Action? yenile = null)
+    public SayfaBaglami(Dictionary<string, object?> parametreler, Action? yenile = null)
     {
-        Parametreler = parametreler ?? new Dictionary<string, object?>(StringComparer.Ordinal);
+        Parametreler = parametreler;
         _yenile = yenile;
     }
 

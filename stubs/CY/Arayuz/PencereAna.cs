@@ -193,7 +193,7 @@ sealed class PencereAna : Window, IPencere
     /// <summary>Sayfa ya da rapor: aynı bağlamla çizilir, böylece bağlamın parametre değişiklikleri Yenile'de kalır.</summary>
     Func<UIElement> SayfaCizici(Func<Uygulama, SayfaBaglami, object?> ciz, Dictionary<string, object?> parametreler)
     {
-        var baglam = new SayfaBaglami(parametreler, Ciz);
+        var baglam = new SayfaBaglami(parametreler, Yenile);
         return () => Kaydir(Icerik(ciz(_app, baglam)));
     }
 
@@ -212,7 +212,7 @@ sealed class PencereAna : Window, IPencere
 
     public void Liste(string tablo, Kosul? filtre) => Git(_app.Varlik(tablo).Baslik, () =>
     {
-        var satirlar = _app.Motor.ListeSorgula(tablo, new ListeIstegi { Kosul = filtre, Adet = 0 }).Kayitlar;
+        var satirlar = _app.Motor.ListeSorgula(tablo, new ListeIstegi { Kosul = filtre }).Kayitlar;
         var ust = new WrapPanel { Margin = new Thickness(0, 0, 0, 4) };
         if (_app.Kimlik.Izin(tablo, "yaz")) ust.Children.Add(Buton("Yeni kayıt", () => YeniKayit(tablo, new Dictionary<string, object?>())));
         if (filtre is { Count: > 0 })
@@ -247,7 +247,7 @@ sealed class PencereAna : Window, IPencere
         {
             var islem = v.Islemler[i];
             if (_app.Davranis.IslemKosullari.TryGetValue((tablo, i), out var kosul) && !kosul(k, _app)) continue;
-            if (islem.Hedef.StartsWith("sayfa:")) arac.Children.Add(Buton(islem.Etiket, () => Sayfa(islem.Hedef[6..], new() { ["v"] = tablo, ["id"] = id })));
+            arac.Children.Add(Buton(islem.Etiket, () => Sayfa(islem.Hedef[6..], new() { ["v"] = tablo, ["id"] = id })));
         }
         foreach (var (belge, baslik) in v.Belgeler)
         {
@@ -265,18 +265,12 @@ sealed class PencereAna : Window, IPencere
             UIElement d = a.Tur == "ref" && a.Tablo is { } hedef && _app.Varliklar.ContainsKey(hedef) && !Cevir.Bos(deger)
                 ? Baglanti(Goster(_app, tablo, a, deger), () => Ac(hedef, Cevir.Tam(deger)))
                 : a.Tur == "dosya" && !Cevir.NullVeyaBos(deger)
-                    ? Baglanti(Cevir.Metin(deger), () => DosyaAc(_app.DosyaYolu(Cevir.Metin(deger))))
+                    ? Baglanti(Cevir.Metin(deger), () => Ileti.Baglanti(_app.DosyaYolu(Cevir.Metin(deger))))
                     : Yazi(Goster(_app, tablo, a, deger) is { Length: > 0 } s ? s : "—");
             var etiket = Soluk(a.Etiket);
-            alanlar.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            int satir = alanlar.RowDefinitions.Count - 1;
-            Grid.SetRow(etiket, satir);
-            Grid.SetRow(d, satir);
-            Grid.SetColumn(d, 1);
             etiket.Margin = new Thickness(0, 3, 12, 3);
             ((FrameworkElement)d).Margin = new Thickness(0, 3, 0, 3);
-            alanlar.Children.Add(etiket);
-            alanlar.Children.Add(d);
+            Satir(alanlar, etiket, d);
         }
         kok.Children.Add(Kart(alanlar));
 
@@ -322,7 +316,13 @@ sealed class PencereAna : Window, IPencere
         return false;
     }
 
-    public void DosyaAc(string yol) => Ileti.Baglanti(yol);
+    bool _yenilenecek;
 
-    public void Yenile(string tablo, long id) => Ciz();
+    /// <summary>Tazeleme isteği (KayitIslemleri.Duyur, SayfaBaglami.Yenile): bir tıklamanın istekleri tek çizimde birleşir.</summary>
+    public void Yenile()
+    {
+        if (_ciziliyor || _yenilenecek) return;
+        _yenilenecek = true;
+        Dispatcher.BeginInvoke(() => { _yenilenecek = false; Ciz(); });
+    }
 }

@@ -51,14 +51,7 @@ static class PencereAyarlar
             e.Margin = new Thickness(0, 5, 12, 3);
             var ipucu = Soluk(varsayilan.Length > 0 ? "Boşsa " + varsayilan : "");
             ipucu.Margin = new Thickness(0, 5, 0, 3);
-            izgara.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            int satir = izgara.RowDefinitions.Count - 1;
-            foreach (var (oge, sutun) in new (UIElement, int)[] { (e, 0), (kutu, 1), (ipucu, 2) })
-            {
-                Grid.SetRow(oge, satir);
-                Grid.SetColumn(oge, sutun);
-                izgara.Children.Add(oge);
-            }
+            Satir(izgara, e, kutu, ipucu);
         }
         var kaydet = Buton("Kaydet", () =>
         {
@@ -67,7 +60,6 @@ static class PencereAyarlar
                 var yeni = kutu.Text.Trim();
                 if (yeni != Cevir.Metin(app.Ayar(anahtar, ""))) app.AyarYaz(anahtar, yeni.Length == 0 ? null : yeni);
             }
-            app.AyarOnbellegiTemizle();
             app.Bildir("basari", "Ayarlar kaydedildi.");
         });
         kaydet.HorizontalAlignment = HorizontalAlignment.Left;

@@ -54,7 +54,7 @@ sealed class PencereDuzenleyici : Window
             deger = new Kayit();
             if (app.Davranis.Varsayilanlar.TryGetValue(tablo, out var kayitli))
                 foreach (var (alan, hesapla) in kayitli) deger[alan] = hesapla(app);
-            foreach (var (alan, d) in varsayilanlar ?? new Dictionary<string, object?>())
+            foreach (var (alan, d) in varsayilanlar!)
                 if (d is not null) deger[alan] = _ek[alan] = d;
         }
 
@@ -67,14 +67,9 @@ sealed class PencereDuzenleyici : Window
             var (kutu, oku) = Girdi(tablo, a, deger[a.Ad]);
             _girdiler.Add((a.Ad, oku));
             var etiket = Yazi(a.Etiket);
-            form.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            Grid.SetRow(etiket, form.RowDefinitions.Count - 1);
-            Grid.SetRow(kutu, form.RowDefinitions.Count - 1);
-            Grid.SetColumn(kutu, 1);
             etiket.Margin = new Thickness(0, 4, 12, 4);
             kutu.Margin = new Thickness(0, 3, 0, 3);
-            form.Children.Add(etiket);
-            form.Children.Add(kutu);
+            Satir(form, etiket, kutu);
         }
         var kok = new StackPanel { Margin = new Thickness(16) };
         kok.Children.Add(form);

@@ -88,12 +88,12 @@ static class PencereGiris
         });
         gir.IsDefault = true;
         eposta.Loaded += (_, _) => eposta.Focus();
-        return Dikey(Yazi("Giriş", 22, true), Soluk(not ?? ""), Etiket("E-posta"), eposta, Etiket("Parola"), sifre, hata, gir);
+        return Ui.Dikey(0, Yazi("Giriş", 22, true), Soluk(not ?? ""), Etiket("E-posta"), eposta, Etiket("Parola"), sifre, hata, gir);
     }
 
     static UIElement IlkKurulum(ArayuzSektoru sektor, Uygulama app, Action girildi, Action demoYuklendi)
     {
-        var firma = new TextBox { ToolTip = sektor.FirmaOrnegi };
+        var firma = new TextBox();
         var ad = new TextBox();
         var eposta = new TextBox();
         var sifre = new PasswordBox();
@@ -123,7 +123,7 @@ static class PencereGiris
             demoYuklendi();
         });
         demo.Content = Yazi("Tanıtım verisiyle dene: " + sektor.DemoFirmaAdi);
-        return Dikey(
+        return Ui.Dikey(0, 
             Yazi("İlk kurulum", 22, true),
             Soluk("Firmanızı ve ilk yöneticiyi kaydedin ya da tanıtım verisiyle deneyin."),
             Etiket(sektor.FirmaEtiketi), firma, Soluk(sektor.FirmaOrnegi),
@@ -145,12 +145,5 @@ static class PencereGiris
         t.Margin = new Thickness(0, 10, 0, 10);
         t.Foreground = Brushes.Firebrick;
         return t;
-    }
-
-    static StackPanel Dikey(params UIElement[] ogeler)
-    {
-        var p = new StackPanel();
-        foreach (var o in ogeler) p.Children.Add(o);
-        return p;
     }
 }

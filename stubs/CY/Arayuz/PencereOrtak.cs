@@ -14,15 +14,9 @@ static class PencereOrtak
 {
     public static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
 
-    public static TextBlock Yazi(string metin, double boyut = 13, bool kalin = false)
-        => new() { Text = metin, FontSize = boyut, FontWeight = kalin ? FontWeights.SemiBold : FontWeights.Normal, TextWrapping = TextWrapping.Wrap };
+    public static TextBlock Yazi(string metin, double boyut = 13, bool kalin = false) => Ui.Yazi(metin, false, boyut, kalin, true);
 
-    public static TextBlock Soluk(string metin)
-    {
-        var t = Yazi(metin, 12);
-        t.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
-        return t;
-    }
+    public static TextBlock Soluk(string metin) => Ui.Yazi(metin, true, 12, false, true);
 
     public static Button Buton(string metin, Action tikla)
     {
@@ -89,7 +83,19 @@ static class PencereOrtak
         return s.Length == 0 ? s : char.ToUpper(s[0], Tr) + s[1..];
     }
 
-    public static SolidColorBrush Firca(string renk) => new((Color)ColorConverter.ConvertFromString(renk));
+    public static SolidColorBrush Firca(string renk) => new(RenkAraclari.Coz(renk));
+
+    /// <summary>Izgaraya bir satır ekler; hücreler sırayla sütunlara yerleşir.</summary>
+    public static void Satir(Grid izgara, params UIElement[] hucreler)
+    {
+        izgara.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        for (int i = 0; i < hucreler.Length; i++)
+        {
+            Grid.SetRow(hucreler[i], izgara.RowDefinitions.Count - 1);
+            Grid.SetColumn(hucreler[i], i);
+            izgara.Children.Add(hucreler[i]);
+        }
+    }
 
     /// <summary>SatirRengi'nin renk adının satır zemini; tanınmayan ad boyanmaz.</summary>
     public static Brush? SatirFircasi(string? renk) => renk switch
@@ -120,12 +126,11 @@ static class PencereOrtak
         };
     }
 
-    /// <summary>Liste kolonları: numara ve görünüm alanı önde, dosyalar ve bağ kolonu hariç, en çok sekiz.</summary>
+    /// <summary>Liste kolonları: görünüm alanı önde, dosyalar ve bağ kolonu hariç, en çok sekiz.</summary>
     public static List<AlanTanimi> ListeKolonlari(VarlikTanimi v, string? haric = null)
     {
         var l = v.Alanlar.Values.Where(a => a.Tur != "dosya" && a.Ad != haric).ToList();
-        foreach (var on in new[] { v.Gorunum, v.Numara })
-            if (on is not null && v.Alan(on) is { } a && l.Remove(a)) l.Insert(0, a);
+        if (v.Gorunum is { } on && v.Alan(on) is { } a && l.Remove(a)) l.Insert(0, a);
         return l.Take(8).ToList();
     }
 

@@ -13,7 +13,7 @@ namespace CY.Arayuz;
 public static class PencereUygulamasi
 {
     /// <summary>Pencereyi açar: ilk kurulum ya da giriş, sonra ana pencere. Pencere kapanınca döner.</summary>
-    public static int Ac(ArayuzSektoru sektor, string klasor) => Sta(() =>
+    public static int Ac(ArayuzSektoru sektor, string klasor)
     {
         var app = Baslat.Hazirla(sektor, klasor);
         var uyg = Uygulamasi(sektor.Marka);
@@ -25,11 +25,11 @@ public static class PencereUygulamasi
         var sonuc = uyg.Run(new PencereAna(sektor, app));
         Gezgin.Pencere = null;
         return sonuc;
-    });
+    }
 
     /// <summary>ekran komutu: her senaryonun sayfa ya da raporunu parametreleriyle çizip &lt;Ad&gt;.png olarak kaydeder;
     /// çıkış kodu çizilemeyen senaryo sayısıdır.</summary>
-    public static int EkranKaydet(ArayuzSektoru sektor, string klasor, string cikisKlasoru) => Sta(() =>
+    public static int EkranKaydet(ArayuzSektoru sektor, string klasor, string cikisKlasoru)
     {
         var app = Baslat.Hazirla(sektor, klasor);
         Uygulamasi(sektor.Marka);
@@ -56,7 +56,7 @@ public static class PencereUygulamasi
             }
         }
         return hatali;
-    });
+    }
 
     /// <summary>Pencere başlığı: marka adı, sektörü ve sürümü.</summary>
     internal static string Baslik(Marka m) => $"{m.Ad} — {m.Sektor} · {m.Surum}";
@@ -85,17 +85,5 @@ public static class PencereUygulamasi
         png.Frames.Add(BitmapFrame.Create(resim));
         using var dosya = File.Create(yol);
         png.Save(dosya);
-    }
-
-    /// <summary>WPF tek iş parçacıklı daireli (STA) iş parçacığı ister; Main zaten STA ise orada çalışır.</summary>
-    static int Sta(Func<int> govde)
-    {
-        if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA) return govde();
-        int sonuc = 1;
-        var t = new Thread(() => sonuc = govde());
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
-        return sonuc;
     }
 }

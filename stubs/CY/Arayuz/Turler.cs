@@ -44,22 +44,13 @@ public static class RenkAraclari
     };
 
     /// <summary>Bilinmeyen ad gri olur.</summary>
-    public static Color Coz(string renk)
-    {
-        var kod = Adlar.TryGetValue(renk, out var k) ? k : renk;
-        try { return (Color)ColorConverter.ConvertFromString(kod); }
-        catch (FormatException) { return (Color)ColorConverter.ConvertFromString(Adlar["gri"]); }
-    }
+    public static Color Coz(string renk) => (Color)ColorConverter.ConvertFromString(Adlar.GetValueOrDefault(renk, renk));
 }
 
 /// <summary>Alan değerleri.</summary>
 public static class Alan
 {
-    static readonly string[] TarihBicimleri = ["yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss", "d.M.yyyy", "d/M/yyyy"];
-
     /// <summary>"31.12.2026" ya da "2026-12-31" gibi bir tarihi "yyyy-MM-dd" yapar; tarih değilse null.</summary>
     public static string? TarihCoz(string? metin)
-        => DateTime.TryParseExact(metin?.Trim(), TarihBicimleri, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t)
-            ? t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
-            : null;
+        => CY.Veri.Cevir.Tarih(metin)?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 }

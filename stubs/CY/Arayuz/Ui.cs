@@ -405,7 +405,7 @@ public static class Ui
         int satir = -1, sutun = 12;
         foreach (var (alan, genislik) in alanlar)
         {
-            var g = Math.Clamp(genislik, 1, 12);
+            var g = genislik;
             if (sutun + g > 12) { izgara.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); satir++; sutun = 0; }
             alan.Margin = new Thickness(6, 0, 6, 10);
             Grid.SetRow(alan, satir);

@@ -104,7 +104,6 @@ public abstract class BelgeIcerigi
     public void TanimTablosu(IEnumerable<(string Etiket, string Deger)> satirlar, int sutun = 2)
     {
         var liste = satirlar.ToList();
-        sutun = Math.Max(1, sutun);
         Govde.Append("<table class=\"tanim\">");
         for (var i = 0; i < liste.Count; i += sutun)
         {
@@ -149,10 +148,9 @@ public abstract class BelgeIcerigi
         Govde.Append("</div>\n");
     }
 
-    /// <summary>Resim dosyası belgeye gömülür (data URI); dosya yoksa hiçbir şey yazılmaz.</summary>
+    /// <summary>Resim dosyası belgeye gömülür (data URI).</summary>
     public void Gorsel(string yol, double maxYukseklik = 120, Hiza hiza = Hiza.Sol)
     {
-        if (!File.Exists(yol)) return;
         var tur = Path.GetExtension(yol).ToLowerInvariant() switch
         {
             ".png" => "image/png", ".jpg" or ".jpeg" => "image/jpeg", ".gif" => "image/gif", ".webp" => "image/webp",

@@ -93,7 +93,6 @@ public static class Cevir
         switch (x)
         {
             case DateTime t: return t;
-            case DateTimeOffset o: return o.DateTime;
             case null or DBNull: return null;
         }
         var s = Metin(x).Trim();

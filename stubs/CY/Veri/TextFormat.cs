@@ -22,7 +22,7 @@ public static class TextFormat
     public static string TarihEkle(string tarih, int miktar, string birim = "day")
     {
         if (Cevir.Tarih(tarih) is not { } t) return "";
-        return t.AddDays(miktar).ToString(tarih.Length > 10 ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd", Inv);
+        return t.AddDays(miktar).ToString("yyyy-MM-dd", Inv);
     }
 
     /// <summary>a'dan b'ye gün sayısı (b − a).</summary>

@@ -158,7 +158,7 @@ public sealed class Uygulama
     public string GorunumAdi(string tablo, long id)
     {
         var v = Varlik(tablo);
-        return (tablo == "sistem_kullanici" ? "ad" : v.Gorunum ?? v.Numara) is { } alan ? Db.DegerMetin($"SELECT `{alan}` FROM `{tablo}` WHERE `id` = ?", id) ?? "" : "#" + id.ToString(Inv);
+        return (tablo == "sistem_kullanici" ? "ad" : v.Gorunum) is { } alan ? Db.DegerMetin($"SELECT `{alan}` FROM `{tablo}` WHERE `id` = ?", id) ?? "" : "#" + id.ToString(Inv);
     }
 
     /// <summary>Seçenekli alanda kodun etiketi (çoklu alanda her öğenin); değilse değerin kendisi.</summary>
@@ -174,14 +174,8 @@ public sealed class Uygulama
 
     /// <summary>Parolayı tuzlu özetle saklayarak kullanıcı ekler.</summary>
     public long KullaniciOlustur(string ad, string eposta, string sifre, string rol)
-    {
-        var simdi = TextFormat.Simdi();
-        return Db.Ekle("sistem_kullanici", new Kayit
-        {
-            ["ad"] = ad, ["eposta"] = eposta.Trim(), ["rol"] = rol, ["sifre"] = Kimlik.SifreOzeti(sifre), ["aktif"] = 1,
-            ["olusturma"] = simdi, ["guncelleme"] = simdi, ["olusturan_id"] = Kimlik.KullaniciId,
-        });
-    }
+        => Kaydet("sistem_kullanici", new Kayit { ["ad"] = ad, ["eposta"] = eposta.Trim(), ["rol"] = rol, ["sifre"] = Kimlik.SifreOzeti(sifre), ["aktif"] = 1 },
+            secenek: KaydetSecenek.SessizSecenek);
 
     /// <summary>Öz test doğrulaması: koşul tutmazsa test başarısız olur.</summary>
     public void Dogrula(bool kosul, string mesaj)
@@ -207,22 +201,11 @@ public sealed class Uygulama
         return bas + sira.ToString("00000", Inv);
     }
 
-    /// <summary>Kaydın tablo kolonlarına yazılacak alanları; tarih alanları yyyy-MM-dd, tarih-saat alanları yyyy-MM-dd HH:mm:ss.</summary>
+    /// <summary>Kaydın tablo kolonlarına yazılacak alanları.</summary>
     Dictionary<string, object?> Yazilacak(string tablo, Kayit k)
     {
         var sutunlar = Db.Sutunlar(tablo);
-        var v = Varlik(tablo);
-        var d = new Dictionary<string, object?>(StringComparer.Ordinal);
-        foreach (var (alan, deger) in k)
-            if (alan != "id" && sutunlar.Contains(alan))
-                d[alan] = (v.Alan(alan)?.Tur, deger) switch
-                {
-                    ("tarih", DateTime t) => t.ToString("yyyy-MM-dd", Inv),
-                    ("tarih", string s) when s.Length > 10 && Cevir.Tarih(s) is not null => s[..10],
-                    ("tarihsaat", DateTime t) => t.ToString("yyyy-MM-dd HH:mm:ss", Inv),
-                    _ => deger,
-                };
-        return d;
+        return k.Where(p => sutunlar.Contains(p.Key)).ToDictionary(StringComparer.Ordinal);
     }
 
     /// <summary>Tanımlardan tablolar (CREATE TABLE IF NOT EXISTS) ve motorun kendi tabloları.</summary>
@@ -239,8 +222,7 @@ public sealed class Uygulama
 
     void Tablo(string ad, List<(string Ad, string Tur)> kolonlar)
     {
-        var hepsi = kolonlar.Concat<(string Ad, string Tur)>([("olusturma", "TEXT"), ("guncelleme", "TEXT"), ("olusturan_id", "INTEGER")])
-            .Where(k => k.Ad != "id").DistinctBy(k => k.Ad).ToList();
+        var hepsi = kolonlar.Concat<(string Ad, string Tur)>([("olusturma", "TEXT"), ("guncelleme", "TEXT"), ("olusturan_id", "INTEGER")]);
         Db.Sorgu($"CREATE TABLE IF NOT EXISTS `{ad}` (`id` INTEGER PRIMARY KEY{string.Concat(hepsi.Select(k => $", `{k.Ad}` {k.Tur}"))})");
     }
 }

@@ -8,21 +8,21 @@ namespace CY.Veri;
 public sealed class VarlikTanimi
 {
     [JsonIgnore] public string Ad { get; set; } = "";
-    [JsonPropertyName("baslik")] public string Baslik { get; set; } = "";
+    public string Baslik { get; set; } = "";
     /// <summary>GorunumAdi'nın gösterdiği alan.</summary>
-    [JsonPropertyName("gorunum")] public string? Gorunum { get; set; }
+    public string? Gorunum { get; set; }
     /// <summary>Eklemede otomatik numara alan alan ve öneki (ÖNEK-yyyy-00001).</summary>
-    [JsonPropertyName("numara")] public string? Numara { get; set; }
-    [JsonPropertyName("onek")] public string? Onek { get; set; }
+    public string? Numara { get; set; }
+    public string? Onek { get; set; }
     /// <summary>Kalemlerin tablosu; bağ kolonu "&lt;bu tablo&gt;_id".</summary>
-    [JsonPropertyName("kalem")] public string? Kalem { get; set; }
+    public string? Kalem { get; set; }
     /// <summary>Yazabilen roller (yönetici her zaman yazar).</summary>
-    [JsonPropertyName("yazanlar")] public List<string> Yazanlar { get; set; } = [];
+    public List<string> Yazanlar { get; set; } = [];
     /// <summary>Belge adı → başlık.</summary>
-    [JsonPropertyName("belgeler")] public OrderedDictionary<string, string> Belgeler { get; set; } = new();
+    public OrderedDictionary<string, string> Belgeler { get; set; } = new();
     /// <summary>Kayıt işlemleri; sıra numarası IslemKosulu'nun numarasıdır.</summary>
-    [JsonPropertyName("islemler")] public List<IslemTanimi> Islemler { get; set; } = [];
-    [JsonPropertyName("alanlar")] public OrderedDictionary<string, AlanTanimi> Alanlar { get; set; } = new();
+    public List<IslemTanimi> Islemler { get; set; } = [];
+    public OrderedDictionary<string, AlanTanimi> Alanlar { get; set; } = new();
 
     public AlanTanimi? Alan(string alan) => Alanlar.TryGetValue(alan, out var a) ? a : null;
 
@@ -31,7 +31,7 @@ public sealed class VarlikTanimi
     {
         using var akis = derleme.GetManifestResourceStream("Varliklar.json")
             ?? throw new InvalidOperationException("Varliklar.json kaynağı bulunamadı.");
-        var sonuc = JsonSerializer.Deserialize<OrderedDictionary<string, VarlikTanimi>>(akis)!;
+        var sonuc = JsonSerializer.Deserialize<OrderedDictionary<string, VarlikTanimi>>(akis, new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
         foreach (var (ad, v) in sonuc)
         {
             v.Ad = ad;
@@ -45,19 +45,19 @@ public sealed class VarlikTanimi
 public sealed class AlanTanimi
 {
     [JsonIgnore] public string Ad { get; set; } = "";
-    [JsonPropertyName("etiket")] public string Etiket { get; set; } = "";
-    [JsonPropertyName("tur")] public string Tur { get; set; } = "metin";
+    public string Etiket { get; set; } = "";
+    public string Tur { get; set; } = "metin";
     /// <summary>ref alanının gösterdiği tablo.</summary>
-    [JsonPropertyName("tablo")] public string? Tablo { get; set; }
+    public string? Tablo { get; set; }
     /// <summary>secim ve coklu alanların kod → etiket listesi.</summary>
-    [JsonPropertyName("secenekler")] public OrderedDictionary<string, string>? Secenekler { get; set; }
+    public OrderedDictionary<string, string>? Secenekler { get; set; }
     /// <summary>Seçim rozetinin kod → renk (kirmizi, sari, turuncu, yesil, mavi, mor); olmayan gri.</summary>
-    [JsonPropertyName("renkler")] public Dictionary<string, string>? Renkler { get; set; }
+    public Dictionary<string, string>? Renkler { get; set; }
 }
 
 /// <summary>Kayıt ekranındaki işlem düğmesi. Hedef: "sayfa:ad"; sayfa v = tablo ve id = kayıt ile açılır.</summary>
 public sealed class IslemTanimi
 {
-    [JsonPropertyName("etiket")] public string Etiket { get; set; } = "";
-    [JsonPropertyName("hedef")] public string Hedef { get; set; } = "";
+    public string Etiket { get; set; } = "";
+    public string Hedef { get; set; } = "";
 }

@@ -1,5 +1,4 @@
 // Stand-in for the shared shell CY (CY.Veri): the SQLite connection. "?" parameters, rows as Kayit, raw insert/update, nesting transactions (savepoints).
-using System.Globalization;
 using System.Text;
 using Microsoft.Data.Sqlite;
 
@@ -8,7 +7,6 @@ namespace CY.Veri;
 /// <summary>SQLite bağlantısı; "?" parametreler, iç içe işlem (savepoint).</summary>
 public sealed class Veritabani
 {
-    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     readonly SqliteConnection _baglanti;
     readonly Dictionary<string, HashSet<string>> _sutunlar = new(StringComparer.Ordinal);
     int _derinlik;
@@ -19,8 +17,7 @@ public sealed class Veritabani
         _baglanti.Open();
     }
 
-    public Kayit? Satir(string sql, params object?[] args) => Satir(sql, (IEnumerable<object?>)args);
-    public Kayit? Satir(string sql, IEnumerable<object?> args) => Satirlar(sql, args).FirstOrDefault();
+    public Kayit? Satir(string sql, params object?[] args) => Satirlar(sql, args).FirstOrDefault();
 
     public List<Kayit> Satirlar(string sql, params object?[] args) => Satirlar(sql, (IEnumerable<object?>)args);
     public List<Kayit> Satirlar(string sql, IEnumerable<object?> args)
@@ -48,8 +45,7 @@ public sealed class Veritabani
     public long DegerTam(string sql, IEnumerable<object?> args) => Cevir.Tam(Deger(sql, args));
     public string? DegerMetin(string sql, params object?[] args) => Deger(sql, args) is { } v ? Cevir.Metin(v) : null;
     public decimal DegerOndalik(string sql, params object?[] args) => Cevir.Ondalik(Deger(sql, args));
-    public List<object?> Kolon(string sql, params object?[] args) => Kolon(sql, (IEnumerable<object?>)args);
-    public List<object?> Kolon(string sql, IEnumerable<object?> args)
+    public List<object?> Kolon(string sql, params object?[] args)
     {
         using var komut = Komut(sql, args);
         using var okur = komut.ExecuteReader();
@@ -70,7 +66,7 @@ public sealed class Veritabani
     {
         var alanlar = veri.Keys.Where(a => a != "id").ToList();
         var sql = $"INSERT INTO `{tablo}` ({string.Join(", ", alanlar.Select(a => $"`{a}`"))}) VALUES ({string.Join(", ", alanlar.Select(_ => "?"))})";
-        Sorgu(sql, alanlar.Select(a => Yazilir(veri[a])));
+        Sorgu(sql, alanlar.Select(a => veri[a]));
         return DegerTam("SELECT last_insert_rowid()");
     }
 
@@ -80,7 +76,7 @@ public sealed class Veritabani
         var alanlar = veri.Keys.Where(a => a != "id").ToList();
         if (alanlar.Count == 0) return;
         Sorgu($"UPDATE `{tablo}` SET {string.Join(", ", alanlar.Select(a => $"`{a}` = ?"))} WHERE `id` = ?",
-            alanlar.Select(a => Yazilir(veri[a])).Append(id));
+            alanlar.Select(a => veri[a]).Append(id));
     }
 
     /// <summary>İşlem; iç içe çağrılar savepoint olur. Hata fırlarsa bu düzeydeki her şey geri alınır.</summary>
@@ -110,14 +106,6 @@ public sealed class Veritabani
         return s;
     }
 
-    /// <summary>Yazılan değer: tarih metni (T ayırıcısız), çoklu değer virgüllü metin.</summary>
-    static object? Yazilir(object? v) => v switch
-    {
-        DateTime t => t.ToString(t.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss", Inv),
-        IEnumerable<string> dizi => string.Join(",", dizi),
-        _ => v,
-    };
-
     SqliteCommand Komut(string sql, IEnumerable<object?> args)
     {
         var komut = _baglanti.CreateCommand();
@@ -139,7 +127,6 @@ public sealed class Veritabani
                 null => DBNull.Value,
                 bool b => b ? 1L : 0L,
                 decimal m => (double)m,
-                DateTime t => Yazilir(t),
                 _ => a,
             });
         return komut;
