@@ -109,6 +109,7 @@ public static partial class BiocideVisitHelper
         if (d.Count > 0) app.Db.Guncelle("istasyon", d, ist.Id);
 
         IstasyonYenile(app, ist.Id, z.Id);          // kronik bayrağı ve son değerler
+        if (eski is not null && eski.Tam("istasyon_id") != ist.Id) IstasyonYenile(app, eski.Tam("istasyon_id"), z.Id);
         // Ratios are recalculated only while the visit is open, so the figures on a completed
         // visit card stay fixed.
         if (!z.Bool("kilitli")) ZiyaretIstatistik(app, z.Id);   // kapsam ve aktivite oranları

@@ -251,15 +251,15 @@ public static partial class BiocideVisitHelper
         bool konumlu = !Cevir.NullVeyaBos(k["konum_x"]) && !Cevir.NullVeyaBos(k["konum_y"]);
         string? neden = null;
         // A revision is triggered only by a visible change: a positioned active station is added,
-        // a station leaves or returns to "aktif", or a position appears or moves by more than 5
-        // units on either axis. Smaller moves and edits to other fields trigger nothing.
+        // a station leaves or returns to "aktif", or an active station's position appears or moves
+        // by more than 5 units on either axis. Smaller moves and edits to other fields trigger nothing.
         if (eski is null)
         {
             if (konumlu && k.Metin("durum") == "aktif") neden = "İstasyon eklendi: " + k.Metin("no");
         }
         else if (eski.Metin("durum") == "aktif" && k.Metin("durum") != "aktif") neden = "İstasyon kaldırıldı: " + k.Metin("no");
         else if (eski.Metin("durum") != "aktif" && k.Metin("durum") == "aktif") neden = "İstasyon yeniden etkin: " + k.Metin("no");
-        else if (konumlu && (Cevir.NullVeyaBos(eski["konum_x"]) || Cevir.NullVeyaBos(eski["konum_y"])
+        else if (konumlu && k.Metin("durum") == "aktif" && (Cevir.NullVeyaBos(eski["konum_x"]) || Cevir.NullVeyaBos(eski["konum_y"])
             || Math.Abs(k.Ondalik("konum_x") - eski.Ondalik("konum_x")) > 5
             || Math.Abs(k.Ondalik("konum_y") - eski.Ondalik("konum_y")) > 5)) neden = "Konum değişti: " + k.Metin("no");
         if (neden is null) return;

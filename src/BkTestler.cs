@@ -113,7 +113,7 @@ public static class BkTestler
             // two-lot precondition nor become lotlar[0].
             var lotlar = BiocideVisitHelper.StokBakiye(app, depo, urun).Where(l => l.Miktar > 0.0001m).ToList();
             app.Dogrula(lotlar.Count >= 2, "Araç deposunda en az iki jel lotu olmalı.");
-            var toplamOnce = lotlar.Sum(l => l.Miktar);
+            var toplamOnce = BiocideVisitHelper.StokBakiye(app, depo, urun).Sum(l => l.Miktar);
 
             var zid = app.Kaydet("ziyaret", new Kayit { ["tesis_id"] = tesis, ["planlanan_tarih"] = TextFormat.Bugun(), ["teknisyen_id"] = tekn, ["durum"] = "planlandi",
                 ["ucretli"] = 1, ["ucret"] = 1200 }, null, new[] { Kalem(urun, zararli, "jel", null, 0.2m, 25) });

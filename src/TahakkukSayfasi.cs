@@ -89,9 +89,9 @@ public static class TahakkukSayfasi
             // from the same checked rows, so they always line up.
             var secili = secimler.Where(s => s.Kutu.IsChecked == true).Select(s => s.Tip).ToList();
             if (secili.Count == 0) { app.Bildir("uyari", "Tahakkuk edilecek satırları seçin."); return; }
-            // The user's edited amount replaces the calculated one for each selected row; Deger is
-            // read with .Value, so this relies on the money field never being empty when posting.
-            var duzeltme = secimler.Where(s => s.Kutu.IsChecked == true).ToDictionary(s => s.Tip, s => s.Tutar.Deger!.Value);
+            // The user's edited amount replaces the calculated one for each selected row; an emptied
+            // field counts as 0, which TahakkukOlustur treats as no correction.
+            var duzeltme = secimler.Where(s => s.Kutu.IsChecked == true).ToDictionary(s => s.Tip, s => s.Tutar.Deger ?? 0);
             var n = 0;
             // If posting fails, Dene returns false and the success message, list refresh and
             // navigation are skipped.
