@@ -155,7 +155,7 @@ sealed class PencereAna : Window, IPencere
 
     static TextBlock Bolum(string metin)
     {
-        var t = Soluk(metin.ToUpper(Tr));
+        var t = Ui.Ipucu(metin.ToUpper(Tr));
         t.Margin = new Thickness(8, 14, 0, 4);
         return t;
     }
@@ -175,6 +175,7 @@ sealed class PencereAna : Window, IPencere
     {
         if (_acik is null || _ciziliyor) return;
         _ciziliyor = true;
+        _yenilenecek = false;
         _baslik.Text = _acik.Baslik;
         _geri.Visibility = _gecmis.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         try { _icerik.Content = _acik.Ciz(); }
@@ -218,9 +219,9 @@ sealed class PencereAna : Window, IPencere
         if (filtre is { Count: > 0 })
         {
             ust.Children.Add(Buton("Süzgeci kaldır", () => { _acik = null; Liste(tablo, null); }));
-            ust.Children.Add(Soluk("Süzgeç: " + string.Join(", ", filtre.Select(k => k.Key + " = " + Cevir.Metin(k.Value)))));
+            ust.Children.Add(Ui.Ipucu("Süzgeç: " + string.Join(", ", filtre.Select(k => k.Key + " = " + Cevir.Metin(k.Value)))));
         }
-        ust.Children.Add(Soluk(satirlar.Count + " kayıt · açmak için çift tıklayın"));
+        ust.Children.Add(Ui.Ipucu(satirlar.Count + " kayıt · açmak için çift tıklayın"));
         var kok = new DockPanel { Margin = new Thickness(16) };
         DockPanel.SetDock(ust, Dock.Top);
         kok.Children.Add(ust);
@@ -267,7 +268,7 @@ sealed class PencereAna : Window, IPencere
                 : a.Tur == "dosya" && !Cevir.NullVeyaBos(deger)
                     ? Baglanti(Cevir.Metin(deger), () => Ileti.Baglanti(_app.DosyaYolu(Cevir.Metin(deger))))
                     : Yazi(Goster(_app, tablo, a, deger) is { Length: > 0 } s ? s : "—");
-            var etiket = Soluk(a.Etiket);
+            var etiket = Ui.Ipucu(a.Etiket);
             etiket.Margin = new Thickness(0, 3, 12, 3);
             ((FrameworkElement)d).Margin = new Thickness(0, 3, 0, 3);
             Satir(alanlar, etiket, d);
@@ -323,6 +324,6 @@ sealed class PencereAna : Window, IPencere
     {
         if (_ciziliyor || _yenilenecek) return;
         _yenilenecek = true;
-        Dispatcher.BeginInvoke(() => { _yenilenecek = false; Ciz(); });
+        Dispatcher.BeginInvoke(() => { if (_yenilenecek) Ciz(); });
     }
 }

@@ -49,7 +49,7 @@ static class PencereAyarlar
             kutular.Add((anahtar, kutu));
             var e = Yazi(etiket);
             e.Margin = new Thickness(0, 5, 12, 3);
-            var ipucu = Soluk(varsayilan.Length > 0 ? "Boşsa " + varsayilan : "");
+            var ipucu = Ui.Ipucu(varsayilan.Length > 0 ? "Boşsa " + varsayilan : "");
             ipucu.Margin = new Thickness(0, 5, 0, 3);
             Satir(izgara, e, kutu, ipucu);
         }

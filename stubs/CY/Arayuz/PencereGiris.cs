@@ -16,7 +16,7 @@ static class PencereGiris
     public static UIElement Olustur(ArayuzSektoru sektor, Uygulama app, Action girildi)
     {
         var form = new ContentControl { Width = 380, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
-        if (app.Db.DegerTam("SELECT COUNT(*) FROM sistem_kullanici") == 0)
+        if (app.Say("sistem_kullanici") == 0)
             form.Content = IlkKurulum(sektor, app, girildi, () => form.Content = GirisFormu(app, girildi, "Tanıtım verisi yüklendi; tanıtım kullanıcılarından biriyle girin."));
         else
             form.Content = GirisFormu(app, girildi, null);
@@ -88,7 +88,7 @@ static class PencereGiris
         });
         gir.IsDefault = true;
         eposta.Loaded += (_, _) => eposta.Focus();
-        return Ui.Dikey(0, Yazi("Giriş", 22, true), Soluk(not ?? ""), Etiket("E-posta"), eposta, Etiket("Parola"), sifre, hata, gir);
+        return Ui.Dikey(0, Yazi("Giriş", 22, true), Ui.Ipucu(not ?? ""), Etiket("E-posta"), eposta, Etiket("Parola"), sifre, hata, gir);
     }
 
     static UIElement IlkKurulum(ArayuzSektoru sektor, Uygulama app, Action girildi, Action demoYuklendi)
@@ -125,11 +125,11 @@ static class PencereGiris
         demo.Content = Yazi("Tanıtım verisiyle dene: " + sektor.DemoFirmaAdi);
         return Ui.Dikey(0, 
             Yazi("İlk kurulum", 22, true),
-            Soluk("Firmanızı ve ilk yöneticiyi kaydedin ya da tanıtım verisiyle deneyin."),
-            Etiket(sektor.FirmaEtiketi), firma, Soluk(sektor.FirmaOrnegi),
+            Ui.Ipucu("Firmanızı ve ilk yöneticiyi kaydedin ya da tanıtım verisiyle deneyin."),
+            Etiket(sektor.FirmaEtiketi), firma, Ui.Ipucu(sektor.FirmaOrnegi),
             Etiket("Yönetici adı"), ad, Etiket("E-posta"), eposta, Etiket("Parola"), sifre,
             hata, kur,
-            Soluk("ya da"), demo);
+            Ui.Ipucu("ya da"), demo);
     }
 
     static TextBlock Etiket(string metin)

@@ -16,8 +16,6 @@ static class PencereOrtak
 
     public static TextBlock Yazi(string metin, double boyut = 13, bool kalin = false) => Ui.Yazi(metin, false, boyut, kalin, true);
 
-    public static TextBlock Soluk(string metin) => Ui.Yazi(metin, true, 12, false, true);
-
     public static Button Buton(string metin, Action tikla)
     {
         var b = new Button { Content = metin, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 8, 8) };

@@ -30,7 +30,7 @@ public static class Ui
     public static TextBlock Kalin(string metin) => Yazi(metin, kalin: true);
 
     /// <summary>Küçük, açıklayıcı not.</summary>
-    public static UIElement Ipucu(string metin) => Yazi(metin, true, 12, false, true);
+    public static TextBlock Ipucu(string metin) => Yazi(metin, true, 12, false, true);
 
     /// <summary>Bölüm içi ara başlık.</summary>
     public static UIElement UstBaslik(string metin) => Yazi(metin, false, 14, true);

@@ -21,7 +21,7 @@ public sealed class Kimlik
         => Kullanici is null || Yonetici || (Rol is { } r && _app.Varlik(tablo).Yazanlar.Contains(r));
 
     public void OturumAc(long kullaniciId)
-        => OturumAc(_app.Db.Satir("SELECT * FROM `sistem_kullanici` WHERE `id` = ?", kullaniciId) ?? throw new Hata("Kullanıcı bulunamadı."));
+        => OturumAc(_app.Bul("sistem_kullanici", kullaniciId) ?? throw new Hata("Kullanıcı bulunamadı."));
 
     public void OturumAc(Kayit kullanici)
     {

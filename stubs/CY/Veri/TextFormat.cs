@@ -37,12 +37,9 @@ public static class TextFormat
     public static string TrBuyuk(string metin) => metin.Replace('i', 'İ').Replace('ı', 'I').ToUpperInvariant();
     public static string TrKucuk(string metin) => metin.Replace('I', 'ı').Replace('İ', 'i').ToLowerInvariant();
 
-    /// <summary>mb_substr: sınır dışı değerlerde hata vermez.</summary>
+    /// <summary>mb_substr: en çok maksUzunluk karakter; metin kısaysa tamamı.</summary>
     public static string AltMetin(string metin, int baslangic = 0, int maksUzunluk = int.MaxValue)
-    {
-        baslangic = Math.Clamp(baslangic, 0, metin.Length);
-        return metin.Substring(baslangic, (int)Math.Clamp((long)maksUzunluk, 0, metin.Length - baslangic));
-    }
+        => metin.Substring(baslangic, Math.Min(maksUzunluk, metin.Length - baslangic));
 
     public static string Kisalt(string metin, int uzunluk) => metin.Length <= uzunluk ? metin : metin[..Math.Max(0, uzunluk - 1)].TrimEnd() + "…";
 
@@ -54,7 +51,7 @@ public static class TextFormat
         return r.Length == 11 && r[0] == '0' ? $"{r[..4]} {r[4..7]} {r[7..9]} {r[9..]}" : telefon;
     }
 
-    /// <summary>Şimdiki zaman, PHP date() harfleriyle (d, m, Y, H, i, s).</summary>
+    /// <summary>Şimdiki zaman, PHP date() harfleriyle (d, m, Y, H, i).</summary>
     public static string PhpTarih(string bicim)
     {
         var t = Saat.Simdi;
@@ -63,13 +60,13 @@ public static class TextFormat
             sb.Append(c switch
             {
                 'd' => t.ToString("dd", Inv), 'm' => t.ToString("MM", Inv), 'Y' => t.ToString("yyyy", Inv),
-                'H' => t.ToString("HH", Inv), 'i' => t.ToString("mm", Inv), 's' => t.ToString("ss", Inv),
+                'H' => t.ToString("HH", Inv), 'i' => t.ToString("mm", Inv),
                 _ => c.ToString(),
             });
         return sb.ToString();
     }
 
     /// <summary>1 Pazartesi … 7 Pazar.</summary>
-    public static string GunAdi(int isoGun) => isoGun is >= 1 and <= 7 ? Gunler[isoGun] : "";
+    public static string GunAdi(int isoGun) => Gunler[isoGun];
     public static int IsoGun(DateTime tarih) => tarih.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)tarih.DayOfWeek;
 }

@@ -125,7 +125,6 @@ public sealed class Veritabani
             komut.Parameters.AddWithValue("@p" + i++, a switch
             {
                 null => DBNull.Value,
-                bool b => b ? 1L : 0L,
                 decimal m => (double)m,
                 _ => a,
             });
