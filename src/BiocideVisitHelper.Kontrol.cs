@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using CY.Arayuz;
-using CY.Belge;
 using CY.Veri;
 
 namespace BiyoKroki;
@@ -13,7 +10,7 @@ public static partial class BiocideVisitHelper
     // ----------------------------------------------------------------- KONTROL
 
     /// <summary>İstasyon kontrolü: bağlam doğrulama, varsayılanlar ve sayaç gösterge değerleri.</summary>
-    public static CY.Veri.Kayit KontrolOnce(CY.Veri.Kayit k, CY.Veri.Kayit eski, CY.Veri.Uygulama app)
+    public static Kayit KontrolOnce(Kayit k, Kayit? eski, Uygulama app)
     {
         var z = Cevir.Bos(k["ziyaret_id"]) ? null : app.Db.Satir("SELECT * FROM `ziyaret` WHERE `id` = ?", k.Tam("ziyaret_id"));
         var ist = Cevir.Bos(k["istasyon_id"]) ? null : app.Db.Satir("SELECT * FROM `istasyon` WHERE `id` = ?", k.Tam("istasyon_id"));
@@ -36,7 +33,7 @@ public static partial class BiocideVisitHelper
 
         if (Cevir.Bos(k["kontrol_zamani"])) k["kontrol_zamani"] = TextFormat.Simdi();
         var sonuc = k.MetinVeyaNull("sonuc") ?? "temiz";
-        var ons = Coklu(k["kemirgen_izi"]);
+        var izler = Coklu(k["kemirgen_izi"]);
         k["haftalik_yakalama"] = null;
 
         var ist_tip = ist.Metin("tip");
@@ -65,7 +62,7 @@ public static partial class BiocideVisitHelper
             aktif = sonuc == "aktivite" || (ist_tip == "efk" ? hafta > es.Efk : k.Tam("yakalanan_adet") > es.Feromon);
         }
         else
-            aktif = sonuc == "aktivite" || k.Ondalik("tuketim_yuzde") > 0 || k.Tam("yakalanan_adet") > 0 || ons.Count > 0;
+            aktif = sonuc == "aktivite" || k.Ondalik("tuketim_yuzde") > 0 || k.Tam("yakalanan_adet") > 0 || izler.Count > 0;
         // A result the user set explicitly, such as lost or inaccessible, is kept; only an empty
         // or clean result is raised to activity.
         if (aktif && (sonuc == "temiz" || sonuc == "" )) k["sonuc"] = "aktivite";
@@ -78,15 +75,15 @@ public static partial class BiocideVisitHelper
     }
 
     /// <summary>İstasyon kronik rozetini, lamba/feromon ömrünü, kapsam/aktivite oranlarını ve otomatik bulguları yönetir.</summary>
-    public static void KontrolSonra(CY.Veri.Kayit k, CY.Veri.Kayit eski, CY.Veri.Uygulama app)
+    public static void KontrolSonra(Kayit k, Kayit? eski, Uygulama app)
     {
         var ist = app.Db.Satir("SELECT * FROM `istasyon` WHERE `id` = ?", k.Tam("istasyon_id"));
         var z = app.Db.Satir("SELECT * FROM `ziyaret` WHERE `id` = ?", k.Tam("ziyaret_id"));
         if (ist is null || z is null) return;
         var gun = Tarih(k["kontrol_zamani"]);
-        CY.Veri.Kayit Temel(CY.Veri.Kayit ek)
+        Kayit Temel(Kayit ek)
         {
-            var r = new CY.Veri.Kayit { ["tesis_id"] = z.Tam("tesis_id"), ["ziyaret_id"] = z.Id, ["istasyon_id"] = ist.Id, ["tarih"] = gun };
+            var r = new Kayit { ["tesis_id"] = z.Tam("tesis_id"), ["ziyaret_id"] = z.Id, ["istasyon_id"] = ist.Id, ["tarih"] = gun };
             foreach (var kp in ek) r[kp.Key] = kp.Value;
             return r;
         }
@@ -95,7 +92,7 @@ public static partial class BiocideVisitHelper
         if (gun == "") gun = TextFormat.Bugun();
 
         // EFK lambası / feromon ömrü
-        var d = new CY.Veri.Kayit();
+        var d = new Kayit();
         if (k.Bool("lamba_degisti"))
         {
             d["efk_lamba_degisim"] = gun;
@@ -117,7 +114,7 @@ public static partial class BiocideVisitHelper
 
         // Kayıp istasyon bulgusu
         if (k.Metin("sonuc") == "kayip" && (eski is null || eski.Metin("sonuc") != "kayip"))
-            OpenFinding(app, Temel(new CY.Veri.Kayit {
+            OpenFinding(app, Temel(new Kayit {
                 ["tur"] = "kayip_istasyon", ["risk"] = "orta", ["sorumlu"] = "firma",
                 ["aciklama"] = ad + " istasyonu yerinde bulunamadı.",
                 ["oneri"] = "İstasyon yenisiyle değiştirilip sabitlenmeli; krokide konum kontrol edilmeli."
@@ -128,21 +125,21 @@ public static partial class BiocideVisitHelper
         // The weekly figure is empty for station types that have no counter, so those types are
         // skipped here.
         if (ist.Metin("tip") == "efk" && !Cevir.NullVeyaBos(k["haftalik_yakalama"]) && k.Ondalik("haftalik_yakalama") > es.Efk)
-            OpenFinding(app, Temel(new CY.Veri.Kayit {
+            OpenFinding(app, Temel(new Kayit {
                 ["tur"] = "esik_asimi", ["risk"] = "yuksek", ["sorumlu"] = "ortak",
                 ["aciklama"] = ad + ": haftalık yakalama " + FormatNumber(k["haftalik_yakalama"], 1) + " (sözleşme eşiği " + FormatNumber(es.Efk, 0) + ") aşıldı.",
                 ["oneri"] = "Kapı ve pencere sinekliklerini, atık alanını ve hava perdesini kontrol edin; EFK lambasının ömrünü doğrulayın."
             }));
         if (ist.Metin("tip") == "feromon" && k.Tam("yakalanan_adet") > es.Feromon)
-            OpenFinding(app, Temel(new CY.Veri.Kayit {
+            OpenFinding(app, Temel(new Kayit {
                 ["tur"] = "esik_asimi", ["risk"] = "yuksek", ["sorumlu"] = "ortak",
-                ["aciklama"] = ad + ": feromon tuzağında " + k.Tam("yakalanan_adet").ToString() + " yakalama (eşik " + FormatNumber(es.Feromon, 0) + ").",
+                ["aciklama"] = ad + ": feromon tuzağında " + k.Tam("yakalanan_adet") + " yakalama (eşik " + FormatNumber(es.Feromon, 0) + ").",
                 ["oneri"] = "Hammadde partilerini kontrol edin, FIFO uygulayın, bulaşık partiyi ayırın."
             }));
     }
 
     /// <summary>İstasyonun son ardışık değerlerini + kronik bayrağını tabloya yazar.</summary>
-    public static void IstasyonYenile(CY.Veri.Uygulama app, long istId, long? ziyaretId = null)
+    public static void IstasyonYenile(Uygulama app, long istId, long? ziyaretId = null)
     {
         var ist = app.Db.Satir("SELECT * FROM `istasyon` WHERE `id` = ?", istId);
         if (ist is null) return;
@@ -157,7 +154,7 @@ public static partial class BiocideVisitHelper
         // The chronic threshold is never below two, whatever the sector setting holds; with the
         // default of 3, three active checks in a row make the station chronic.
         var kronik = ardis >= Math.Max(2L, app.SektorAyarTam("kronik_esik", 3)) ? 1 : 0;
-        app.Db.Guncelle("istasyon", new CY.Veri.Kayit {
+        app.Db.Guncelle("istasyon", new Kayit {
             ["son_durum"] = son.Count > 0 ? son[0].MetinVeyaNull("sonuc") : null,
             ["son_kontrol"] = son.Count > 0 ? Tarih(son[0]["kontrol_zamani"]) : null,
             ["ardisik_aktivite"] = ardis, ["ardisik_toksik_bos"] = toksBos, ["kronik"] = kronik
@@ -166,7 +163,7 @@ public static partial class BiocideVisitHelper
         // read before the update above, so repeated saves of a chronic station open no new
         // finding.
         if (kronik == 1 && !ist.Bool("kronik"))
-            OpenFinding(app, new CY.Veri.Kayit {
+            OpenFinding(app, new Kayit {
                 ["tesis_id"] = ist.Tam("tesis_id"), ["ziyaret_id"] = ziyaretId, ["istasyon_id"] = istId,
                 ["tarih"] = son.Count > 0 ? Tarih(son[0]["kontrol_zamani"]) : TextFormat.Bugun(),
                 ["tur"] = "kronik_aktivite", ["risk"] = "yuksek", ["sorumlu"] = "ortak",
@@ -176,7 +173,7 @@ public static partial class BiocideVisitHelper
     }
 
     /// <summary>Tesis + tür + açık durum için otomatik bulgu açar; zaten varsa açmaz.</summary>
-    public static long? OpenFinding(CY.Veri.Uygulama app, CY.Veri.Kayit v)
+    public static long? OpenFinding(Uygulama app, Kayit v)
     {
         if (Cevir.Bos(v["tesis_id"])) return null;
         // Kimlik anahtarı: tesis + tür + istasyon/ziyaret.
@@ -186,8 +183,8 @@ public static partial class BiocideVisitHelper
         // visit; if an open one already exists, its id is returned and nothing is created.
         if (!Cevir.Bos(v["istasyon_id"])) { w += " AND `istasyon_id` = ?"; args.Add(v.Tam("istasyon_id")); }
         else if (!Cevir.Bos(v["ziyaret_id"])) { w += " AND `ziyaret_id` = ?"; args.Add(v.Tam("ziyaret_id")); }
-        var var_ = app.Db.DegerTam(w, args);
-        if (var_ != 0) return var_;
+        var mevcut = app.Db.DegerTam(w, args);
+        if (mevcut != 0) return mevcut;
         var sessiz = v.Bool("sessiz");
         // The silent flag only controls the save and is removed so it is not written as a column.
         v.Remove("sessiz");
@@ -198,7 +195,7 @@ public static partial class BiocideVisitHelper
     }
 
     /// <summary>Ziyaretin sözleşmesi: önce ziyaretin, yoksa tesisin aktif sözleşmesi.</summary>
-    public static CY.Veri.Kayit? Sozlesme(CY.Veri.Uygulama app, CY.Veri.Kayit z)
+    public static Kayit? Sozlesme(Uygulama app, Kayit z)
     {
         if (!Cevir.Bos(z["sozlesme_id"]))
         {
@@ -211,7 +208,7 @@ public static partial class BiocideVisitHelper
     }
 
     /// <summary>Sözleşme eşikleri (boşsa sektör varsayılanı).</summary>
-    public static Esikler SozlesmeEsikleri(CY.Veri.Uygulama app, CY.Veri.Kayit z)
+    public static Esikler SozlesmeEsikleri(Uygulama app, Kayit z)
     {
         var s = Sozlesme(app, z);
         // An empty contract field falls back to the sector setting, and then to the literal
@@ -224,7 +221,7 @@ public static partial class BiocideVisitHelper
     }
 
     /// <summary>Ziyarette bakılması gereken istasyonlar (hizmet türlerinden veya tüm aktifler).</summary>
-    public static List<CY.Veri.Kayit> ZiyaretIstasyonlari(CY.Veri.Uygulama app, CY.Veri.Kayit z)
+    public static List<Kayit> ZiyaretIstasyonlari(Uygulama app, Kayit z)
     {
         var r = app.Db.Satirlar("SELECT * FROM `istasyon` WHERE `tesis_id` = ? AND `durum` = 'aktif' ORDER BY `no`", z.Tam("tesis_id"));
         var hiz = Coklu(z["hizmetler"]);
@@ -237,7 +234,7 @@ public static partial class BiocideVisitHelper
     }
 
     /// <summary>Ziyaret tamamlanma kartı için kapsam ve aktivite oranları — yalnızca gerçekten kontrol edilen istasyonlar.</summary>
-    public static ZiyaretIstatistigi ZiyaretIstatistik(CY.Veri.Uygulama app, long zid)
+    public static ZiyaretIstatistigi ZiyaretIstatistik(Uygulama app, long zid)
     {
         var z = app.Db.Satir("SELECT * FROM `ziyaret` WHERE `id` = ?", zid);
         if (z is null) return new([], [], null, null);
@@ -251,7 +248,7 @@ public static partial class BiocideVisitHelper
         // activity ratio's denominator.
         var kem = kontrol.Where(r => Kemirgen.Contains(r.Metin("tip")) && r.Metin("sonuc") is not ("erisilemedi" or "izin_yok" or "kayip")).ToList();
         decimal? aktif = kem.Count > 0 ? (decimal)kem.Count(r => r.Tam("aktivite_var") == 1) / kem.Count * 100m : null;
-        app.Db.Guncelle("ziyaret", new CY.Veri.Kayit
+        app.Db.Guncelle("ziyaret", new Kayit
         {
             ["kontrol_kapsami"] = kapsam is { } a ? RoundHalfAway(a, 1) : null,
             ["aktivite_orani"] = aktif is { } b ? RoundHalfAway(b, 1) : null
@@ -260,7 +257,7 @@ public static partial class BiocideVisitHelper
     }
 
     /// <summary>Tesisin son üç kontrolünden trend: yukselen / dusen / sabit; değilse null.</summary>
-    public static string? TesisTrend(CY.Veri.Uygulama app, long tesisId)
+    public static string? TesisTrend(Uygulama app, long tesisId)
     {
         var d = app.Db.Kolon("SELECT `aktivite_orani` FROM `ziyaret` WHERE `tesis_id` = ? AND `durum` = 'tamamlandi' AND `aktivite_orani` IS NOT NULL ORDER BY `planlanan_tarih` DESC, `id` DESC LIMIT 3", tesisId).Select(Cevir.Ondalik).ToList();
         // Fewer than three completed visits with a ratio gives no trend; the newest comes first,
@@ -277,7 +274,7 @@ public static partial class BiocideVisitHelper
     // ------------------------------------------------------------------- STOK
 
     /// <summary>Depo+ürün için lot/son kullanma tarihi bakiyesi (sıfırdan büyükler).</summary>
-    public static List<LotBakiye> StokBakiye(CY.Veri.Uygulama app, long depoId, long? urunId = null)
+    public static List<LotBakiye> StokBakiye(Uygulama app, long depoId, long? urunId = null)
     {
         var w = "SELECT k.`urun_id` AS urun_id, COALESCE(k.`lot_no`, '') AS lot_no, MIN(k.`skt`) AS skt, " +
                 "SUM(CASE WHEN f.`hedef_depo_id` = ? THEN k.`miktar` ELSE 0 END) - SUM(CASE WHEN f.`kaynak_depo_id` = ? THEN k.`miktar` ELSE 0 END) AS miktar " +
@@ -289,12 +286,12 @@ public static partial class BiocideVisitHelper
         return app.Db.Satirlar(w, args).Select(r => new LotBakiye(r.Tam("urun_id"), r.Metin("lot_no"), Cevir.Bos(r["skt"]) ? null : Tarih(r["skt"]), RoundHalfAway(r.Ondalik("miktar"), 4))).OrderBy(l => l.UrunId).ThenBy(l => l.Skt is null ? 1 : 0).ThenBy(l => l.Skt, StringComparer.Ordinal).ThenBy(l => l.LotNo, StringComparer.Ordinal).ToList();
     }
 
-    public static decimal UrunStok(CY.Veri.Uygulama app, long urunId) =>
+    public static decimal UrunStok(Uygulama app, long urunId) =>
         RoundHalfAway(app.Db.DegerOndalik("SELECT COALESCE(SUM(CASE WHEN f.`hedef_depo_id` IS NOT NULL THEN k.`miktar` ELSE 0 END), 0) - COALESCE(SUM(CASE WHEN f.`kaynak_depo_id` IS NOT NULL THEN k.`miktar` ELSE 0 END), 0) " +
           "FROM `stok_fis_kalem` k JOIN `stok_fis` f ON f.`id` = k.`stok_fis_id` WHERE k.`urun_id` = ?", urunId), 4);
 
     /// <summary>İadesi beklenen (boşaltılmış, henüz bos_ambalaj_teslim ile iade edilmemiş) ambalaj sayısı.</summary>
-    public static long BosAmbalaj(CY.Veri.Uygulama app, long urunId)
+    public static long BosAmbalaj(Uygulama app, long urunId)
     {
         var u = app.Db.Satir("SELECT `ambalaj_miktari`, `tur` FROM `urun` WHERE `id` = ?", urunId);
         if (u is null || u.Ondalik("ambalaj_miktari") <= 0 || u.Metin("tur") != "biyosidal") return 0;

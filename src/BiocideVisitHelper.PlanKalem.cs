@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using CY.Veri;
 using static CY.Veri.Cevir;
 
@@ -43,23 +42,23 @@ public static partial class BiocideVisitHelper
                 // The next due date is the last visit for this service plus the period, then the
                 // item's first visit date, then the contract start, then the range start. Example:
                 // last visit 2024-03-01 with a 30-day period gives 2024-03-31.
-                var orta = son is not null ? TextFormat.TarihEkle(son, periyot, "day")
+                var siradaki = son is not null ? TextFormat.TarihEkle(son, periyot, "day")
                     : Tarih(k["ilk_ziyaret"]) is { Length: > 0 } a ? a
                     : Tarih(s["baslangic"]) is { Length: > 0 } b ? b
                     : bas;
                 // A due date already in the past is pulled up to the range start, so overdue work
                 // is proposed once at the start rather than for every missed period.
-                if (string.CompareOrdinal(orta, bas) < 0)
-                    orta = bas;
+                if (string.CompareOrdinal(siradaki, bas) < 0)
+                    siradaki = bas;
                 var bitis = Tarih(s["bitis"]);
                 // The loop stops at the range end or at the contract end date. It also stops after
                 // 400 steps, which caps the output even for a one-day period over a long range.
-                for (var sayi = 0; sayi < 400 && string.CompareOrdinal(orta, bit) <= 0 && (bitis.Length == 0 || string.CompareOrdinal(orta, bitis) <= 0); sayi++)
+                for (var sayi = 0; sayi < 400 && string.CompareOrdinal(siradaki, bit) <= 0 && (bitis.Length == 0 || string.CompareOrdinal(siradaki, bitis) <= 0); sayi++)
                 {
                     // Only the shifted working day is checked against existing visits and the
                     // range end. The next step still advances from the unshifted date, so a
                     // holiday shift does not drift the cycle.
-                    var gun = IsGunu(orta, tatil);
+                    var gun = IsGunu(siradaki, tatil);
                     // An existing non-cancelled visit with this service within ±2 days counts as
                     // already planned. The range check is repeated because the working-day shift
                     // can push the date past the end.
@@ -86,7 +85,7 @@ public static partial class BiocideVisitHelper
                             oneri.Ucret += k.Ondalik("ziyaret_basi_ucret");
                         }
                     }
-                    orta = TextFormat.TarihEkle(orta, periyot, "day");
+                    siradaki = TextFormat.TarihEkle(siradaki, periyot, "day");
                 }
             }
         }
@@ -188,7 +187,7 @@ public static partial class BiocideVisitHelper
         => app.Db.Satir("SELECT * FROM `urun_doz` WHERE `urun_id` = ? AND `zararli_id` = ? AND `yontem` = ? ORDER BY `id` LIMIT 1", urunId, zararliId, yontem);
 
     /// <summary>Bir uygulama kalemini etiket/ruhsat/gıda-alanı/doz kurallarından geçirip hesaplar.</summary>
-    public static KalemSonucu KalemHesapla(Uygulama app, Kayit k, Kayit? tesis, string tarih, bool mm)
+    public static KalemSonucu KalemHesapla(Uygulama app, Kayit k, Kayit? tesis, string tarih, bool mmYetkili)
     {
         var s = new KalemSonucu();
         var urun = Bos(k["urun_id"]) ? null : app.Db.Satir("SELECT * FROM `urun` WHERE `id` = ?", k.Tam("urun_id"));
@@ -199,7 +198,7 @@ public static partial class BiocideVisitHelper
             return s;
         }
         var ad = urun.Metin("ticari_ad");
-        var nd = new Kayit
+        var kalem = new Kayit
         {
             ["ruhsat_no"] = urun["ruhsat_no"],
             ["ruhsat_tarihi"] = Bos(urun["ruhsat_tarihi"]) ? null : Tarih(urun["ruhsat_tarihi"]),
@@ -245,7 +244,7 @@ public static partial class BiocideVisitHelper
         {
             prep = k.Ondalik("preparat_miktar");
             doz = RoundHalfAway(prep / istasyon, 3);
-            nd["doz"] = doz;
+            kalem["doz"] = doz;
         }
         else switch (birim)
         {
@@ -297,7 +296,7 @@ public static partial class BiocideVisitHelper
             var gerekce = Metin(k["override_gerekce"]);
             // An override needs both a reason and the manager flag. With a reason but no manager
             // flag, the message states that only the responsible manager can pass it.
-            if (gerekce.Length > 0 && mm)
+            if (gerekce.Length > 0 && mmYetkili)
             {
                 s.Override = true;
                 s.Uyari.Add("Mesul müdür gerekçesiyle geçildi: " + string.Join("; ", uyari) + " (gerekçe: " + gerekce + ").");
@@ -306,20 +305,20 @@ public static partial class BiocideVisitHelper
                 foreach (var u in uyari)
                     s.Engel.Add(u + (gerekce.Length > 0 ? ". Bu engeli yalnızca mesul müdür geçebilir." : ". Kaydedilemez (mesul müdür gerekçe yazarak geçebilir)."));
         }
-        nd["doz_birim"] = birim;
-        nd["preparat_miktar"] = RoundHalfAway(prep, 3);
+        kalem["doz_birim"] = birim;
+        kalem["preparat_miktar"] = RoundHalfAway(prep, 3);
         if (su > 0m)
-            nd["su_l"] = RoundHalfAway(su, 2);
+            kalem["su_l"] = RoundHalfAway(su, 2);
         // Example: 200 preparation at 2.5 % gives 5 g of active substance.
-        nd["aktif_madde_g"] = RoundHalfAway(prep * urun.Ondalik("aktif_madde_yuzde") / 100m, 4);
+        kalem["aktif_madde_g"] = RoundHalfAway(prep * urun.Ondalik("aktif_madde_yuzde") / 100m, 4);
         // Piece-counted products keep their quantity. Other products are divided by 1000, for
         // example ml to l, before the cost is applied.
-        var biyocid = urun.Metin("birim") == "adet" ? RoundHalfAway(prep, 3) : RoundHalfAway(prep / 1000m, 4);
-        nd["miktar_birim"] = biyocid;
-        nd["maliyet"] = RoundHalfAway(biyocid * urun.Ondalik("birim_maliyet"), 2);
-        nd["havalandirma_saat"] = s.Havalandirma;
-        nd["uyari"] = s.Uyari.Count > 0 ? TextFormat.AltMetin(string.Join(" ", s.Uyari), 0, 250) : null;
-        s.Kalem = nd;
+        var miktarBirim = urun.Metin("birim") == "adet" ? RoundHalfAway(prep, 3) : RoundHalfAway(prep / 1000m, 4);
+        kalem["miktar_birim"] = miktarBirim;
+        kalem["maliyet"] = RoundHalfAway(miktarBirim * urun.Ondalik("birim_maliyet"), 2);
+        kalem["havalandirma_saat"] = s.Havalandirma;
+        kalem["uyari"] = s.Uyari.Count > 0 ? TextFormat.AltMetin(string.Join(" ", s.Uyari), 0, 250) : null;
+        s.Kalem = kalem;
         return s;
     }
 

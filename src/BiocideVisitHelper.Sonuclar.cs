@@ -1,11 +1,7 @@
 namespace BiyoKroki;
 
-using System.Text.Json;
 using System.Collections.Generic;
 using CY.Veri;
-using CY.Arayuz;
-using CY.Belge;
-using static CY.Arayuz.Ui;
 
 public static partial class BiocideVisitHelper
 {
@@ -84,6 +80,6 @@ public static partial class BiocideVisitHelper
         /// Starts as a new empty Kayit rather than null, so a result that was never filled still
         /// has a record to read.
         /// </summary>
-        public CY.Veri.Kayit Kalem { get; set; } = new CY.Veri.Kayit();
+        public Kayit Kalem { get; set; } = new Kayit();
     }
 }

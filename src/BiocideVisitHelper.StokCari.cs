@@ -1,5 +1,4 @@
 using System.Globalization;
-using CY.Belge;
 using CY.Veri;
 
 namespace BiyoKroki;
@@ -10,7 +9,7 @@ public static partial class BiocideVisitHelper
     // ─── Stok (FEFO) ────────────────────────────────────────────────────────
 
     /// <summary>Ziyaretin sarf edilen kullanım miktarlarını skt'si dolmadan çıkan lottan tüketerek ziyaretin stok fişini kurar.</summary>
-    public static void FefoSarf(Uygulama app, Kayit z, Kayit? tek, string tarih)
+    public static void FefoSarf(Uygulama app, Kayit z, Kayit? teknisyen, string tarih)
     {
         // Rows for the same product are added together, keeping the order in which each product
         // first appears. Rows with zero or negative quantity, or with no product, are left out.
@@ -25,18 +24,18 @@ public static partial class BiocideVisitHelper
 
         // When nothing was used, no empty slip is created.
         if (kullanimlar.Count == 0) return;
-        var deposu = tek?.Tam("arac_depo_id") ?? 0;
+        var deposu = teknisyen?.Tam("arac_depo_id") ?? 0;
         // The technician's vehicle store is used first, and the main store is the fallback.
         deposu = deposu != 0 ? deposu : AnaDepo(app) ?? 0;
         if (deposu == 0) throw new Hata("Stok düşümü için depo bulunamadı: uygulayıcıya araç deposu tanımlayın.");
         var depoAd = app.Db.DegerMetin("SELECT `ad` FROM `depo` WHERE `id` = ?", deposu) ?? "";
-        var dalim = new List<Kayit>();
+        var kalemler = new List<Kayit>();
         var bilgi = new OrderedDictionary<long, List<string>>();
-        foreach (var (uid, miktarM) in kullanimlar)
+        foreach (var (uid, miktar) in kullanimlar)
         {
             var urun = app.Db.Satir("SELECT `ticari_ad`, `birim`, `birim_maliyet` FROM `urun` WHERE `id` = ?", uid);
             var birim = urun?.Metin("birim") ?? "";
-            var kalan = RoundHalfAway(miktarM, 4);
+            var kalan = RoundHalfAway(miktar, 4);
             var skttenOturu = 0m;
             // Lots are used in the order StokBakiye returns them. FEFO holds only if that order is
             // soonest expiry first.
@@ -51,7 +50,7 @@ public static partial class BiocideVisitHelper
                 // shortfall message can say how much was unusable.
                 if (lot.Skt is not null && string.CompareOrdinal(lot.Skt, tarih) < 0) { skttenOturu += lot.Miktar; continue; }
                 var dusen = RoundHalfAway(Math.Min(kalan, lot.Miktar), 4);
-                dalim.Add(new Kayit
+                kalemler.Add(new Kayit
                 {
                     ["urun_id"] = uid,
                     ["lot_no"] = lot.LotNo.Length > 0 ? lot.LotNo : null,
@@ -76,7 +75,7 @@ public static partial class BiocideVisitHelper
             ["kaynak_depo_id"] = deposu,
             ["ziyaret_id"] = z.Id,
             ["aciklama"] = "Ziyaret " + z.Metin("ziyaret_no") + " sarfı (FEFO, otomatik)",
-        }, kalemler: dalim, secenek: KaydetSecenek.SessizSecenek);
+        }, kalemler: kalemler, secenek: KaydetSecenek.SessizSecenek);
         // Each product's lot breakdown is written back to its usage rows, cut to 250 characters,
         // for example "L12: 1.5000 L; lotsuz: 0.5000 L".
         foreach (var (uid, liste) in bilgi)
@@ -146,24 +145,24 @@ public static partial class BiocideVisitHelper
                     var (sktE, mikE) = mevcut.TryGetValue(kimlik, out var o) ? o : (null, 0m);
                     mevcut[kimlik] = (sktE, mikE + k.Ondalik("miktar"));
                 }
-            var bugun = Tarih(f["tarih"]);
-            if (bugun.Length == 0) bugun = TextFormat.Bugun();
+            var tarih = Tarih(f["tarih"]);
+            if (tarih.Length == 0) tarih = TextFormat.Bugun();
             foreach (var (kimlik, gereken) in gerek)
             {
                 var parca = kimlik.Split('|', 2);
                 var uid = long.Parse(parca[0], Inv);
                 var lot = parca[1];
-                var var = mevcut.TryGetValue(kimlik, out var o) ? o.Miktar : 0m;
+                var mevcutMiktar = mevcut.TryGetValue(kimlik, out var o) ? o.Miktar : 0m;
                 // A tolerance of 0.00005 allows for four-decimal rounding, so a request that
                 // exceeds stock only by rounding noise still passes.
-                if (gereken > var + 0.00005m)
+                if (gereken > mevcutMiktar + 0.00005m)
                 {
                     var ad = app.Db.DegerMetin("SELECT `ticari_ad` FROM `urun` WHERE `id` = ?", uid) ?? "";
-                    throw new Hata(ad + (lot.Length > 0 ? " (lot " + lot + ")" : "") + ": depoda yeterli stok yok (mevcut " + FormatNumber(var, 4) + ", istenen " + FormatNumber(gereken, 4) + ").");
+                    throw new Hata(ad + (lot.Length > 0 ? " (lot " + lot + ")" : "") + ": depoda yeterli stok yok (mevcut " + FormatNumber(mevcutMiktar, 4) + ", istenen " + FormatNumber(gereken, 4) + ").");
                 }
                 // The expiry check applies only to consumption slips. Disposal and stock-count-out
                 // slips may still take expired lots, which is how expired stock leaves the store.
-                if (t == "sarf" && mevcut.TryGetValue(kimlik, out var lotB) && !string.IsNullOrEmpty(lotB.Skt) && string.CompareOrdinal(lotB.Skt, bugun) < 0)
+                if (t == "sarf" && mevcut.TryGetValue(kimlik, out var lotB) && !string.IsNullOrEmpty(lotB.Skt) && string.CompareOrdinal(lotB.Skt, tarih) < 0)
                     throw new Hata((app.Db.DegerMetin("SELECT `ticari_ad` FROM `urun` WHERE `id` = ?", uid) ?? "") + " (lot " + lot + "): son kullanma tarihi geçmiş lottan sarf yapılamaz; imha fişi düzenleyin.");
             }
         }
@@ -287,7 +286,7 @@ public static partial class BiocideVisitHelper
         return new DonemBilgisi(donem, bas.ToString("yyyy-MM-dd", Inv), son.ToString("yyyy-MM-dd", Inv), son.Day);
     }
 
-    /// <summary>Dönem etiketi (November 2026 gibi).</summary>
+    /// <summary>Dönem etiketi (Kasım 2026 gibi).</summary>
     public static string DonemAdi(string donem)
         => donem.Length >= 7 && int.TryParse(donem.AsSpan(5, 2), NumberStyles.Integer, Inv, out var ay) && ay is >= 1 and <= 12
             ? Aylar[ay] + " " + donem[..4]
@@ -298,8 +297,7 @@ public static partial class BiocideVisitHelper
     /// yazılmamış ücretli tamamlanan ziyaretler. Kalem anahtarları: s{sozlesme_id} tahakkuk kalemi, z{ziyaret_id} ek iş.</summary>
     public static TahakkukHesabi TahakkukSatirlari(Uygulama app, string? donem0)
     {
-        var da = DonemAralik(donem0);
-        var (donem, bas, son, gunSayisi) = (da.Donem, da.Bas, da.Son, da.GunSayisi);
+        var (donem, bas, son, gunSayisi) = DonemAralik(donem0);
         var adi = DonemAdi(donem);
         var satirlar = new OrderedDictionary<string, TahakkukSatiri>();
         var mevcut = 0;
@@ -317,14 +315,14 @@ public static partial class BiocideVisitHelper
             decimal tutar; string aciklama, gunBilgi;
             if (ftip == "ziyaret_basi")
             {
-                var zz = app.Db.Satirlar("SELECT `ucret` FROM `ziyaret` WHERE `sozlesme_id` = ? AND `durum` = 'tamamlandi' " +
+                var ziyaretler = app.Db.Satirlar("SELECT `ucret` FROM `ziyaret` WHERE `sozlesme_id` = ? AND `durum` = 'tamamlandi' " +
                     "AND `planlanan_tarih` >= ? AND `planlanan_tarih` <= ? AND `kaynak` <> 'garanti'", s.Id, bas, son);
-                if (zz.Count == 0) continue;
-                var vars = app.Db.DegerOndalik("SELECT COALESCE(SUM(`ziyaret_basi_ucret`), 0) FROM `sozlesme_kalem` WHERE `sozlesme_id` = ?", s.Id);
+                if (ziyaretler.Count == 0) continue;
+                var varsayilanUcret = app.Db.DegerOndalik("SELECT COALESCE(SUM(`ziyaret_basi_ucret`), 0) FROM `sozlesme_kalem` WHERE `sozlesme_id` = ?", s.Id);
                 // A visit with no fee of its own is priced at the sum of the contract's per-visit
                 // item fees.
-                tutar = zz.Sum(r => r.Ondalik("ucret") > 0 ? r.Ondalik("ucret") : vars);
-                aciklama = adi + " haşere kontrol hizmet bedeli (" + zz.Count + " ziyaret × ziyaret başı ücret)"; gunBilgi = zz.Count + " ziyaret";
+                tutar = ziyaretler.Sum(r => r.Ondalik("ucret") > 0 ? r.Ondalik("ucret") : varsayilanUcret);
+                aciklama = adi + " haşere kontrol hizmet bedeli (" + ziyaretler.Count + " ziyaret × ziyaret başı ücret)"; gunBilgi = ziyaretler.Count + " ziyaret";
             }
             else
             {
@@ -340,11 +338,11 @@ public static partial class BiocideVisitHelper
                 aciklama = adi + " periyodik haşere kontrol hizmet bedeli" + (gun < gunSayisi ? " (kıst: " + gun + "/" + gunSayisi + " gün)" : ""); gunBilgi = gun < gunSayisi ? gun + "/" + gunSayisi + " gün" : "tam ay";
             }
             if (tutar <= 0) continue;
-            var sat = "s" + s.Id.ToString(Inv);
+            var anahtar = "s" + s.Id.ToString(Inv);
             // The discount is the customer's percentage of the line amount, rounded to 2 places.
             // VAT comes from the contract, or from the sector default of 20 if the contract has
             // none.
-            satirlar[sat] = new TahakkukSatiri(sat, "tahakkuk", s.Tam("musteri_id"), m?.Metin("unvan") ?? "", s.Id, s.MetinVeyaNull("sozlesme_no"), null,
+            satirlar[anahtar] = new TahakkukSatiri(anahtar, "tahakkuk", s.Tam("musteri_id"), m?.Metin("unvan") ?? "", s.Id, s.MetinVeyaNull("sozlesme_no"), null,
                 aciklama, gunBilgi, RoundHalfAway(tutar, 2), RoundHalfAway(tutar * (m?.Ondalik("iskonto_yuzde") ?? 0) / 100, 2),
                 Cevir.NullVeyaBos(s["kdv_orani"]) ? app.SektorAyarOndalik("kdv_orani", 20m) : s.Ondalik("kdv_orani"));
         }
@@ -358,8 +356,8 @@ public static partial class BiocideVisitHelper
             if (app.Db.DegerTam("SELECT `id` FROM `cari_hareket` WHERE `ziyaret_id` = ? AND `tur` = 'ek_is'", z.Id) != 0) continue;
             var m = app.Db.Satir("SELECT `unvan`, `iskonto_yuzde` FROM `musteri` WHERE `id` = ?", z.Tam("musteri_id"));
             var tesis = app.Db.DegerMetin("SELECT `ad` FROM `tesis` WHERE `id` = ?", z.Tam("tesis_id")) ?? "";
-            var sat = "z" + z.Id.ToString(Inv);
-            satirlar[sat] = new TahakkukSatiri(sat, "ek_is", z.Tam("musteri_id"), m?.Metin("unvan") ?? "",
+            var anahtar = "z" + z.Id.ToString(Inv);
+            satirlar[anahtar] = new TahakkukSatiri(anahtar, "ek_is", z.Tam("musteri_id"), m?.Metin("unvan") ?? "",
                 Cevir.Bos(z["sozlesme_id"]) ? null : z.Tam("sozlesme_id"), null, z.Id,
                 "İlaçlama hizmeti " + TextFormat.TarihBicim(z["planlanan_tarih"]) + " — " + tesis + " (" + z.Metin("ziyaret_no") + ")", "ek iş",
                 RoundHalfAway(z.Ondalik("ucret"), 2), RoundHalfAway(z.Ondalik("ucret") * (m?.Ondalik("iskonto_yuzde") ?? 0) / 100, 2),

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 
 
-using System.Text.Json;
-using CY.Arayuz;
-using CY.Belge;
 using CY.Veri;
 
 namespace BiyoKroki;
@@ -11,9 +8,6 @@ namespace BiyoKroki;
 public static partial class BiocideVisitHelper
 
 {
-
-// Kroki noktası.
-private sealed partial record SketchPoint;
 
 /// <summary>
 /// Each bait station's sketch position is X and Y. Kronik marks a chronic station, and Yuvarlak
@@ -36,6 +30,6 @@ public sealed record Esikler(decimal Aktivite, decimal Efk, decimal Feromon, Kay
 /// </summary>
 public sealed record ZiyaretIstatistigi(List<Kayit> Istasyonlar, HashSet<long> KontrolEdilen, decimal? Kapsam, decimal? Aktivite);
 
-public sealed partial record LotBakiye(long UrunId, string LotNo, string Skt, decimal Miktar);
+public sealed record LotBakiye(long UrunId, string LotNo, string Skt, decimal Miktar);
 
 }

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using CY.Arayuz;
-using CY.Belge;
+using System.Text.RegularExpressions;
 using CY.Veri;
 
 namespace BiyoKroki;
@@ -53,8 +50,8 @@ public static partial class BiocideVisitHelper
         bool mmYetkili = CanManageMm(app);
         var engeller = new List<string>();
         var uyarilar = new List<string>();
-        bool ovr = false, bnp = false, slm = false, kol = false;
-        int bnToplam = 0, hvm = 0;
+        bool ovr = false, bosAlan = false, sisleme = false, kolinesteraz = false;
+        int biyosidalSayisi = 0, havalandirma = 0;
         decimal maliyet = 0;
         var zarIdler = new HashSet<long>();
 
@@ -67,11 +64,11 @@ public static partial class BiocideVisitHelper
             engeller.AddRange(s.Engel);
             uyarilar.AddRange(s.Uyari);
             ovr = ovr || s.Override;
-            if (s.Biyosidal) bnToplam++;
-            bnp = bnp || s.BosAlan;
-            slm = slm || s.Sisleme;
-            hvm = Math.Max(hvm, s.Havalandirma);
-            kol = kol || s.Kolinesteraz;
+            if (s.Biyosidal) biyosidalSayisi++;
+            bosAlan = bosAlan || s.BosAlan;
+            sisleme = sisleme || s.Sisleme;
+            havalandirma = Math.Max(havalandirma, s.Havalandirma);
+            kolinesteraz = kolinesteraz || s.Kolinesteraz;
             maliyet += s.Kalem.Ondalik("maliyet");
             if (!Cevir.Bos(u["zararli_id"])) zarIdler.Add(u.Tam("zararli_id"));
         }
@@ -93,34 +90,34 @@ public static partial class BiocideVisitHelper
 
         if (simdiTamam)
         {
-            Kayit? tek = Cevir.Bos(z["teknisyen_id"]) ? null : app.Db.Satir("SELECT * FROM `personel` WHERE `id` = ?", z.Tam("teknisyen_id"));
+            Kayit? teknisyen = Cevir.Bos(z["teknisyen_id"]) ? null : app.Db.Satir("SELECT * FROM `personel` WHERE `id` = ?", z.Tam("teknisyen_id"));
             var onlemler = Coklu(z["alinan_onlemler"]);
-            var hataBn = new List<string>();
+            var hatalar = new List<string>();
 
-            if (bnToplam > 0)
+            if (biyosidalSayisi > 0)
             {
                 // A missing certificate number blocks completion; a missing validity date is
                 // accepted, and a validity date earlier than the visit date blocks it. Dates are
                 // compared as text, which works for the year-month-day form.
-                if (tek == null || Metin(tek["uygulayici_belge_no"]).Length == 0
-                    || (!Cevir.Bos(tek["uygulayici_belge_gecerlilik"])
-                        && string.CompareOrdinal(Tarih(tek["uygulayici_belge_gecerlilik"]), tarih) < 0))
-                    hataBn.Add("Uygulayıcının geçerli biyosidal ürün uygulayıcı belgesi yok; biyosidal uygulamalı ziyaret tamamlanamaz.");
+                if (teknisyen == null || Metin(teknisyen["uygulayici_belge_no"]).Length == 0
+                    || (!Cevir.Bos(teknisyen["uygulayici_belge_gecerlilik"])
+                        && string.CompareOrdinal(Tarih(teknisyen["uygulayici_belge_gecerlilik"]), tarih) < 0))
+                    hatalar.Add("Uygulayıcının geçerli biyosidal ürün uygulayıcı belgesi yok; biyosidal uygulamalı ziyaret tamamlanamaz.");
                 if (GecerliMm(app, tarih) == null)
-                    hataBn.Add("Firmada belgesi geçerli aktif mesul müdür yok; uygulama işlem formu üretilemez.");
+                    hatalar.Add("Firmada belgesi geçerli aktif mesul müdür yok; uygulama işlem formu üretilemez.");
 
                 // These precautions are checked only when at least one biocidal product was
                 // applied.
                 var hass = Coklu(tesis?["hassasiyetler"]);
-                if (slm && hass.Contains("akvaryum") && !onlemler.Contains("akvaryum_kapatildi"))
-                    hataBn.Add("Tesiste akvaryum var ve püskürtme/sisleme yapıldı: \"Akvaryum kapatıldı\" önlemi işaretlenmeli.");
+                if (sisleme && hass.Contains("akvaryum") && !onlemler.Contains("akvaryum_kapatildi"))
+                    hatalar.Add("Tesiste akvaryum var ve püskürtme/sisleme yapıldı: \"Akvaryum kapatıldı\" önlemi işaretlenmeli.");
                 if (hass.Contains("evcil_hayvan") && !onlemler.Contains("evcil_hayvan_cikarildi"))
-                    hataBn.Add("Tesiste evcil hayvan var: \"Evcil hayvan çıkarıldı\" önlemi işaretlenmeli.");
+                    hatalar.Add("Tesiste evcil hayvan var: \"Evcil hayvan çıkarıldı\" önlemi işaretlenmeli.");
                 if (new[] { "bebek", "hamile", "alerji_astim" }.Intersect(hass).Any()
                     && !onlemler.Contains("havalandirma_bildirildi"))
-                    hataBn.Add("Tesiste bebek, hamile ya da alerji/astım hastası var: \"Havalandırma süresi bildirildi\" işaretlenmeli.");
-                if (bnp && (!onlemler.Contains("gida_kapatildi") || !onlemler.Contains("alan_bosaltildi")))
-                    hataBn.Add("Kullanılan ürün gıda alanında yalnız boş alanda uygulanabilir: \"Gıdalar kapatıldı\" ve \"Alan boşaltıldı\" önlemleri işaretlenmeli.");
+                    hatalar.Add("Tesiste bebek, hamile ya da alerji/astım hastası var: \"Havalandırma süresi bildirildi\" işaretlenmeli.");
+                if (bosAlan && (!onlemler.Contains("gida_kapatildi") || !onlemler.Contains("alan_bosaltildi")))
+                    hatalar.Add("Kullanılan ürün gıda alanında yalnız boş alanda uygulanabilir: \"Gıdalar kapatıldı\" ve \"Alan boşaltıldı\" önlemleri işaretlenmeli.");
             }
 
             var istat = ZiyaretIstatistik(app, id);
@@ -128,23 +125,23 @@ public static partial class BiocideVisitHelper
             // used; only the first 12 open station numbers are listed.
             var acik = istat.Istasyonlar.Where(i => !istat.KontrolEdilen.Contains(i.Id)).ToList();
             if (acik.Count > 0)
-                hataBn.Add(acik.Count + " istasyon için sonuç girilmedi (" + string.Join(", ", acik.Take(12).Select(i => i.Metin("no")))
+                hatalar.Add(acik.Count + " istasyon için sonuç girilmedi (" + string.Join(", ", acik.Take(12).Select(i => i.Metin("no")))
                     + (acik.Count > 12 ? " …" : string.Empty)
                     + "). Kontrol edilemeyenler için \"Erişilemedi\", \"Müşteri izin vermedi\" ya da \"Kayıp\" seçin.");
             // All collected reasons are raised together so the user can fix them in one pass.
-            if (hataBn.Count > 0) throw new Hata(string.Join(" ", hataBn));
+            if (hatalar.Count > 0) throw new Hata(string.Join(" ", hatalar));
 
             // The cholinesterase note is a warning, not a block; it fires when the next test date
             // is missing or earlier than the visit date.
-            if (kol && tek != null
-                && (Cevir.Bos(tek["sonraki_kolinesteraz"]) || string.CompareOrdinal(Tarih(tek["sonraki_kolinesteraz"]), tarih) < 0))
+            if (kolinesteraz && teknisyen != null
+                && (Cevir.Bos(teknisyen["sonraki_kolinesteraz"]) || string.CompareOrdinal(Tarih(teknisyen["sonraki_kolinesteraz"]), tarih) < 0))
                 upd["uyarilar"] = (upd.Metin("uyarilar") + "\nKolinesteraz riski olan (organofosfat/karbamat) ürün kullanıldı; uygulayıcının kolinesteraz testi gecikmiş.").Trim();
 
             // Stock consumption runs only after every blocking check passed, so a rejected
             // completion consumes no stock.
-            FefoSarf(app, z, tek, tarih);
+            FefoSarf(app, z, teknisyen, tarih);
 
-            if (bnToplam > 0)
+            if (biyosidalSayisi > 0)
             {
                 // A form number is assigned only when a biocide was applied, and that case always
                 // waits for approval.
@@ -158,15 +155,15 @@ public static partial class BiocideVisitHelper
             upd["kilitli"] = 1;
             // With a ventilation time of 4 hours and a finish at 14:00, re-entry is allowed from
             // 18:00; without a finish time no re-entry time is set.
-            if (hvm > 0 && Cevir.Tarih(z["bitis_zamani"]) is DateTime bt)
-                upd["giris_serbest"] = bt.AddHours(hvm).ToString("yyyy-MM-dd HH:mm:ss", Inv);
+            if (havalandirma > 0 && Cevir.Tarih(z["bitis_zamani"]) is DateTime bt)
+                upd["giris_serbest"] = bt.AddHours(havalandirma).ToString("yyyy-MM-dd HH:mm:ss", Inv);
 
             // Sözleşme garantisi, ürün garantisinden öncelikli.
             Kayit? soz = Sozlesme(app, z);
             // A contract guarantee period, when nonzero, is used as is; only without one does the
             // longest pest default apply.
-            long ssoz = soz?.Tam("garanti_gun") ?? 0;
-            long sbsz = ssoz, second = 0;
+            long sozGaranti = soz?.Tam("garanti_gun") ?? 0;
+            long garantiGun = sozGaranti, ikinciGun = 0;
             if (zarIdler.Count > 0)
             {
                 var lst = zarIdler.ToList();
@@ -176,24 +173,24 @@ public static partial class BiocideVisitHelper
                 {
                     // With a contract period of 0 and pests defaulting to 30 and 60 days, the
                     // guarantee becomes 60 days.
-                    if (ssoz == 0) sbsz = Math.Max(sbsz, zr.Tam("varsayilan_garanti_gun"));
-                    second = Math.Max(second, zr.Tam("ikinci_uygulama_gun"));
+                    if (sozGaranti == 0) garantiGun = Math.Max(garantiGun, zr.Tam("varsayilan_garanti_gun"));
+                    ikinciGun = Math.Max(ikinciGun, zr.Tam("ikinci_uygulama_gun"));
                 }
             }
             // Guarantee dates are written only for one-off work or when the visit has no contract.
-            if (sbsz > 0
+            if (garantiGun > 0
                 && (soz == null || soz.Metin("fiyat_tipi") == "tek_seferlik" || Cevir.Bos(z["sozlesme_id"])))
             {
-                upd["garanti_bitis"] = TextFormat.TarihEkle(tarih, (int)sbsz);
+                upd["garanti_bitis"] = TextFormat.TarihEkle(tarih, (int)garantiGun);
                 // The guarantee call date is at least one day after the visit, with 10 days when
                 // the sector setting is absent.
                 upd["garanti_arama"] = TextFormat.TarihEkle(tarih, (int)Math.Max(1, app.SektorAyarTam("garanti_arama_gun", 10)));
             }
             // A visit that is itself a guarantee visit books no further second treatment, which
             // stops an endless chain.
-            if (second > 0 && z.Metin("kaynak") != "garanti")
+            if (ikinciGun > 0 && z.Metin("kaynak") != "garanti")
             {
-                string gun = TextFormat.TarihEkle(tarih, (int)second);
+                string gun = TextFormat.TarihEkle(tarih, (int)ikinciGun);
                 upd["ikinci_uygulama"] = gun;
                 // The free follow-up is moved onto a working day and defaults to 60 minutes when
                 // this visit had no duration.
@@ -218,7 +215,7 @@ public static partial class BiocideVisitHelper
             {
                 // Without a contract the query uses id 0 and finds no period, so the advice to
                 // bring the visit forward is left out.
-                long sklBul = app.Db.DegerTam(
+                long kemirgenPeriyot = app.Db.DegerTam(
                     "SELECT MIN(`periyot_gun`) FROM `sozlesme_kalem` WHERE `sozlesme_id` = ? AND `hizmet` = 'kemirgen_izleme' AND `periyot_gun` > 0", esik.Sozlesme?.Id ?? 0);
                 OpenFinding(app, new Kayit
                 {
@@ -229,15 +226,15 @@ public static partial class BiocideVisitHelper
                     ["risk"] = "yuksek",
                     ["sorumlu"] = "ortak",
                     ["aciklama"] = "Kemirgen aktivite oranı %" + FormatNumber(kA, 1) + "; sözleşmedeki eşik %" + FormatNumber(esik.Aktivite, 1) + " aşıldı.",
-                    ["oneri"] = (sklBul > 1 ? "Sonraki kemirgen ziyareti " + (sklBul / 2) + " gün öne çekilmeli. " : string.Empty)
+                    ["oneri"] = (kemirgenPeriyot > 1 ? "Sonraki kemirgen ziyareti " + (kemirgenPeriyot / 2) + " gün öne çekilmeli. " : string.Empty)
                         + "Aktivite görülen bölgelerde giriş noktaları, atık ve gıda artıkları kontrol edilmeli.",
                 });
             }
 
             // Labour cost is minutes over 60 times the hourly rate, e.g. 90 minutes at 200 gives
             // 300.00.
-            if (tek != null && z.Tam("sure_dk") > 0)
-                upd["iscilik_maliyeti"] = RoundHalfAway(z.Tam("sure_dk") / 60m * tek.Ondalik("saat_maliyet"), 2);
+            if (teknisyen != null && z.Tam("sure_dk") > 0)
+                upd["iscilik_maliyeti"] = RoundHalfAway(z.Tam("sure_dk") / 60m * teknisyen.Ondalik("saat_maliyet"), 2);
         }
 
         app.Db.Guncelle("ziyaret", upd, id);
@@ -301,14 +298,14 @@ public static partial class BiocideVisitHelper
     {
         // Only the first four characters are used as the year, so the date must begin with a
         // four-digit year.
-        string tt = tarih[..4];
-        string son = app.Db.DegerMetin("SELECT MAX(`form_no`) FROM `ziyaret` WHERE `form_no` LIKE ?", "UIF-" + tt + "-%") ?? string.Empty;
+        string yil = tarih[..4];
+        string son = app.Db.DegerMetin("SELECT MAX(`form_no`) FROM `ziyaret` WHERE `form_no` LIKE ?", "UIF-" + yil + "-%") ?? string.Empty;
         // The last five characters of the highest existing number for the year are parsed and
         // incremented, so MAX is taken as text; this relies on every number for the year having
         // the same fixed width. With no number for the year yet, numbering starts at 00001, e.g.
         // "UIF-2024-00041" gives "UIF-2024-00042".
         long sira = son.Length > 0 ? long.Parse(son[^5..], Inv) + 1 : 1;
-        return "UIF-" + tt + "-" + sira.ToString("00000", Inv);
+        return "UIF-" + yil + "-" + sira.ToString("00000", Inv);
     }
 
     //=====================================================================
@@ -367,7 +364,7 @@ public static partial class BiocideVisitHelper
             m += " Uygulama alanına giriş " + TextFormat.TarihSaatBicim(z["giris_serbest"]) + " sonrasında serbesttir; girişten önce alanı havalandırın.";
         m += " Çocukları ve evcil hayvanları uygulanan yüzeylerden uzak tutun, akvaryumu kapalı tutun, gıdaları kapalı saklayın.";
         // 114 is used when the setting is missing or empty.
-        string tel = Metin(app.SektorAyar("uzem_tel", (object?)"114"));
+        string tel = Metin(app.SektorAyar("uzem_tel", "114"));
         m += " Zehirlenme şüphesinde Ulusal Zehir Danışma Merkezi: " + (tel.Length > 0 ? tel : "114") + ".";
         return m;
     }
@@ -379,7 +376,7 @@ public static partial class BiocideVisitHelper
             tel = app.Db.DegerMetin("SELECT `telefon` FROM `musteri` WHERE `id` = ?", z.Tam("musteri_id"));
         // Only digits are kept. A leading zero gets a 9 prefix, so 05xx… becomes 905xx…; a bare
         // 10-digit number gets 90. Any other number is used as is.
-        string digits = System.Text.RegularExpressions.Regex.Replace(tel ?? string.Empty, @"\D+", string.Empty);
+        string digits = Regex.Replace(tel ?? string.Empty, @"\D+", string.Empty);
         // Without any phone digits no link is produced.
         if (digits.Length == 0) return null;
         // The message is escaped so it can be passed as a URL query value.
@@ -392,7 +389,7 @@ public static partial class BiocideVisitHelper
     // SABİTLER
     //=====================================================================
 
-    private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     public static readonly OrderedDictionary<string, string> IstasyonTipleri =
         new()
@@ -528,9 +525,9 @@ public static partial class BiocideVisitHelper
     public static readonly string[] Aylar =
         ["", "Ocak", "Şubat", "Mart", "Nisan", "Mayıs", "Haziran", "Temmuz", "Ağustos", "Eylül", "Ekim", "Kasım", "Aralık"];
 
-    private static readonly System.Text.RegularExpressions.Regex TarihSaatDeseni = new(@"^\d{4}-\d{2}-\d{2}[ T]\d{2}:\d{2}", System.Text.RegularExpressions.RegexOptions.Compiled);
-    private static readonly System.Text.RegularExpressions.Regex GunDeseni = new(@"^\d{4}-\d{2}-\d{2}$", System.Text.RegularExpressions.RegexOptions.Compiled);
-    private static readonly System.Text.RegularExpressions.Regex AyDeseni = new(@"^\d{4}-\d{2}$", System.Text.RegularExpressions.RegexOptions.Compiled);
+    private static readonly Regex TarihSaatDeseni = new(@"^\d{4}-\d{2}-\d{2}[ T]\d{2}:\d{2}", RegexOptions.Compiled);
+    private static readonly Regex GunDeseni = new(@"^\d{4}-\d{2}-\d{2}$", RegexOptions.Compiled);
+    private static readonly Regex AyDeseni = new(@"^\d{4}-\d{2}$", RegexOptions.Compiled);
 
-    private sealed partial record SketchPoint(string No, string Tip, decimal? X, decimal? Y);
+    private sealed record SketchPoint(string No, string Tip, decimal? X, decimal? Y);
 }

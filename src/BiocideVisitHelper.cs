@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using CY.Belge;
-using CY.Arayuz;
 using CY.Veri;
 
 namespace BiyoKroki;
@@ -359,7 +358,7 @@ public static partial class BiocideVisitHelper
                 continue;
             }
             double x = (double)RoundHalfAway(satir.Ondalik("konum_x"), 1), y = (double)RoundHalfAway(satir.Ondalik("konum_y"), 1);
-            string renk, etiket;
+            string renk, baslik;
             double boy;
             if (mod == "isi")
             {
@@ -367,19 +366,19 @@ public static partial class BiocideVisitHelper
                 renk = IsiRenk(n, enCok);
                 // Size runs from 14 to 30. For example, n=5 with a maximum of 10 gives 14+8=22.
                 boy = 14 + (enCok > 0 ? Math.Round(16.0 * n / enCok, MidpointRounding.AwayFromZero) : 0);
-                etiket = satir.Metin("no") + " · " + n + " aktivite";
+                baslik = satir.Metin("no") + " · " + n + " aktivite";
             }
             else
             {
                 string son = satir.Metin("son_durum");
                 renk = SonucHex.TryGetValue(son, out var r) ? r : "#94a3b8";
                 boy = 16;
-                etiket = satir.Metin("no") + " · " + (Sonuclar.TryGetValue(son, out var ad) ? ad : "Henüz kontrol yok")
+                baslik = satir.Metin("no") + " · " + (Sonuclar.TryGetValue(son, out var ad) ? ad : "Henüz kontrol yok")
                     + (Cevir.Bos(satir["son_kontrol"]) ? string.Empty : " · " + TextFormat.TarihBicim(satir["son_kontrol"]));
             }
             // In heat mode the short label carries the activity count, such as "K-003 (4)".
             // Stations with zero activity show only their number.
-            noktalar.Add(new KrokiIstasyonu(satir.Id, satir.Metin("no"), satir.Metin("tip"), x, y, renk, boy, etiket,
+            noktalar.Add(new KrokiIstasyonu(satir.Id, satir.Metin("no"), satir.Metin("tip"), x, y, renk, boy, baslik,
                 satir.Bool("kronik"), Kemirgen.Contains(satir.Metin("tip")), mod == "isi" && sayilar.TryGetValue(satir.Id, out var c) && c > 0 ? satir.Metin("no") + " (" + c + ")" : satir.Metin("no")));
         }
         string? resim = null;
@@ -398,8 +397,8 @@ public static partial class BiocideVisitHelper
     public static string RenderSketchSvg(KrokiVerisi v)
     {
         var svg = new StringBuilder();
-        const double E = 1000.0, D = 620.0;
-        svg.Append(Inv, $"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{E:0}\" height=\"{D:0}\" viewBox=\"0 0 {E:0} {D:0}\">");
+        const double Genislik = 1000.0, Yukseklik = 620.0;
+        svg.Append(Inv, $"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{Genislik:0}\" height=\"{Yukseklik:0}\" viewBox=\"0 0 {Genislik:0} {Yukseklik:0}\">");
         svg.Append("<rect x=\"1\" y=\"1\" width=\"998\" height=\"618\" rx=\"10\" fill=\"#f8fafc\" stroke=\"#cbd5e1\" stroke-width=\"2\"/>");
         if (v.ResimYolu is not null)
         {
@@ -416,21 +415,21 @@ public static partial class BiocideVisitHelper
             // Plan resmi yoksa varsayılan ızgara zemini.
             var zemin = new StringBuilder();
             // Vertical grid lines at 50, 100 … 950.
-            for (int i = 1; i < 20; i++) zemin.Append(Inv, $"M{i * 50} 0 V{D} ");
+            for (int i = 1; i < 20; i++) zemin.Append(Inv, $"M{i * 50} 0 V{Yukseklik} ");
             // Horizontal lines every 49.6 units, since 620/12.5 is 49.6, giving 12 lines from 49.6
             // to 595.2.
-            for (int i = 1; i < 13; i++) zemin.Append(Inv, $"M0 {i * 49.6:0.#} H{E} ");
+            for (int i = 1; i < 13; i++) zemin.Append(Inv, $"M0 {i * 49.6:0.#} H{Genislik} ");
             svg.Append("<path d=\"").Append(zemin.ToString().Trim()).Append("\" fill=\"none\" stroke=\"#e8edf3\" stroke-width=\"1\"/>");
             svg.Append("<rect x=\"40\" y=\"37\" width=\"920\" height=\"546\" rx=\"4\" fill=\"none\" stroke=\"#94a3b8\" stroke-width=\"5\"/>");
             svg.Append("<rect x=\"220\" y=\"136\" width=\"560\" height=\"348\" fill=\"none\" stroke=\"#cbd5e1\" stroke-width=\"3\" stroke-dasharray=\"10 8\"/>");
-            svg.Append($"<text x=\"500\" y=\"515\" text-anchor=\"middle\" font-family=\"Segoe UI, Arial\" font-size=\"18\" font-weight=\"600\" fill=\"#94a3b8\">")
-                .Append(System.Security.SecurityElement.Escape(v.Tesis.Metin("ad") + " · plan resmi yüklenmedi")).Append("</text>");
+            svg.Append("<text x=\"500\" y=\"515\" text-anchor=\"middle\" font-family=\"Segoe UI, Arial\" font-size=\"18\" font-weight=\"600\" fill=\"#94a3b8\">")
+                .Append(SecurityElement.Escape(v.Tesis.Metin("ad") + " · plan resmi yüklenmedi")).Append("</text>");
         }
         foreach (KrokiIstasyonu n in v.Noktalar)
         {
             // Percent coordinates are mapped to the 1000×620 canvas. For example, x=50, y=50 gives
             // the point (500, 310).
-            double px = n.X / 100.0 * E, py = n.Y / 100.0 * D, r = n.Boy * 0.9;
+            double px = n.X / 100.0 * Genislik, py = n.Y / 100.0 * Yukseklik, r = n.Boy * 0.9;
             // The chronic-case halo is drawn first so the marker sits on top of it. Its radius is
             // 7 units wider.
             if (n.Kronik) svg.Append(Inv, $"<circle cx=\"{px:0.#}\" cy=\"{py:0.#}\" r=\"{r + 7:0.#}\" fill=\"#dc2626\" fill-opacity=\"0.3\"/>");
@@ -440,10 +439,10 @@ public static partial class BiocideVisitHelper
             double w = n.Etiket.Length * 9.5 + 6;
             // Label width is estimated at 9.5 per character plus 6, so 10 characters gives 101. If
             // the label would pass x=996, it is placed on the left of the marker.
-            double tx = px + r + 4 + w > E - 4 ? px - r - 4 - w : px + r + 4;
+            double tx = px + r + 4 + w > Genislik - 4 ? px - r - 4 - w : px + r + 4;
             svg.Append(Inv, $"<rect x=\"{tx - 2:0.#}\" y=\"{py - 10:0.#}\" width=\"{w:0.#}\" height=\"20\" rx=\"3\" fill=\"#ffffff\" fill-opacity=\"0.85\"/>");
             svg.Append(Inv, $"<text x=\"{tx + 1:0.#}\" y=\"{py + 5:0.#}\" font-family=\"Segoe UI, Arial\" font-size=\"15\" font-weight=\"600\" fill=\"#0f172a\">")
-                .Append(System.Security.SecurityElement.Escape(n.Etiket)).Append("</text>");
+                .Append(SecurityElement.Escape(n.Etiket)).Append("</text>");
         }
         svg.Append("</svg>");
         return svg.ToString();
