@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CY.Arayuz;
-using CY.Belge;
 using CY.Veri;
 
 namespace BiyoKroki;
@@ -38,7 +37,7 @@ public sealed class BiyoKrokiSektoru : ArayuzSektoru
     public override void Davranislar(Davranis d)
     {
         // ------------------------------------------------------------ müşteri
-        d.Sanal("musteri", "bakiye", (k, app) => !BiocideVisitHelper.ParaGorur(app) ? null : (object?)BiocideVisitHelper.MusteriBakiye(app, k.Id));
+        d.Sanal("musteri", "bakiye", (k, app) => !BiocideVisitHelper.ParaGorur(app) ? null : BiocideVisitHelper.MusteriBakiye(app, k.Id));
         d.DetayEk("musteri", (k, app) => BkArayuz.MusteriOzeti(k, app));
 
         // ------------------------------------------------------------- tesis
@@ -74,8 +73,8 @@ public sealed class BiyoKrokiSektoru : ArayuzSektoru
             : k.Metin("durum") != "aktif" ? "gri" : null);
 
         // ----------------------------------------------------------- ürün
-        d.Sanal("urun", "mevcut_stok", (k, app) => (object?)BiocideVisitHelper.UrunStok(app, k.Id));
-        d.Sanal("urun", "bos_ambalaj", (k, app) => (object?)BiocideVisitHelper.BosAmbalaj(app, k.Id));
+        d.Sanal("urun", "mevcut_stok", (k, app) => BiocideVisitHelper.UrunStok(app, k.Id));
+        d.Sanal("urun", "bos_ambalaj", (k, app) => BiocideVisitHelper.BosAmbalaj(app, k.Id));
         d.KaydetOnce("urun", (u, eski, app, kalemler) =>
         {
             // Derived on every save from the chemical group, so a hand-edited flag never survives:
@@ -105,10 +104,10 @@ public sealed class BiyoKrokiSektoru : ArayuzSektoru
         });
 
         // --------------------------------------------------------- sözleşme
-        d.Varsayilan("sozlesme", "kdv_orani", app => (object?)app.SektorAyar("kdv_orani", 20));
-        d.Varsayilan("sozlesme", "aktivite_esigi_yuzde", app => (object?)app.SektorAyar("aktivite_esigi", 10));
-        d.Varsayilan("sozlesme", "efk_haftalik_esik", app => (object?)app.SektorAyar("efk_esik", 25));
-        d.Varsayilan("sozlesme", "feromon_esik", app => (object?)app.SektorAyar("feromon_esik", 10));
+        d.Varsayilan("sozlesme", "kdv_orani", app => app.SektorAyar("kdv_orani", 20));
+        d.Varsayilan("sozlesme", "aktivite_esigi_yuzde", app => app.SektorAyar("aktivite_esigi", 10));
+        d.Varsayilan("sozlesme", "efk_haftalik_esik", app => app.SektorAyar("efk_esik", 25));
+        d.Varsayilan("sozlesme", "feromon_esik", app => app.SektorAyar("feromon_esik", 10));
         d.IslemKosulu("sozlesme", 0, (k, app) => k.Metin("durum") == "aktif");
         d.KaydetOnce("sozlesme", (s, eski, app, kalemler) =>
         {
@@ -173,7 +172,7 @@ public sealed class BiyoKrokiSektoru : ArayuzSektoru
 
         // ------------------------------------------------------------ bulgu
         d.Sanal("bulgu", "acik_gun", (k, app) => k["tarih"].Bos() ? null
-            : (object?)Math.Max(0, BiocideVisitHelper.GunFark(k["tarih"], k["kapanis_tarihi"].Bos() ? TextFormat.Bugun() : BiocideVisitHelper.Tarih(k["kapanis_tarihi"]))));
+            : Math.Max(0, BiocideVisitHelper.GunFark(k["tarih"], k["kapanis_tarihi"].Bos() ? TextFormat.Bugun() : BiocideVisitHelper.Tarih(k["kapanis_tarihi"]))));
         d.KaydetOnce("bulgu", (b, eski, app, kalemler) =>
         {
             // A deadline is filled only when none was given. For example, a finding dated the 10th
@@ -210,8 +209,8 @@ public sealed class BiyoKrokiSektoru : ArayuzSektoru
         {
             // Next dates are recomputed on every save from the last exam date and a configurable
             // period, 365 and 180 days by default; an empty exam date clears the next date.
-            p["sonraki_saglik"] = p["saglik_muayene"].Bos() ? null : (object)TextFormat.TarihEkle(BiocideVisitHelper.Tarih(p["saglik_muayene"]), (int)app.SektorAyarTam("saglik_periyot_gun", 365));
-            p["sonraki_kolinesteraz"] = p["kolinesteraz_test"].Bos() ? null : (object)TextFormat.TarihEkle(BiocideVisitHelper.Tarih(p["kolinesteraz_test"]), (int)app.SektorAyarTam("kolinesteraz_periyot_gun", 180));
+            p["sonraki_saglik"] = p["saglik_muayene"].Bos() ? null : TextFormat.TarihEkle(BiocideVisitHelper.Tarih(p["saglik_muayene"]), (int)app.SektorAyarTam("saglik_periyot_gun", 365));
+            p["sonraki_kolinesteraz"] = p["kolinesteraz_test"].Bos() ? null : TextFormat.TarihEkle(BiocideVisitHelper.Tarih(p["kolinesteraz_test"]), (int)app.SektorAyarTam("kolinesteraz_periyot_gun", 180));
             return p;
         });
         // An empty certificate validity counts as valid. Inactive staff are grey only while their
@@ -234,7 +233,7 @@ public sealed class BiyoKrokiSektoru : ArayuzSektoru
         d.SilOnce("stok_fis", (f, app) => BiocideVisitHelper.StokSilOnce(f, app));
 
         // ----------------------------------------------------- cari_hareket
-        d.Varsayilan("cari_hareket", "kdv_orani", app => (object?)app.SektorAyar("kdv_orani", 20));
+        d.Varsayilan("cari_hareket", "kdv_orani", app => app.SektorAyar("kdv_orani", 20));
         d.KaydetOnce("cari_hareket", (h, eski, app, kalemler) => BiocideVisitHelper.CariOnce(h, eski, app));
         // Any row with no positive debit, credit rows included, is shown green.
         d.SatirRengi("cari_hareket", (k, app) => k.Ondalik("borc") > 0 ? null : "yesil");

@@ -1,6 +1,4 @@
 using CY.Veri;
-using CY.Arayuz;
-using CY.Belge;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -104,7 +102,7 @@ public static class BkDemo
             ["gida_alanina_uygun"] = 1, ["birim"] = "kg", ["ambalaj_miktari"] = 5, ["kritik_stok"] = 8
         }), null, new[] { BuildDoseRule("fare", "yem_istasyon", 20, 60, "g_istasyon"), BuildDoseRule("sican", "yem_istasyon", 40, 100, "g_istasyon") }, S);
         long MonitorBlockProductId = app.Kaydet("urun", new Kayit { ["ticari_ad"] = "Monitör Blok (toksik olmayan)", ["kod"] = "MB", ["tur"] = "monitor_blok", ["birim"] = "kg", ["ambalaj_miktari"] = 5, ["kritik_stok"] = 2, ["aktif"] = 1 }, null, new List<Kayit>(), S);
-        long uKep = app.Kaydet("urun", BuildProduct(new Kayit
+        long uDelta = app.Kaydet("urun", BuildProduct(new Kayit
         {
             ["ticari_ad"] = "Deltasip 2,5 EC", ["kod"] = "DS25", ["urun_tipi"] = "PT18", ["ruhsat_no"] = "2019/0213",
             ["ruhsat_tarihi"] = DateOffset(-2300), ["ruhsat_bitis"] = DateOffset(420), ["ruhsat_sahibi"] = "Ege Tarım İlaçları San. Tic. A.Ş.",
@@ -117,7 +115,7 @@ public static class BkDemo
             BuildDoseRule("alman", "pulverizasyon", 20, 40, "ml_100m2", 5, 4, "uygun_degil"), BuildDoseRule("karasinek", "pulverizasyon", 20, 40, "ml_100m2", 5, 4, "uygun_degil"),
             BuildDoseRule("sivrisinek", "ulv", 10, 20, "ml_100m2", null, 2, "uygun_degil")
         }, S);
-        long uKep2 = app.Kaydet("urun", BuildProduct(new Kayit
+        long uLambda = app.Kaydet("urun", BuildProduct(new Kayit
         {
             ["ticari_ad"] = "Lambda Mikro 10 CS", ["kod"] = "LM10", ["urun_tipi"] = "PT18", ["ruhsat_no"] = "2020/0688",
             ["ruhsat_tarihi"] = DateOffset(-1900), ["ruhsat_bitis"] = DateOffset(560), ["ruhsat_sahibi"] = "Marmara Çevre Sağlığı Ürünleri Ltd.",
@@ -140,7 +138,7 @@ public static class BkDemo
             ["antidot"] = "Spesifik antidotu yoktur; semptomatik tedavi.",
             ["gida_alanina_uygun"] = 1, ["birim"] = "kg", ["ambalaj_miktari"] = 0.035m, ["kritik_stok"] = 0.1m
         }), null, new[] { BuildDoseRule("alman", "jel", 0.1m, 0.5m, "g_nokta"), BuildDoseRule("firavun", "jel", 0.1m, 0.3m, "g_nokta") }, S);
-        long uKep3 = app.Kaydet("urun", BuildProduct(new Kayit
+        long uPirimfos = app.Kaydet("urun", BuildProduct(new Kayit
         {
             ["ticari_ad"] = "Pirimfos 50 EC", ["kod"] = "PF50", ["urun_tipi"] = "PT18", ["ruhsat_no"] = "2018/0342",
             ["ruhsat_tarihi"] = DateOffset(-2700), ["ruhsat_bitis"] = DateOffset(50), ["ruhsat_sahibi"] = "Ege Tarım İlaçları San. Tic. A.Ş.",
@@ -175,29 +173,29 @@ public static class BkDemo
         // ---- Stok: ana depoya alış (parti, SKT, fiyat), araçlara transfer, takviye ve sayım eksiği ----
         app.Kaydet("stok_fis", new Kayit { ["tur"] = "alis", ["tarih"] = DateOffset(-170), ["hedef_depo_id"] = anaDepo, ["tedarikci"] = "Anadolu Biyosidal Kimya A.Ş. — İzmir bayi", ["fatura_no"] = "ABK2026000004512", ["aciklama"] = "Sezon başı alımı" },
             null, new[] {
-                BuildStockLine(RatBaitProductId, 40, "RB-2405", DateOffset(380), 820, 8), BuildStockLine(MonitorBlockProductId, 10, "MB-2404", DateOffset(600), 310, 2), BuildStockLine(uKep, 3, "DS-2311", DateOffset(40), 1150, 3),
-                BuildStockLine(uKep2, 4, "LM-2402", DateOffset(420), 1680, 4), BuildStockLine(uBarj, 0.35m, "BJ-2403", DateOffset(200), 9700, 10), BuildStockLine(uKep3, 2, "PF-2312", DateOffset(250), 1450, 2),
+                BuildStockLine(RatBaitProductId, 40, "RB-2405", DateOffset(380), 820, 8), BuildStockLine(MonitorBlockProductId, 10, "MB-2404", DateOffset(600), 310, 2), BuildStockLine(uDelta, 3, "DS-2311", DateOffset(40), 1150, 3),
+                BuildStockLine(uLambda, 4, "LM-2402", DateOffset(420), 1680, 4), BuildStockLine(uBarj, 0.35m, "BJ-2403", DateOffset(200), 9700, 10), BuildStockLine(uPirimfos, 2, "PF-2312", DateOffset(250), 1450, 2),
                 BuildStockLine(uBti, 20, "LV-2404", DateOffset(300), 640, 4),
                 BuildStockLine(uEfk, 12, null, null, 450), BuildStockLine(uFer, 20, "FR-24A", DateOffset(150), 95), BuildStockLine(uYapisk, 100, null, null, 18)
             }, S);
         app.Kaydet("stok_fis", new Kayit { ["tur"] = "transfer", ["tarih"] = DateOffset(-165), ["kaynak_depo_id"] = anaDepo, ["hedef_depo_id"] = arac1, ["aciklama"] = "Araç 1 sezon yüklemesi" },
             null, new[] {
-                BuildStockLine(RatBaitProductId, 15, "RB-2405"), BuildStockLine(MonitorBlockProductId, 3, "MB-2404"), BuildStockLine(uKep, 1, "DS-2311"),
-                BuildStockLine(uKep2, 2, "LM-2402"), BuildStockLine(uBarj, 0.1m, "BJ-2403"), BuildStockLine(uKep3, 1, "PF-2312"),
+                BuildStockLine(RatBaitProductId, 15, "RB-2405"), BuildStockLine(MonitorBlockProductId, 3, "MB-2404"), BuildStockLine(uDelta, 1, "DS-2311"),
+                BuildStockLine(uLambda, 2, "LM-2402"), BuildStockLine(uBarj, 0.1m, "BJ-2403"), BuildStockLine(uPirimfos, 1, "PF-2312"),
                 BuildStockLine(uBti, 10, "LV-2404"), BuildStockLine(uEfk, 4), BuildStockLine(uFer, 8, "FR-24A"), BuildStockLine(uYapisk, 30) }, S);
         app.Kaydet("stok_fis", new Kayit { ["tur"] = "transfer", ["tarih"] = DateOffset(-165), ["kaynak_depo_id"] = anaDepo, ["hedef_depo_id"] = arac2, ["aciklama"] = "Araç 2 sezon yüklemesi" },
             null, new[] {
-                BuildStockLine(RatBaitProductId, 10, "RB-2405"), BuildStockLine(MonitorBlockProductId, 3, "MB-2404"), BuildStockLine(uKep, 0.5m, "DS-2311"),
-                BuildStockLine(uKep2, 1, "LM-2402"), BuildStockLine(uBarj, 0.15m, "BJ-2403"),
+                BuildStockLine(RatBaitProductId, 10, "RB-2405"), BuildStockLine(MonitorBlockProductId, 3, "MB-2404"), BuildStockLine(uDelta, 0.5m, "DS-2311"),
+                BuildStockLine(uLambda, 1, "LM-2402"), BuildStockLine(uBarj, 0.15m, "BJ-2403"),
                 BuildStockLine(uEfk, 3), BuildStockLine(uFer, 4, "FR-24A"), BuildStockLine(uYapisk, 40) }, S);
         app.Kaydet("stok_fis", new Kayit { ["tur"] = "alis", ["tarih"] = DateOffset(-60),
             ["hedef_depo_id"] = anaDepo, ["tedarikci"] = "Anadolu Biyosidal Kimya A.Ş. — İzmir bayi", ["fatura_no"] = "ABK2026000007930" },
             null, new[] {
                 BuildStockLine(RatBaitProductId, 20, "RB-2408", DateOffset(560), 860, 4),
-                BuildStockLine(uBarj, 0.35m, "BJ-2501", DateOffset(500), 9900, 10), BuildStockLine(uKep, 3, "DS-2407", DateOffset(520), 1190, 3)
+                BuildStockLine(uBarj, 0.35m, "BJ-2501", DateOffset(500), 9900, 10), BuildStockLine(uDelta, 3, "DS-2407", DateOffset(520), 1190, 3)
             }, S);
         app.Kaydet("stok_fis", new Kayit { ["tur"] = "transfer", ["tarih"] = DateOffset(-55), ["kaynak_depo_id"] = anaDepo, ["hedef_depo_id"] = arac1, ["aciklama"] = "Araç 1 takviye" },
-            null, new[] { BuildStockLine(uBarj, 0.1m, "BJ-2501"), BuildStockLine(uKep, 1, "DS-2407") }, S);
+            null, new[] { BuildStockLine(uBarj, 0.1m, "BJ-2501"), BuildStockLine(uDelta, 1, "DS-2407") }, S);
         app.Kaydet("stok_fis", new Kayit { ["tur"] = "sayim_eksi", ["tarih"] = DateOffset(-30), ["kaynak_depo_id"] = arac2, ["aciklama"] = "Aylık araç sayımı: nemden bozulan levhalar" },
             null, new[] { BuildStockLine(uYapisk, 2) }, S);
 
@@ -347,7 +345,7 @@ public static class BkDemo
 
         // ---- Ziyaret geçmişi ----
         var gecmis = new List<long>();
-        var katMus = new List<long>();
+        var katKem = new List<long>();
         var katOtel = new List<long>();
         var katLez = new List<long>();
         var katLoj = new List<long>();
@@ -397,9 +395,9 @@ public static class BkDemo
                 ["alinan_onlemler"] = "gida_kapatildi,uyari_karti_asildi,kkd_kullanildi",
                 ["musteri_yetkili_ad"] = "Burcu Kaplan", ["bilgilendirme_kanali"] = "eposta"
             });
-            // The finding section below refers to these lists by position (for example katMus[4]
+            // The finding section below refers to these lists by position (for example katKem[4]
             // is the fifth factory visit), so the visit loops must keep their order and counts.
-            katMus.Add(vid);
+            katKem.Add(vid);
             // The eighth (most recent) factory visit is kept out of the approval list on purpose.
             if (k < 7) gecmis.Add(vid);
         }
@@ -407,14 +405,14 @@ public static class BkDemo
         for (int k = 0; k < 6; k++)
         {
             string tarih = DateOffset(-90 + 15 * k);
-            bool menu = k % 2 == 0;
+            bool yuruyenHizmet = k % 2 == 0;
             // Even-numbered hotel visits add the crawling-insect service and a gel application
             // line; odd ones have no application lines.
-            var kalemler = menu ? new[] { new Kayit { ["urun_id"] = uBarj, ["zararli_id"] = PestIdsByKey["alman"], ["yontem"] = "jel", ["uygulama_yeri"] = "Ana mutfak, bulaşıkhane, bar arkası çatlak-yarıklar", ["istasyon_sayisi"] = 40, ["doz"] = 0.25m } } : null;
+            var kalemler = yuruyenHizmet ? new[] { new Kayit { ["urun_id"] = uBarj, ["zararli_id"] = PestIdsByKey["alman"], ["yontem"] = "jel", ["uygulama_yeri"] = "Ana mutfak, bulaşıkhane, bar arkası çatlak-yarıklar", ["istasyon_sayisi"] = 40, ["doz"] = 0.25m } } : null;
             long vid = SaveVisit(new Kayit
             {
-                ["tesis_id"] = tOtel, ["sozlesme_id"] = sOtel, ["hizmetler"] = "kemirgen_izleme,ucan_hasere_efk" + (menu ? ",yuruyen_hasere" : ""),
-                ["planlanan_tarih"] = tarih, ["planlanan_saat"] = "15:00", ["teknisyen_id"] = pEmre, ["planlanan_sure_dk"] = menu ? 120 : 75
+                ["tesis_id"] = tOtel, ["sozlesme_id"] = sOtel, ["hizmetler"] = "kemirgen_izleme,ucan_hasere_efk" + (yuruyenHizmet ? ",yuruyen_hasere" : ""),
+                ["planlanan_tarih"] = tarih, ["planlanan_saat"] = "15:00", ["teknisyen_id"] = pEmre, ["planlanan_sure_dk"] = yuruyenHizmet ? 120 : 75
             }, kalemler);
             RecordStationChecks(vid, tarih, i =>
             {
@@ -425,7 +423,7 @@ public static class BkDemo
                 bool nimf = k == 2 && i.Metin("no") == "Y-001";
                 return new Kayit { ["yakalanan_adet"] = nimf ? 3 : 0, ["not"] = nimf ? "3 adet Alman hamamböceği nimfi." : null };
             });
-            CompleteVisit(vid, tarih, menu ? 125 : 70, new Kayit
+            CompleteVisit(vid, tarih, yuruyenHizmet ? 125 : 70, new Kayit
             {
                 ["alinan_onlemler"] = "gida_kapatildi,kkd_kullanildi", ["musteri_yetkili_ad"] = "Tolga Er"
             });
@@ -468,7 +466,7 @@ public static class BkDemo
         for (int k = 0; k < 5; k++)
         {
             string tarih = DateOffset(-75 + 15 * k);
-            var kalemler = k == 3 ? new[] { new Kayit { ["urun_id"] = uKep3, ["zararli_id"] = PestIdsByKey["guve"], ["yontem"] = "pulverizasyon", ["uygulama_yeri"] = "Boş Silo 3 iç yüzeyler ve çevresi", ["alan_m2"] = 400, ["doz"] = 60, ["override_gerekce"] = "Silo boşken yapı ilaçlaması; ürün girişi 24 saat sonra, alan kilitli. Tesis kalite sorumlusu bilgilendirildi." } } : null;
+            var kalemler = k == 3 ? new[] { new Kayit { ["urun_id"] = uPirimfos, ["zararli_id"] = PestIdsByKey["guve"], ["yontem"] = "pulverizasyon", ["uygulama_yeri"] = "Boş Silo 3 iç yüzeyler ve çevresi", ["alan_m2"] = 400, ["doz"] = 60, ["override_gerekce"] = "Silo boşken yapı ilaçlaması; ürün girişi 24 saat sonra, alan kilitli. Tesis kalite sorumlusu bilgilendirildi." } } : null;
             long vid = SaveVisit(new Kayit
             {
                 ["tesis_id"] = tAntrepo, ["sozlesme_id"] = sLoj, ["hizmetler"] = "kemirgen_izleme,depo_zararlisi", ["planlanan_tarih"] = tarih, ["planlanan_saat"] = "13:30",
@@ -523,7 +521,7 @@ public static class BkDemo
             {
                 ["tesis_id"] = tFatma, ["kaynak"] = "tek_seferlik", ["hizmetler"] = "tek_uygulama", ["planlanan_tarih"] = tarih1, ["planlanan_saat"] = "11:00",
                 ["teknisyen_id"] = pMurat, ["planlanan_sure_dk"] = 60, ["ucretli"] = 1, ["ucret"] = 1500
-            }, new[] { new Kayit { ["urun_id"] = uKep2, ["zararli_id"] = PestIdsByKey["pire"], ["yontem"] = "pulverizasyon", ["uygulama_yeri"] = "Tüm odalar halı ve zemin kenarları", ["alan_m2"] = 70, ["doz"] = 40 } });
+            }, new[] { new Kayit { ["urun_id"] = uLambda, ["zararli_id"] = PestIdsByKey["pire"], ["yontem"] = "pulverizasyon", ["uygulama_yeri"] = "Tüm odalar halı ve zemin kenarları", ["alan_m2"] = 70, ["doz"] = 40 } });
             CompleteVisit(z1, tarih1, 55, new Kayit
             {
                 ["alinan_onlemler"] = "alan_bosaltildi,havalandirma_bildirildi,uyari_karti_asildi,kkd_kullanildi",
@@ -545,7 +543,7 @@ public static class BkDemo
             {
                 ["tesis_id"] = tMehmet, ["kaynak"] = "tek_seferlik", ["hizmetler"] = "tek_uygulama", ["planlanan_tarih"] = tarih3, ["planlanan_saat"] = "14:00",
                 ["teknisyen_id"] = pMurat, ["planlanan_sure_dk"] = 90, ["ucretli"] = 1, ["ucret"] = 3500
-            }, new[] { new Kayit { ["urun_id"] = uKep2, ["zararli_id"] = PestIdsByKey["tahtakurusu"], ["yontem"] = "pulverizasyon", ["uygulama_yeri"] = "Yatak odaları, baza ve karyola birleşim yerleri, süpürgelikler", ["alan_m2"] = 90, ["doz"] = 50 } });
+            }, new[] { new Kayit { ["urun_id"] = uLambda, ["zararli_id"] = PestIdsByKey["tahtakurusu"], ["yontem"] = "pulverizasyon", ["uygulama_yeri"] = "Yatak odaları, baza ve karyola birleşim yerleri, süpürgelikler", ["alan_m2"] = 90, ["doz"] = 50 } });
             CompleteVisit(z3, tarih3, 95, new Kayit { ["alinan_onlemler"] = "alan_bosaltildi,akvaryum_kapatildi,havalandirma_bildirildi,uyari_karti_asildi,kkd_kullanildi",
             ["musteri_yetkili_ad"] = "Mehmet Arslan" });
         }
@@ -569,13 +567,13 @@ public static class BkDemo
         // ---- Bulgular ----
         SaveFinding(new Kayit
         {
-            ["tesis_id"] = tFabrika, ["ziyaret_id"] = katMus[4], ["tarih"] = DateOffset(-60), ["tur"] = "yapisal_aciklik", ["risk"] = "yuksek", ["sorumlu"] = "musteri", ["durum"] = "bildirildi",
+            ["tesis_id"] = tFabrika, ["ziyaret_id"] = katKem[4], ["tarih"] = DateOffset(-60), ["tur"] = "yapisal_aciklik", ["risk"] = "yuksek", ["sorumlu"] = "musteri", ["durum"] = "bildirildi",
             ["aciklama"] = "Yükleme rampası 2 numaralı kapı altında yaklaşık 2 cm boşluk; kemirgen girişine açık.",
             ["oneri"] = "Kapı altına fırçalı conta takılmalı, rampa kenarındaki çatlak harçla kapatılmalı."
         });
         SaveFinding(new Kayit
         {
-            ["tesis_id"] = tFabrika, ["ziyaret_id"] = katMus[6], ["tarih"] = DateOffset(-30), ["tur"] = "hijyen", ["risk"] = "orta", ["sorumlu"] = "musteri", ["durum"] = "yapildi_beyan",
+            ["tesis_id"] = tFabrika, ["ziyaret_id"] = katKem[6], ["tarih"] = DateOffset(-30), ["tur"] = "hijyen", ["risk"] = "orta", ["sorumlu"] = "musteri", ["durum"] = "yapildi_beyan",
             ["aciklama"] = "Paketleme hattı altında un ve şeker birikintisi.",
             ["oneri"] = "Hat altı günlük temizlik planına eklenmeli.",
             ["musteri_yaniti"] = "Hat altı temizliği vardiya sonu kontrol listesine eklendi."
@@ -643,13 +641,13 @@ public static class BkDemo
         // generated visits for today are numbered too.
         BiocideVisitHelper.PlanOlustur(app, BiocideVisitHelper.PlanOnerileri(app, bugun, DateOffset(14)));
         // Bugünkü ziyaretler teknisyen başına rota sırasına göre numaralanır
-        var kali = new Dictionary<long, int>();
+        var rotaSayaci = new Dictionary<long, int>();
         foreach (var z in app.Listele("ziyaret", new Kosul { ["planlanan_tarih"] = bugun, ["durum !="] = "iptal" }, "id ASC"))
         {
             long t = z.Tam("teknisyen_id");
-            kali[t] = kali.TryGetValue(t, out int c) ? c + 1 : 1;
-            if (z.Tam("rota_sira") != kali[t])
-                app.Kaydet("ziyaret", new Kayit { ["rota_sira"] = kali[t], ["planlanan_saat"] = BiocideVisitHelper.Metin(z["planlanan_saat"]).Length > 0 ? BiocideVisitHelper.Metin(z["planlanan_saat"]) : (8 + 2 * kali[t]).ToString("00", Inv) + ":00" }, z.Id, null, S);
+            rotaSayaci[t] = rotaSayaci.TryGetValue(t, out int c) ? c + 1 : 1;
+            if (z.Tam("rota_sira") != rotaSayaci[t])
+                app.Kaydet("ziyaret", new Kayit { ["rota_sira"] = rotaSayaci[t], ["planlanan_saat"] = BiocideVisitHelper.Metin(z["planlanan_saat"]).Length > 0 ? BiocideVisitHelper.Metin(z["planlanan_saat"]) : (8 + 2 * rotaSayaci[t]).ToString("00", Inv) + ":00" }, z.Id, null, S);
         }
         // Krokiye sonradan eklenen istasyon
         app.Kaydet("istasyon", new Kayit
@@ -675,12 +673,12 @@ public static class BkDemo
         {
             string donem = ayBasi.AddMonths(-geri).ToString("yyyy-MM", Inv);
             var hesap = BiocideVisitHelper.TahakkukSatirlari(app, donem);
-            var olan = hesap.Satirlar.Keys.ToList();
-            if (geri == 1) olan = olan.Where(k => hesap.Satirlar[k].MusteriId == KemalpasaCustomerId || hesap.Satirlar[k].MusteriId == mOtel).ToList();
+            var secili = hesap.Satirlar.Keys.ToList();
+            if (geri == 1) secili = secili.Where(k => hesap.Satirlar[k].MusteriId == KemalpasaCustomerId || hesap.Satirlar[k].MusteriId == mOtel).ToList();
             // Skips a month that produced no accrual rows, so an empty list is never passed to
             // TahakkukOlustur.
-            if (olan.Count == 0) continue;
-            BiocideVisitHelper.TahakkukOlustur(app, hesap, olan);
+            if (secili.Count == 0) continue;
+            BiocideVisitHelper.TahakkukOlustur(app, hesap, secili);
             foreach (var kh in app.Listele("cari_hareket", new Kosul { ["donem"] = donem, ["tur"] = new[] { "tahakkuk", "ek_is" } }, "id ASC"))
             {
                 if (geri >= 2)
@@ -707,7 +705,7 @@ public static class BkDemo
                         ["musteri_id"] = musteriId, ["tur"] = "tahsilat", ["tutar"] = kh.Ondalik("borc"),
                         ["odeme_yontemi"] = musteriId != bireyAyse && musteriId != bireyFatma && musteriId != bireyMehmet ? "havale" : "kredi_karti",
                         ["aciklama"] = kh.Metin("donem") + " dönemi ödemesi — " + kh.Metin("belge_no"),
-                        ["sozlesme_id"] = Cevir.Bos(kh["sozlesme_id"]) ? null : (object)kh.Tam("sozlesme_id")
+                        ["sozlesme_id"] = Cevir.Bos(kh["sozlesme_id"]) ? null : kh.Tam("sozlesme_id")
                     }, null, null, S);
                 }
             }
@@ -717,7 +715,7 @@ public static class BkDemo
         app.Kaydet("cari_hareket", new Kayit { ["tarih"] = DateOffset(-40), ["musteri_id"] = mOtel, ["tur"] = "iskonto", ["tutar"] = 500, ["kdv_orani"] = 20, ["aciklama"] = "Gecikmeli ziyaret için ticari iskonto" }, null, null, S);
 
         // ---- Boş biyosidal ambalajlarının atık firmasına teslimi ----
-        app.Kaydet("stok_fis", new Kayit { ["tur"] = "bos_ambalaj_teslim", ["tarih"] = DateOffset(-20), ["atik_firma"] = "İzmir Tehlikeli Atık Toplama ve Bertaraf A.Ş.", ["atik_form_no"] = "MoTAT-" + yil.ToString(Inv) + "-35-004812", ["aciklama"] = "Üçlü çalkalanmış, delinmiş ambalajlar" }, null, new[] { BuildStockLine(uKep, 0, null, null, null, 1), BuildStockLine(RatBaitProductId, 0, null, null, null, 1) }, S);
+        app.Kaydet("stok_fis", new Kayit { ["tur"] = "bos_ambalaj_teslim", ["tarih"] = DateOffset(-20), ["atik_firma"] = "İzmir Tehlikeli Atık Toplama ve Bertaraf A.Ş.", ["atik_form_no"] = "MoTAT-" + yil.ToString(Inv) + "-35-004812", ["aciklama"] = "Üçlü çalkalanmış, delinmiş ambalajlar" }, null, new[] { BuildStockLine(uDelta, 0, null, null, null, 1), BuildStockLine(RatBaitProductId, 0, null, null, null, 1) }, S);
 
         // ---- Yardımcılar ----
         string DateOffset(int n) => TextFormat.TarihEkle(bugun, n, "day");

@@ -1,6 +1,5 @@
 using System;
 using CY.Arayuz;
-using CY.Veri;
 
 namespace BiyoKroki
 {
