@@ -1,15 +1,15 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using CY.Arayuz;
 using CY.Veri;
-using Yz=CY.Arayuz;
 
 namespace BiyoKroki;
 
 /// <summary>İstasyon krokisi: son durum / ısı haritası, konum ekleme ve taşıma, revizyon onayı.</summary>
 public static class KrokiSayfasi
 {
-    private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     public static object? Ciz(Uygulama app, SayfaBaglami b)
     {
@@ -41,19 +41,19 @@ public static class KrokiSayfasi
         // The map click handler exists only for users who can write stations. One click fills both
         // the add form and the move form with the same point, so either card can be submitted
         // after a single click.
-        Action<double, double>? ph = yaz
+        Action<double, double>? tikla = yaz
             ? (x, y) => { ekleX.Deger = (decimal)x; ekleY.Deger = (decimal)y; tasiX.Deger = (decimal)x; tasiY.Deger = (decimal)y; }
             : null;
         // Clears every page parameter before setting the new ones, so only the facility, mode and
         // date range survive a switch. Any other parameter added to this page later is dropped on
         // each mode or period change.
-        void Go(string m, string? b1 = null, string? b2 = null)
+        void Go(string yeniMod, string? yeniBas = null, string? yeniBit = null)
         {
             b.Parametreler.Clear();
             b.Parametreler["tesis"] = tesisId.ToString(Inv);
-            b.Parametreler["mod"] = m;
-            if (b1 != null) b.Parametreler["bas"] = b1;
-            if (b2 != null) b.Parametreler["bit"] = b2;
+            b.Parametreler["mod"] = yeniMod;
+            if (yeniBas != null) b.Parametreler["bas"] = yeniBas;
+            if (yeniBit != null) b.Parametreler["bit"] = yeniBit;
             b.Yenile();
         }
 
@@ -71,7 +71,7 @@ public static class KrokiSayfasi
             var bitG = Ui.Tarih(null, DateTime.ParseExact(bit, "yyyy-MM-dd", Inv), false);
             bitG.Width = 150;
             var aralik = new WrapPanel();
-            foreach (UIElement e in new UIElement[]
+            foreach (FrameworkElement e in new FrameworkElement[]
             {
                 Ui.Yazi("Dönem", false, 13, true), basG, bitG,
                 Ui.Buton("Göster", "ikincil", "filtre",
@@ -79,13 +79,13 @@ public static class KrokiSayfasi
                         bitG.Deger?.ToString("yyyy-MM-dd", Inv) ?? bit)),
             })
             {
-                ((FrameworkElement)e).Margin = new(0, 2, 10, 2);
-                ((FrameworkElement)e).VerticalAlignment = VerticalAlignment.Center;
+                e.Margin = new(0, 2, 10, 2);
+                e.VerticalAlignment = VerticalAlignment.Center;
                 aralik.Children.Add(e);
             }
             harita.Children.Add(aralik);
         }
-        harita.Children.Add(BkArayuz.Kroki(BiocideVisitHelper.KrokiHesapla(app, t, mod, bas, bit), ph));
+        harita.Children.Add(BkArayuz.Kroki(BiocideVisitHelper.KrokiHesapla(app, t, mod, bas, bit), tikla));
         if (yaz) harita.Children.Add(Ui.Ipucu(
             "Yeni istasyon eklemek ya da taşımak için krokide yeri tıklayın; koordinatlar sağdaki formlara gelir. İstasyona tıklayınca kartı açılır."));
         var solKart = Ui.Kart(harita, t.Metin("ad") + " · " + musteri);
@@ -122,7 +122,7 @@ public static class KrokiSayfasi
                             // The change is announced after the save so that other open views
                             // refresh from the stored record. The page itself reloads only when
                             // Dene reports success.
-                            Yz.KayitIslemleri.Duyur("tesis", tesisId);
+                            KayitIslemleri.Duyur("tesis", tesisId);
                             app.Bildir("basari", "Kroki revizyonu onaylandı.");
                         })) b.Yenile();
                     }))
@@ -153,7 +153,7 @@ public static class KrokiSayfasi
             izgara,
             Ui.Kart(IstasyonTablosu(app, istasyonlar), "Aktif istasyonlar (" + istasyonlar.Count + ")"));
 
-        var giris = new SayfaIcerigi(govde, "Canlı kroki · " + t.Metin("ad"))
+        return new SayfaIcerigi(govde, "Canlı kroki · " + t.Metin("ad"))
         {
             AltBaslik = revLine,
             Aksiyonlar =
@@ -163,7 +163,6 @@ public static class KrokiSayfasi
                 Ui.Buton("Tesis kartı", "hayalet", "bina", () => Gezgin.Ac("tesis", tesisId)),
             },
         };
-        return giris;
     }
 
     public static string RevizyonMetni(Uygulama app, Kayit t)
@@ -233,11 +232,11 @@ public static class KrokiSayfasi
                 if (x.Deger == null || y.Deger == null) throw new Hata("Konumu seçmek için krokiye tıklayın.");
                 // A missing or unknown type falls back to "kemirgen_dis", the form's default, so
                 // only keys from IstasyonTipleri are stored.
-                string ipTip = tip.SeciliDeger is { } tp && BiocideVisitHelper.IstasyonTipleri.ContainsKey(tp) ? tp : "kemirgen_dis";
+                string secilenTip = tip.SeciliDeger is { } tp && BiocideVisitHelper.IstasyonTipleri.ContainsKey(tp) ? tp : "kemirgen_dis";
                 long id = app.Kaydet("istasyon", new Kayit
                 {
                     ["tesis_id"] = tesisId,
-                    ["tip"] = ipTip,
+                    ["tip"] = secilenTip,
                     ["no"] = no.Deger.Trim() is { Length: > 0 } nv ? nv : null,
                     ["bolum"] = bolum.Deger.Trim() is { Length: > 0 } bv ? bv : null,
                     ["yem_tipi"] = yem.SeciliDeger ?? "yok",
@@ -245,7 +244,7 @@ public static class KrokiSayfasi
                     ["konum_y"] = y.Deger.Value,
                     ["durum"] = "aktif",
                 });
-                Yz.KayitIslemleri.Duyur("istasyon", id);
+                KayitIslemleri.Duyur("istasyon", id);
                 app.Bildir("basari", "İstasyon " + app.Db.DegerMetin("SELECT `no` FROM `istasyon` WHERE `id` = ?", id)
                     + " eklendi; kroki revizyonu mesul müdür onayına gönderildi.");
             })) b.Yenile();
@@ -268,17 +267,17 @@ public static class KrokiSayfasi
             if (BkArayuz.Dene(app, () =>
             {
                 if (!app.Kimlik.Izin("istasyon", "yaz")) throw new Hata("İstasyon ekleme ve taşıma yetkiniz yok.");
-                long bid = Cevir.SayisalMi(ist.SeciliDeger) ? Cevir.Tam(ist.SeciliDeger) : 0;
+                long istasyonId = Cevir.SayisalMi(ist.SeciliDeger) ? Cevir.Tam(ist.SeciliDeger) : 0;
                 // The station id is checked against this facility in the database, not just
                 // against the drop-down list. Ids belonging to another facility, or that don't
                 // exist, are rejected with the same message as an empty choice.
-                if (bid == 0 || app.Db.DegerTam("SELECT `tesis_id` FROM `istasyon` WHERE `id` = ?", bid) != tesisId)
+                if (istasyonId == 0 || app.Db.DegerTam("SELECT `tesis_id` FROM `istasyon` WHERE `id` = ?", istasyonId) != tesisId)
                     throw new Hata("Taşınacak istasyonu seçin.");
                 if (x.Deger == null || y.Deger == null) throw new Hata("Yeni konumu seçmek için krokiye tıklayın.");
                 // Only the coordinates are written. The type, number and status of the moved
                 // station are left unchanged.
-                app.Kaydet("istasyon", new Kayit { ["konum_x"] = x.Deger.Value, ["konum_y"] = y.Deger.Value }, bid);
-                Yz.KayitIslemleri.Duyur("istasyon", bid);
+                app.Kaydet("istasyon", new Kayit { ["konum_x"] = x.Deger.Value, ["konum_y"] = y.Deger.Value }, istasyonId);
+                KayitIslemleri.Duyur("istasyon", istasyonId);
                 app.Bildir("basari", "İstasyon konumu güncellendi.");
             })) b.Yenile();
         });
@@ -295,7 +294,7 @@ public static class KrokiSayfasi
         {
             Ui.Kalin(i.Metin("no")), BiocideVisitHelper.StationTypeName(i["tip"]), i.Metin("bolum"),
             i.Metin("yem_tipi") switch { "toksik" => "Toksik", "monitor" => "Monitör", _ => "—" },
-            Cevir.Bos(i["son_durum"]) ? (object)"—" : Ui.SecimRozeti(app, "istasyon", "son_durum", i["son_durum"]),
+            Cevir.Bos(i["son_durum"]) ? "—" : Ui.SecimRozeti(app, "istasyon", "son_durum", i["son_durum"]),
             TextFormat.TarihBicim(i["son_kontrol"]),
             i.Bool("kronik") ? Ui.Rozet("Kronik", "kirmizi", true) : null,
         }).ToList();

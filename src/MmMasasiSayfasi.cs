@@ -33,7 +33,7 @@ public static class MmMasasiSayfasi
         // reflect at most 100 forms.
         var bekleyen = app.Listele("ziyaret", new Kosul { ["mm_onay_durum"] = "bekliyor" },
             "bitis_zamani ASC, id ASC", 100);
-        var secimler = new List<(long, CheckBox)>();
+        var secimler = new List<(long Id, CheckBox Kutu)>();
         var zRows = new List<object[]>();
         foreach (var z in bekleyen)
         {
@@ -83,8 +83,8 @@ public static class MmMasasiSayfasi
                     // built before the user's role changed.
                     if (!BiocideVisitHelper.CanManageMm(app)) throw new Hata("Bu işlemleri yalnızca mesul müdür ya da yönetici yapabilir.");
                     var ids = secimler
-                        .Where(s => s.Item2.IsChecked == true)
-                        .Select(s => s.Item1)
+                        .Where(s => s.Kutu.IsChecked == true)
+                        .Select(s => s.Id)
                         .ToList();
                     var nt = not.Deger.Trim();
                     if (ids.Count == 0) throw new Hata("Form seçin.");
@@ -94,18 +94,18 @@ public static class MmMasasiSayfasi
                     {
                         foreach (var id in ids)
                         {
-                            var z1 = app.Bul("ziyaret", id);
+                            var ziyaret = app.Bul("ziyaret", id);
                             // Each form is re-read inside the transaction and skipped unless it is
                             // still pending, so a form approved or rejected elsewhere in the
                             // meantime is neither overwritten nor counted in n.
-                            if (z1 == null || z1.Metin("mm_onay_durum") != "bekliyor") continue;
+                            if (ziyaret == null || ziyaret.Metin("mm_onay_durum") != "bekliyor") continue;
                             var kv = new Kayit { ["mm_onay_durum"] = "onaylandi" };
                             if (nt.Length > 0)
                             {
                                 // The new note is appended below any earlier manager note instead
                                 // of replacing it; Trim drops the leading line break when there
                                 // was no earlier note.
-                                kv["mm_not"] = (z1.Metin("mm_not") + "\n" + nt).Trim();
+                                kv["mm_not"] = (ziyaret.Metin("mm_not") + "\n" + nt).Trim();
                             }
                             app.Kaydet("ziyaret", kv, id, null, KaydetSecenek.SessizSecenek);
                             n++;
@@ -129,8 +129,8 @@ public static class MmMasasiSayfasi
                 {
                     if (!BiocideVisitHelper.CanManageMm(app)) throw new Hata("Bu işlemleri yalnızca mesul müdür ya da yönetici yapabilir.");
                     var ids = secimler
-                        .Where(s => s.Item2.IsChecked == true)
-                        .Select(s => s.Item1)
+                        .Where(s => s.Kutu.IsChecked == true)
+                        .Select(s => s.Id)
                         .ToList();
                     var nt = not.Deger.Trim();
                     if (ids.Count == 0) throw new Hata("Form seçin.");
@@ -141,12 +141,12 @@ public static class MmMasasiSayfasi
                     {
                         foreach (var id in ids)
                         {
-                            var z1 = app.Bul("ziyaret", id);
-                            if (z1 == null || z1.Metin("mm_onay_durum") != "bekliyor") continue;
+                            var ziyaret = app.Bul("ziyaret", id);
+                            if (ziyaret == null || ziyaret.Metin("mm_onay_durum") != "bekliyor") continue;
                             var kv = new Kayit { ["mm_onay_durum"] = "reddedildi" };
                             if (nt.Length > 0)
                             {
-                                kv["mm_not"] = (z1.Metin("mm_not") + "\n" + nt).Trim();
+                                kv["mm_not"] = (ziyaret.Metin("mm_not") + "\n" + nt).Trim();
                             }
                             app.Kaydet("ziyaret", kv, id, null, KaydetSecenek.SessizSecenek);
                             n++;
@@ -166,7 +166,7 @@ public static class MmMasasiSayfasi
         {
             zPanel.Children.Add(Ui.Uyari("Onay ve ret yalnızca mesul müdür ya da yönetici tarafından yapılır.", "bilgi"));
         }
-        var zSayi = Ui.Kart(zPanel, "Onay bekleyen Biyosidal Ürün Uygulama İşlem Formları");
+        var zKart = Ui.Kart(zPanel, "Onay bekleyen Biyosidal Ürün Uygulama İşlem Formları");
 
         // This uses the same overdue rule as the per-row badge so that the counter and the badges
         // agree.
@@ -179,7 +179,7 @@ public static class MmMasasiSayfasi
                 Ui.Istatistik("Kroki revizyonu", app.Say("tesis", new Kosul { ["kroki_onay"] = "onay_bekliyor" }).ToString(Inv), "harita", "mor"),
                 Ui.Istatistik("Kronik istasyon", app.Say("istasyon", new Kosul { ["kronik"] = 1, ["durum"] = "aktif" }).ToString(Inv), "hedef", "kirmizi"),
             }),
-            zSayi);
+            zKart);
 
         // Kroki revizyonları + kronik istasyonlar.
         var revler = app.Listele("tesis", new Kosul { ["kroki_onay"] = "onay_bekliyor" }, "kroki_revizyon_tarihi ASC", 30);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -11,7 +12,7 @@ namespace BiyoKroki;
 /// <summary>Periyodik ziyaret plan önerileri — hizmet kalemlerinin periyodu, iş günleri + tatil takvimi gözetilerek. İş yükü görünümü: teknisyen günlük kapasitesi.</summary>
 public static class PlanSayfasi
 {
-    private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {
@@ -167,7 +168,7 @@ public static class PlanSayfasi
             // Load is per technician per day, summed across existing and suggested visits. Take
             // 300 planned minutes plus 240 suggested on one day: that is 540 > 480, so one
             // exceeding day is counted and the busiest day shows "9.0 sa".
-            long planli = m.Values.Sum() + y.Values.Sum(), enYogun = 0, asan = 0;
+            long toplam = m.Values.Sum() + y.Values.Sum(), enYogun = 0, asan = 0;
             foreach (var g in gunler)
             {
                 var t = (m.TryGetValue(g, out var a) ? a : 0) + (y.TryGetValue(g, out var c) ? c : 0);
@@ -184,7 +185,7 @@ public static class PlanSayfasi
                 gunler.Count.ToString(Inv),
                 BiocideVisitHelper.FormatNumber((decimal)m.Values.Sum() / 60, 1) + " sa",
                 BiocideVisitHelper.FormatNumber((decimal)y.Values.Sum() / 60, 1) + " sa",
-                BiocideVisitHelper.FormatNumber((decimal)planli / 60, 1) + " sa",
+                BiocideVisitHelper.FormatNumber((decimal)toplam / 60, 1) + " sa",
                 enYogun <= kapasite ? BiocideVisitHelper.FormatNumber((decimal)enYogun / 60, 1) + " sa" : Ui.Rozet(BiocideVisitHelper.FormatNumber((decimal)enYogun / 60, 1) + " sa", "kirmizi", true),
                 asan > 0 ? Ui.Rozet(asan.ToString(Inv), "kirmizi", true) : "0",
             ]);
@@ -204,7 +205,7 @@ public static class PlanSayfasi
         }
 
         var secimler = new List<(string Anahtar, CheckBox Kutu, SecimAlani Teknisyen)>();
-        var satirlar2 = new List<object?[]>();
+        var oneriSatirlari = new List<object?[]>();
         var tesisAd = new Dictionary<long, string>();
         var personelOge = personel.Select(kv => new SecimOgesi(kv.Key.ToString(Inv), kv.Value)).ToList();
         foreach (var o in oneriler)
@@ -221,14 +222,14 @@ public static class PlanSayfasi
                           + (yeni.TryGetValue(o.TeknisyenId ?? 0, out var yg) && yg.TryGetValue(o.Tarih, out var ygv) ? ygv : 0);
 
             var kutu = new CheckBox { IsChecked = true, VerticalAlignment = VerticalAlignment.Center, ToolTip = "Seç", IsEnabled = yazabilir };
-            var tekSec = Ui.Secim(null, personelOge, o.TeknisyenId is { } tid3 ? tid3.ToString(Inv) : null, "— atanmamış —", doldurma: false);
+            var tekSec = Ui.Secim(null, personelOge, o.TeknisyenId?.ToString(Inv), "— atanmamış —", doldurma: false);
             tekSec.MinWidth = 180;
             // The suggestion key is what links a row's checkbox and picker back to its suggestion
             // when submitting.
             secimler.Add((o.Anahtar, kutu, tekSec));
 
             var tarih = DateTime.ParseExact(o.Tarih, "yyyy-MM-dd", Inv);
-            satirlar2.Add(
+            oneriSatirlari.Add(
             [
                 kutu,
                 Ui.IkiSatir(TextFormat.TarihBicim(o.Tarih), TextFormat.GunAdi(TextFormat.IsoGun(tarih))),
@@ -282,7 +283,7 @@ public static class PlanSayfasi
         [
             new TabloSutunu("", false, "34"), new TabloSutunu("Tarih", false, "Auto"), new TabloSutunu("Tesis / sözleşme", false, "3*"),
             new TabloSutunu("Hizmetler", false, "3*"), new TabloSutunu("Süre", true, "Auto"), new TabloSutunu("Uygulayıcı", false, "2*", MinWidth: 190),
-        ], satirlar2), "Ziyaret önerileri (" + oneriler.Count + ")", uret));
+        ], oneriSatirlari), "Ziyaret önerileri (" + oneriler.Count + ")", uret));
 
         govde.Children.Add(Ui.Ipucu("Her hizmet kalemi için son ziyaret (yoksa ilk ziyaret / sözleşme başlangıcı) + periyot hesaplanır; hafta sonu ve Ayarlar › Tatil günleri sonraki iş gününe kaydırılır. Aynı tesis ve güne düşen hizmetler tek ziyarette birleşir."));
         return new SayfaIcerigi(govde) { AltBaslik = altBaslik };

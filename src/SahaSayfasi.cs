@@ -2,8 +2,8 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using CY.Arayuz;
-using CY.Belge;
 using CY.Veri;
 
 namespace BiyoKroki;
@@ -29,7 +29,7 @@ public static class SahaSayfasi
         public required MetinAlani Not { get; init; }
     }
 
-    public static object Render(CY.Veri.Uygulama app, SayfaBaglami b)
+    public static object Render(Uygulama app, SayfaBaglami b)
     {
         var kosul = BiocideVisitHelper.ZiyaretKosul(app);
         long? vurguIstasyonId = null;
@@ -64,41 +64,41 @@ public static class SahaSayfasi
         var id = Cevir.SayisalMi(idMetin) ? Cevir.Tam(idMetin) : 0L;
         if (id == 0) return IsListesi(app, b, kosul);
 
-        var z2 = app.Bul("ziyaret", id);
+        var ziyaret = app.Bul("ziyaret", id);
         // When the filter is limited to a technician, a visit assigned to someone else is treated
         // the same as a missing one.
-        if (z2 == null || (kosul.Var("teknisyen_id") && z2.Tam("teknisyen_id") != Cevir.Tam(kosul["teknisyen_id"])))
+        if (ziyaret == null || (kosul.Var("teknisyen_id") && ziyaret.Tam("teknisyen_id") != Cevir.Tam(kosul["teknisyen_id"])))
         {
             app.Bildir("hata", "Ziyaret bulunamadı ya da size atanmamış.");
             return IsListesi(app, b, kosul);
         }
 
-        var tesis = app.Bul("tesis", z2.Tam("tesis_id")) ?? new Kayit();
-        var kilitli = z2.Bool("kilitli");
-        var icerik = Ui.Dikey(16, UstKart(app, z2, tesis));
+        var tesis = app.Bul("tesis", ziyaret.Tam("tesis_id")) ?? new Kayit();
+        var kilitli = ziyaret.Bool("kilitli");
+        var icerik = Ui.Dikey(16, UstKart(app, ziyaret, tesis));
 
         // Completed or locked visits show only the result card; no editing cards are built.
-        if (kilitli || z2.Metin("durum") == "tamamlandi")
+        if (kilitli || ziyaret.Metin("durum") == "tamamlandi")
         {
-            icerik.Children.Add(SonucKarti(app, b, z2));
-            return new SayfaIcerigi(icerik, "Saha · " + tesis.Metin("ad")) { AltBaslik = z2.Metin("ziyaret_no") };
+            icerik.Children.Add(SonucKarti(app, b, ziyaret));
+            return new SayfaIcerigi(icerik, "Saha · " + tesis.Metin("ad")) { AltBaslik = ziyaret.Metin("ziyaret_no") };
         }
-        if (z2.Metin("durum") is "iptal" or "erisilemedi")
+        if (ziyaret.Metin("durum") is "iptal" or "erisilemedi")
         {
-            icerik.Children.Add(Ui.Uyari("Bu ziyaret kapatılmış (" + app.Goster("ziyaret", "durum", z2["durum"]) + ")."));
-            return new SayfaIcerigi(icerik, "Saha · " + tesis.Metin("ad")) { AltBaslik = z2.Metin("ziyaret_no") };
+            icerik.Children.Add(Ui.Uyari("Bu ziyaret kapatılmış (" + app.Goster("ziyaret", "durum", ziyaret["durum"]) + ")."));
+            return new SayfaIcerigi(icerik, "Saha · " + tesis.Metin("ad")) { AltBaslik = ziyaret.Metin("ziyaret_no") };
         }
 
-        if (z2.Metin("durum") is "planlandi" or "gecikti")
+        if (ziyaret.Metin("durum") is "planlandi" or "gecikti")
         {
             var baslat = Ui.Buton("Ziyareti başlat (saat)", "ana", "saat", () =>
             {
-                if (Islem(app, b, z2, () =>
+                if (Islem(app, b, ziyaret, () =>
                 {
                     var yeni = new Kayit { ["durum"] = "basladi", ["baslangic_zamani"] = TextFormat.Simdi() };
                     // Takes ownership of an unassigned visit for the current user on start; an
                     // existing assignment is kept.
-                    if (Cevir.Bos(z2["teknisyen_id"])) yeni["teknisyen_id"] = BiocideVisitHelper.PersonelId(app);
+                    if (Cevir.Bos(ziyaret["teknisyen_id"])) yeni["teknisyen_id"] = BiocideVisitHelper.PersonelId(app);
                     app.Kaydet("ziyaret", yeni, id);
                     app.Bildir("basari", "Ziyaret başladı: " + Saat.Simdi.ToString("HH:mm", Inv));
                 }))
@@ -110,8 +110,8 @@ public static class SahaSayfasi
                 Ui.Ipucu("Başlangıç saati kaydedilir. Masaüstü sürümünde konum alınmaz; tesis koordinatı ile mesafe denetimi yalnızca konum bildiren cihazlarda yapılır."))));
         }
 
-        var istasyonlar = BiocideVisitHelper.ZiyaretIstasyonlari(app, z2);
-        if (istasyonlar.Count > 0) icerik.Children.Add(KontrolKarti(app, b, z2, istasyonlar, vurguIstasyonId));
+        var istasyonlar = BiocideVisitHelper.ZiyaretIstasyonlari(app, ziyaret);
+        if (istasyonlar.Count > 0) icerik.Children.Add(KontrolKarti(app, b, ziyaret, istasyonlar, vurguIstasyonId));
 
         var kalemler = app.Db.Satirlar(
             "SELECT k.*, u.`ticari_ad`, u.`birim` FROM `ziyaret_uygulama` k LEFT JOIN `urun` u ON u.`id` = k.`urun_id` WHERE k.`ziyaret_id` = ? ORDER BY k.`id`",
@@ -135,13 +135,13 @@ public static class SahaSayfasi
             Ui.Ipucu("Ürün, hedef zararlı ve yöntem seçilince ruhsat, doz kuralı ve gıda alanı denetlenir; preparat, su ve aktif madde hesaplanır.")),
             "Biyosidal uygulama"));
 
-        icerik.Children.Add(BulguKarti(app, b, z2, istasyonlar));
-        icerik.Children.Add(TamamlaKarti(app, b, z2, tesis));
+        icerik.Children.Add(BulguKarti(app, b, ziyaret, istasyonlar));
+        icerik.Children.Add(TamamlaKarti(app, b, ziyaret, tesis));
         return new SayfaIcerigi(icerik, "Saha · " + tesis.Metin("ad"))
-        { AltBaslik = z2.Metin("ziyaret_no") + " · " + TextFormat.TarihBicim(z2["planlanan_tarih"]) };
+        { AltBaslik = ziyaret.Metin("ziyaret_no") + " · " + TextFormat.TarihBicim(ziyaret["planlanan_tarih"]) };
     }
 
-    private static bool Islem(CY.Veri.Uygulama app, SayfaBaglami b, Kayit z, Action islem, bool bilgilendirme = false)
+    private static bool Islem(Uygulama app, SayfaBaglami b, Kayit z, Action islem, bool bilgilendirme = false)
         => BkArayuz.Dene(app, () =>
         {
             // Reloads the visit before each action so a lock or closure made after the page was
@@ -158,7 +158,7 @@ public static class SahaSayfasi
             KayitIslemleri.Duyur("ziyaret", z.Id);
         });
 
-    private static object IstasyonBilgisi(CY.Veri.Uygulama app, Kayit ist)
+    private static object IstasyonBilgisi(Uygulama app, Kayit ist)
     {
         var istId = ist.Id;
         return new SayfaIcerigi(Ui.Dikey(16,
@@ -172,7 +172,7 @@ public static class SahaSayfasi
             "İstasyon " + ist.Metin("no"));
     }
 
-    private static object IsListesi(CY.Veri.Uygulama app, SayfaBaglami b, Kosul kosul)
+    private static object IsListesi(Uygulama app, SayfaBaglami b, Kosul kosul)
     {
         var bugun = TextFormat.Bugun();
         // Open visits up to and including tomorrow, capped at 40, ordered by date, route order,
@@ -183,7 +183,7 @@ public static class SahaSayfasi
 
         var CodeField = Ui.Metin(altyazi: "İstasyon etiket kodu (ör. K7M2PA4D)");
         CodeField.Width = 280;
-        CodeField.Kutu.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) Search(); };
+        CodeField.Kutu.KeyDown += (_, e) => { if (e.Key == Key.Enter) Search(); };
         void Search()
         {
             var metin = TextFormat.TrBuyuk(CodeField.Deger.Trim());
@@ -195,18 +195,18 @@ public static class SahaSayfasi
             b.Yenile();
         }
         var etiket = new WrapPanel();
-        foreach (System.Windows.UIElement oge in new System.Windows.UIElement[]
+        foreach (FrameworkElement oge in new FrameworkElement[]
         {
             CodeField, Ui.Buton("İstasyonu aç", "ikincil", "hedef", Search)
         })
-        { ((FrameworkElement)oge).Margin = new Thickness(0, 4, 10, 4); etiket.Children.Add(oge); }
+        { oge.Margin = new Thickness(0, 4, 10, 4); etiket.Children.Add(oge); }
 
         var icerik = Ui.Dikey(16, Ui.Kart(etiket));
         if (acik.Count == 0)
             icerik.Children.Add(Ui.Kart(Ui.Bos("Bugün ve yarın için açık ziyaretiniz yok.", "takvim")));
         else
         {
-            var kartlar = new List<System.Windows.UIElement>();
+            var kartlar = new List<UIElement>();
             foreach (var z in acik)
             {
                 var tesis = app.Db.Satir("SELECT * FROM `tesis` WHERE `id` = ?", z.Tam("tesis_id"));
@@ -243,7 +243,7 @@ public static class SahaSayfasi
         return new SayfaIcerigi(icerik) { AltBaslik = "Bugünkü ve geciken ziyaretler · " + TextFormat.TarihBicim(bugun) };
     }
 
-    private static System.Windows.UIElement UstKart(CY.Veri.Uygulama app, Kayit z, Kayit tesis)
+    private static UIElement UstKart(Uygulama app, Kayit z, Kayit tesis)
     {
         var id = z.Id;
         var panel = Ui.Dikey(6);
@@ -257,7 +257,7 @@ public static class SahaSayfasi
         var rozetler = new WrapPanel();
         if (tesis.Bool("gida_alani")) rozetler.Children.Add(Ui.Rozet("Gıda alanı", "turuncu"));
         foreach (var h in BiocideVisitHelper.Coklu(tesis["hassasiyetler"])) rozetler.Children.Add(Ui.Rozet(app.Goster("tesis", "hassasiyetler", h), "kirmizi"));
-        foreach (System.Windows.FrameworkElement rozetOge in rozetler.Children) rozetOge.Margin = new Thickness(0, 0, 6, 2);
+        foreach (FrameworkElement rozetOge in rozetler.Children) rozetOge.Margin = new Thickness(0, 0, 6, 2);
         if (rozetler.Children.Count > 0) panel.Children.Add(rozetler);
         if (BiocideVisitHelper.Metin(tesis["erisim_notu"]).Length > 0) panel.Children.Add(Ui.ZenginYazi(("Erişim: ", true), tesis.Metin("erisim_notu")));
         panel.Children.Add(Ui.Yazi(z.Metin("ziyaret_no") + " · " + TextFormat.TarihBicim(z["planlanan_tarih"]) + " · " + BiocideVisitHelper.HizmetAdlari(z["hizmetler"]) +
@@ -278,12 +278,12 @@ public static class SahaSayfasi
         var tesisId = z.Tam("tesis_id");
         eylemler.Children.Add(Ui.Buton("Krokiyi aç", "hayalet", "harita", () => Gezgin.Sayfa("kroki", new { tesis = tesisId })));
         eylemler.Children.Add(Ui.Buton("Ziyaret kaydı", "hayalet", "belge", () => Gezgin.Ac("ziyaret", id)));
-        foreach (System.Windows.FrameworkElement eylemOge in eylemler.Children) eylemOge.Margin = new Thickness(0, 4, 8, 0);
+        foreach (FrameworkElement eylemOge in eylemler.Children) eylemOge.Margin = new Thickness(0, 4, 8, 0);
         panel.Children.Add(eylemler);
         return Ui.Kart(panel);
     }
 
-    private static System.Windows.UIElement SonucKarti(CY.Veri.Uygulama app, SayfaBaglami b, Kayit z)
+    private static UIElement SonucKarti(Uygulama app, SayfaBaglami b, Kayit z)
     {
         var id = z.Id;
         var kilitli = z.Bool("kilitli");
@@ -298,7 +298,7 @@ public static class SahaSayfasi
         yazdirlar.Children.Add(Ui.Buton("Servis raporu", "ikincil", "belge", () => Gezgin.Yazdir("ziyaret", id, "servis-raporu")));
         var wa = BiocideVisitHelper.WhatsappUrl(app, z);
         if (wa != null) yazdirlar.Children.Add(Ui.Buton("Güvenlik bilgilendirmesi (WhatsApp)", "basari", "whatsapp", () => Ileti.Baglanti(wa)));
-        foreach (System.Windows.FrameworkElement yazdirOge in yazdirlar.Children) yazdirOge.Margin = new Thickness(0, 0, 8, 6);
+        foreach (FrameworkElement yazdirOge in yazdirlar.Children) yazdirOge.Margin = new Thickness(0, 0, 8, 6);
 
         var gridBilgi = Ui.TanimListesi(
             ("Form no", BiocideVisitHelper.Metin(z["form_no"]).Length > 0 ? z.Metin("form_no") : "— (biyosidal kalem yok)"),
@@ -323,7 +323,7 @@ public static class SahaSayfasi
         return Ui.Kart(icerik, "Ziyaret sonucu");
     }
 
-    private static System.Windows.UIElement KontrolKarti(CY.Veri.Uygulama app, SayfaBaglami b, Kayit z, List<Kayit> istasyonlar, long? vurgu)
+    private static UIElement KontrolKarti(Uygulama app, SayfaBaglami b, Kayit z, List<Kayit> istasyonlar, long? vurgu)
     {
         const int enFazlaTuketim = 100;
         var id = z.Id;
@@ -406,12 +406,12 @@ public static class SahaSayfasi
                 kabuk.Children.Add(Ui.Rozet("Monitör bloğa geçin", "sari"));
             if (k != null) kabuk.Children.Add(Ui.Rozet("Kontrol edildi", "yesil"));
             kabuk.Children.Add(Ui.Yazi("Önceki: " + (Cevir.Bos(ist["son_durum"]) ? "—" : BiocideVisitHelper.SonucAdi(ist["son_durum"]) + " " + TextFormat.TarihBicim(ist["son_kontrol"])), true, 12, false, false));
-            foreach (System.Windows.FrameworkElement kabukOge in kabuk.Children) kabukOge.Margin = new Thickness(0, 0, 8, 2);
-            ((System.Windows.FrameworkElement)kabuk.Children[0]).VerticalAlignment = VerticalAlignment.Center;
+            foreach (FrameworkElement kabukOge in kabuk.Children) kabukOge.Margin = new Thickness(0, 0, 8, 2);
+            ((FrameworkElement)kabuk.Children[0]).VerticalAlignment = VerticalAlignment.Center;
 
             var alanlar = new WrapPanel();
-            foreach (System.Windows.UIElement? alanOge in new System.Windows.UIElement?[] { sonuc, tuketim, yakalanan, yem, urun, gram, lamba, feromon, not })
-                if (alanOge != null) { ((FrameworkElement)alanOge).Margin = new Thickness(0, 4, 10, 2); alanlar.Children.Add(alanOge); }
+            foreach (FrameworkElement? alanOge in new FrameworkElement?[] { sonuc, tuketim, yakalanan, yem, urun, gram, lamba, feromon, not })
+                if (alanOge != null) { alanOge.Margin = new Thickness(0, 4, 10, 2); alanlar.Children.Add(alanOge); }
 
             var satir = new Border
             {
@@ -441,7 +441,7 @@ public static class SahaSayfasi
         return Ui.Kart(Ui.Dikey(12, Ui.Yatay(10, bosIsaretle, ozet), panel, Ui.Yatay(8, kaydet)), "İstasyon kontrolleri (" + istasyonlar.Count + ")");
     }
 
-    private static void KontrolleriKaydet(CY.Veri.Uygulama app, Kayit z, List<KontrolSatiri> satirlar)
+    private static void KontrolleriKaydet(Uygulama app, Kayit z, List<KontrolSatiri> satirlar)
     {
         var id = z.Id;
         var sayi = 0;
@@ -488,11 +488,11 @@ public static class SahaSayfasi
             $"{sayi} istasyon kontrolü kaydedildi." + (hatalar.Count > 0 ? " Kaydedilemeyenler: " + string.Join(" ", hatalar.Take(5)) : ""));
     }
 
-    private static System.Windows.UIElement BulguKarti(CY.Veri.Uygulama app, SayfaBaglami b, Kayit z, List<Kayit> istasyonlar)
+    private static UIElement BulguKarti(Uygulama app, SayfaBaglami b, Kayit z, List<Kayit> istasyonlar)
     {
-        var AssetDefinition = app.Varlik("bulgu");
+        var bulguTanimi = app.Varlik("bulgu");
         // Missing field definitions give an empty option list rather than null.
-        IEnumerable<KeyValuePair<string, string>> Options(string a) => AssetDefinition.Alan(a)?.Secenekler ?? new OrderedDictionary<string, string>();
+        IEnumerable<KeyValuePair<string, string>> Options(string a) => bulguTanimi.Alan(a)?.Secenekler ?? new OrderedDictionary<string, string>();
         var TypeField = Ui.Secim("Bulgu türü", Options("tur"), "yapisal_aciklik");
         var risk = Ui.Secim("Risk", Options("risk"), "orta");
         var sorumlu = Ui.Secim("Sorumlu", Options("sorumlu"), "musteri");
@@ -529,7 +529,7 @@ public static class SahaSayfasi
         }
     }
 
-    private static System.Windows.UIElement TamamlaKarti(CY.Veri.Uygulama app, SayfaBaglami b, Kayit z, Kayit tesis)
+    private static UIElement TamamlaKarti(Uygulama app, SayfaBaglami b, Kayit z, Kayit tesis)
     {
         var hassasiyet = BiocideVisitHelper.Coklu(tesis["hassasiyetler"]);
         var otomatik = new List<string>();
@@ -542,13 +542,13 @@ public static class SahaSayfasi
 
         var onlemler = BiocideVisitHelper.Coklu(z["alinan_onlemler"]);
         var onlemAlanlari = new List<(string Kod, OnayAlani Alan)>();
-        var onlemGriduu = new WrapPanel();
+        var onlemPaneli = new WrapPanel();
         foreach (var (kod, etiket) in BiocideVisitHelper.Onlemler)
         {
             var alan = Ui.OnayKutusu(etiket, onlemler.Contains(kod));
             alan.Margin = new Thickness(0, 2, 18, 2); alan.MinWidth = 230;
             onlemAlanlari.Add((kod, alan));
-            onlemGriduu.Children.Add(alan);
+            onlemPaneli.Children.Add(alan);
         }
 
         var yetkili = Ui.Metin("Müşteri yetkilisi", BiocideVisitHelper.Metin(z["musteri_yetkili_ad"]).Length > 0 ? z.Metin("musteri_yetkili_ad") : tesis.Metin("yetkili_ad"));
@@ -595,7 +595,7 @@ public static class SahaSayfasi
         var icerik = Ui.Dikey(12);
         if (otomatik.Count > 0) icerik.Children.Add(Ui.Uyari(string.Join("\n", otomatik), "bilgi"));
         icerik.Children.Add(Ui.UstBaslik("Alınan önlemler"));
-        icerik.Children.Add(onlemGriduu);
+        icerik.Children.Add(onlemPaneli);
         icerik.Children.Add(Ui.Form((yetkili, 6), (kanal, 6), (bilgi, 12), (notlar, 12)));
         icerik.Children.Add(Ui.Yatay(8, tamamla));
         icerik.Children.Add(Ui.Ipucu("Tamamlanınca: kontrol edilmeyen istasyon, uygulayıcı belgesi, güvenlik önlemleri ve araç stoğu denetlenir; biyosidal kalem varsa form numarası verilir, form kilitlenir, araç deposundan FEFO ile düşülür ve mesul müdür onayına gider."));

@@ -1,16 +1,16 @@
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using CY.Arayuz;
 using CY.Veri;
-using Bkz = BiyoKroki.BkArayuz;
 
 namespace BiyoKroki;
 
 /// <summary>Aylık tahakkuk: sözleşme bedelleri ile ücretli ek işler → cari borç hareketi; e-Arşiv aktarımı.</summary>
 public static class TahakkukSayfasi
 {
-    private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     /// <summary>
     /// Fixed two decimals with a comma separator, e.g. 1234.5 → "1234,50", with no thousands
     /// separator, whatever the machine culture is.
@@ -23,10 +23,10 @@ public static class TahakkukSayfasi
         var donem = hesap.Donem;
         var yaz = app.Kimlik.Izin("cari_hareket", "yaz");
 
-        var ay = Saat.Bugun;
+        var bugun = Saat.Bugun;
         // Step back to the first day of the current month; AddMonths on the 31st would otherwise
         // land on shorter months unevenly.
-        var ayBasi = ay.AddDays(1 - ay.Day);
+        var ayBasi = bugun.AddDays(1 - bugun.Day);
         // Offers the current month and the 12 months before it, as "yyyy-MM" keys in the invariant
         // culture.
         var donemler = Enumerable.Range(0, 13).Select(i => ayBasi.AddMonths(-i).ToString("yyyy-MM", Inv))
@@ -46,7 +46,7 @@ public static class TahakkukSayfasi
         var dikey = Ui.Dikey(16, Ui.Kart(secim));
         // Contracts already accrued for this period are left out of the rows and only reported
         // here, so they cannot be posted twice.
-        if (hesap.Zaten > 0) dikey.Children.Add((Ui.Uyari(hesap.Zaten + " sözleşme bu dönem için zaten tahakkuk edildi; listede yer almıyor.", "bilgi") as UIElement)!);
+        if (hesap.Zaten > 0) dikey.Children.Add(Ui.Uyari(hesap.Zaten + " sözleşme bu dönem için zaten tahakkuk edildi; listede yer almıyor.", "bilgi"));
         // With no rows the page stops early, but it keeps the export action because earlier
         // postings may still need invoicing.
         if (hesap.Satirlar.Count == 0)
@@ -56,9 +56,9 @@ public static class TahakkukSayfasi
         }
 
         decimal toplam = 0, iskonto = 0, genel = 0;
-        var secimler = new System.Collections.Generic.List<(string Tip, CheckBox Kutu, ParaAlani Tutar)>();
-        var hucreler = new System.Collections.Generic.List<object[]>();
-        foreach (var (tip, s) in hesap.Satirlar)
+        var secimler = new List<(string Anahtar, CheckBox Kutu, ParaAlani Tutar)>();
+        var hucreler = new List<object[]>();
+        foreach (var (anahtar, s) in hesap.Satirlar)
         {
             var matrah = s.Tutar - s.Iskonto;
             // VAT is computed per row on the net base (amount minus discount) and rounded half
@@ -68,7 +68,7 @@ public static class TahakkukSayfasi
             toplam += s.Tutar; iskonto += s.Iskonto; genel += matrah + kdv;
             var kutu = new CheckBox { IsChecked = true, VerticalAlignment = VerticalAlignment.Center, ToolTip = "Seç", IsEnabled = yaz };
             var tutar = Ui.Para(null, s.Tutar); tutar.Width = 130;
-            secimler.Add((tip, kutu, tutar));
+            secimler.Add((anahtar, kutu, tutar));
             hucreler.Add(new object[] { kutu,
                 Ui.IkiSatir(s.Musteri, s.SozlesmeNo), s.Tur == "tahakkuk" ? Ui.Rozet("Sözleşme", "mavi") : Ui.Rozet("Ek iş", "turuncu"),
                 s.Aciklama, s.Hesap, tutar,
@@ -85,17 +85,17 @@ public static class TahakkukSayfasi
         // Aktar düğmesi yalnız yetkili kullanıcıya.
         UIElement? aktar = !yaz ? null : Ui.Buton("Seçilenleri cariye yaz", "ana", "onay", () =>
         {
-            // Rows are keyed by Tip; the selected keys and the correction dictionary both come
+            // Rows are keyed by Anahtar; the selected keys and the correction dictionary both come
             // from the same checked rows, so they always line up.
-            var secili = secimler.Where(s => s.Kutu.IsChecked == true).Select(s => s.Tip).ToList();
+            var secili = secimler.Where(s => s.Kutu.IsChecked == true).Select(s => s.Anahtar).ToList();
             if (secili.Count == 0) { app.Bildir("uyari", "Tahakkuk edilecek satırları seçin."); return; }
             // The user's edited amount replaces the calculated one for each selected row; an emptied
             // field counts as 0, which TahakkukOlustur treats as no correction.
-            var duzeltme = secimler.Where(s => s.Kutu.IsChecked == true).ToDictionary(s => s.Tip, s => s.Tutar.Deger ?? 0);
+            var duzeltme = secimler.Where(s => s.Kutu.IsChecked == true).ToDictionary(s => s.Anahtar, s => s.Tutar.Deger ?? 0);
             var n = 0;
             // If posting fails, Dene returns false and the success message, list refresh and
             // navigation are skipped.
-            if (!Bkz.Dene(app, () => n = BiocideVisitHelper.TahakkukOlustur(app, hesap, secili, duzeltme))) return;
+            if (!BkArayuz.Dene(app, () => n = BiocideVisitHelper.TahakkukOlustur(app, hesap, secili, duzeltme))) return;
             // Announce the change to cari_hareket so that open lists and the pending-invoice count
             // pick up the new debts.
             KayitIslemleri.Duyur("cari_hareket");
@@ -106,7 +106,7 @@ public static class TahakkukSayfasi
         var tablo = Ui.Tablo(new[] { new TabloSutunu("", false, "34"), new TabloSutunu("Müşteri", false, "2*", 160), new TabloSutunu("Tür", false, "Auto"),
             new TabloSutunu("Açıklama", false, "3*", 220, true), new TabloSutunu("Hesap", false, "Auto"), new TabloSutunu("Tutar", true, "Auto"),
             new TabloSutunu("İskonto", true, "Auto"), new TabloSutunu("KDV", true, "Auto"), new TabloSutunu("KDV dahil", true, "Auto") }, hucreler,
-            altBilgi: new object[] { Bkz.EmptyText(), Bkz.EmptyText(), Bkz.EmptyText(), Bkz.EmptyText(), Ui.Kalin("Toplam"), Ui.Kalin(TextFormat.ParaBicim(toplam)), TextFormat.ParaBicim(iskonto), Bkz.EmptyText(), Ui.Kalin(TextFormat.ParaBicim(genel)) }, onSatir: null);
+            altBilgi: new object[] { BkArayuz.EmptyText(), BkArayuz.EmptyText(), BkArayuz.EmptyText(), BkArayuz.EmptyText(), Ui.Kalin("Toplam"), Ui.Kalin(TextFormat.ParaBicim(toplam)), TextFormat.ParaBicim(iskonto), BkArayuz.EmptyText(), Ui.Kalin(TextFormat.ParaBicim(genel)) }, onSatir: null);
         dikey.Children.Add(Ui.Kart(Ui.GenisTablo(tablo), "Önizleme · " + BiocideVisitHelper.DonemAdi(donem), aktar));
         dikey.Children.Add(Ui.Ipucu("Aylık sabit sözleşmede tutar = aylık bedel × sözleşmenin dönem içindeki gün sayısı / ayın gün sayısı (kıst). Ziyaret başı sözleşmede dönemde tamamlanan ziyaretler (garanti ziyaretleri ücretsiz) ziyaretteki ücretle ya da sözleşme kalemlerindeki ziyaret başı ücretlerin toplamıyla hesaplanır. Müşterinin sürekli iskontosu uygulanır; tutarı elle düzeltebilirsiniz."));
         return new SayfaIcerigi(dikey) { Aksiyonlar = { ustAksiyon }, AltBaslik = BiocideVisitHelper.DonemAdi(donem) };
@@ -119,7 +119,7 @@ public static class TahakkukSayfasi
     {
         var kolonlar = new[] { "Belge no", "Tarih", "Vade", "Müşteri", "VKN/TCKN", "Vergi dairesi", "Adres", "İlçe", "İl", "Fatura e-postası",
             "Açıklama", "Dönem", "Tutar", "İskonto", "Matrah", "KDV oranı", "KDV", "Genel toplam" };
-        var satirlar = new System.Collections.Generic.List<System.Collections.Generic.IReadOnlyList<object>>();
+        var satirlar = new List<IReadOnlyList<object>>();
         // Same filter as the count on the button: only movements still to be invoiced that carry a
         // positive debt, oldest first, with id breaking ties.
         foreach (var h in app.Listele("cari_hareket", new Kosul { ["fatura_durum"] = "kesilecek", ["borc >"] = 0 }, "tarih ASC, id ASC"))
