@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using CY.Arayuz;
 using CY.Veri;
@@ -18,7 +19,7 @@ public static class BkArayuz
     public const double KrokiGenislik = 1000d;
     public const double KrokiYukseklik = 620d;
 
-    static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     /// <summary>Boş içerik (gövde gerektiren şablonlar için).</summary>
     public static UIElement EmptyText() => new TextBlock();
@@ -28,8 +29,8 @@ public static class BkArayuz
         => Ui.TanimListesi(ciftler.Select(c => new KeyValuePair<string, object?>(c.Etiket, c.Deger)), sutun);
 
     /// <summary>Seçim alanı değerini rozet olarak gösterir (etiketli seçenekler, veya __renk/__metin meta-anahtarı).</summary>
-    public static UIElement Rozet(Uygulama app, string v, string alan, object? deger)
-        => Ui.SecimRozeti(app, v, alan, deger);
+    public static UIElement Rozet(Uygulama app, string tablo, string alan, object? deger)
+        => Ui.SecimRozeti(app, tablo, alan, deger);
 
     /// <summary>Kayıt işlemi dener; hatayı kullanıcıya bildirir.</summary>
     public static bool Dene(Uygulama app, Action islem) => KayitIslemleri.Dene(app, islem);
@@ -314,11 +315,11 @@ public static class BkArayuz
         {
             try
             {
-                var kaynak = new System.Windows.Media.Imaging.BitmapImage();
+                var kaynak = new BitmapImage();
                 kaynak.BeginInit();
                 // OnLoad reads the whole image during EndInit. Bad or unreadable files therefore
                 // throw inside this try and fall back to the placeholder.
-                kaynak.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                kaynak.CacheOption = BitmapCacheOption.OnLoad;
                 kaynak.UriSource = new Uri(v.ResimYolu);
                 kaynak.EndInit();
                 tuval.Children.Add(new Image { Source = kaynak, Width = KrokiGenislik, Height = KrokiYukseklik, Stretch = Stretch.Uniform });
@@ -424,9 +425,9 @@ public static class BkArayuz
         return ogeler;
     }
 
-    static System.Windows.Shapes.Line Cizgi(double x1, double y1, double x2, double y2)
+    static Line Cizgi(double x1, double y1, double x2, double y2)
     {
-        var cizgi = new System.Windows.Shapes.Line { X1 = x1, Y1 = y1, X2 = x2, Y2 = y2, StrokeThickness = 1, IsHitTestVisible = false };
+        var cizgi = new Line { X1 = x1, Y1 = y1, X2 = x2, Y2 = y2, StrokeThickness = 1, IsHitTestVisible = false };
         cizgi.SetResourceReference(Shape.StrokeProperty, "LineBrush");
         return cizgi;
     }
@@ -440,7 +441,7 @@ public static class BkArayuz
         if (v.Mod == "isi")
         {
             foreach (var (renk, ad) in new[] { ("#22c55e", "Aktivite yok"), ("#facc15", "Düşük"), ("#f97316", "Orta"), ("#dc2626", "Yüksek") })
-                Bikme(renk, ad, false);
+                LejantOgesi(renk, ad, false);
             var donem = Ui.Yazi("Dönem: " + TextFormat.TarihBicim(v.Bas) + " – " + TextFormat.TarihBicim(v.Bit) + " ·", true, 12, false, false);
             donem.Margin = new Thickness(0, 2, 6, 2);
             panel.Children.Add(donem);
@@ -448,9 +449,9 @@ public static class BkArayuz
         else
         {
             foreach (var kod in new[] { "temiz", "aktivite", "hasarli", "kayip", "yer_degismis", "erisilemedi" })
-                Bikme(BiocideVisitHelper.SonucHex[kod], BiocideVisitHelper.Sonuclar[kod], false);
-            Bikme("#94a3b8", "Kontrol yok", false);
-            Bikme("#ffffff", "Kronik", true);
+                LejantOgesi(BiocideVisitHelper.SonucHex[kod], BiocideVisitHelper.Sonuclar[kod], false);
+            LejantOgesi("#94a3b8", "Kontrol yok", false);
+            LejantOgesi("#ffffff", "Kronik", true);
         }
         // Sembol lejantı: kemirgen yuvarlak, böcek köşeli.
         var sembol = Ui.Yazi("Yuvarlak: kemirgen, kare: böcek/EFK/feromon", true, 12, false, false);
@@ -458,9 +459,9 @@ public static class BkArayuz
         panel.Children.Add(sembol);
         return panel;
 
-        void Bikme(string renk, string ad, bool halka = false)
+        void LejantOgesi(string renk, string ad, bool halka = false)
         {
-            var bik = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 12, 2) };
+            var oge = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 12, 2) };
             var daire = new Ellipse { Width = 11, Height = 11, Margin = new Thickness(0, 0, 4, 0), VerticalAlignment = VerticalAlignment.Center };
             if (halka)
             {
@@ -469,9 +470,9 @@ public static class BkArayuz
                 daire.StrokeThickness = 3;
             }
             else daire.Fill = new SolidColorBrush(RenkAraclari.Coz(renk));
-            bik.Children.Add(daire);
-            bik.Children.Add(Ui.Yazi(ad, false, 12, false, false));
-            panel.Children.Add(bik);
+            oge.Children.Add(daire);
+            oge.Children.Add(Ui.Yazi(ad, false, 12, false, false));
+            panel.Children.Add(oge);
         }
     }
 }

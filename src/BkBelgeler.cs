@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 
+using CY.Arayuz;
 using CY.Belge;
 using CY.Veri;
 
@@ -40,7 +41,7 @@ public static class BkBelgeler
         // If no date could be read, the responsible manager valid today is used instead. `mm` can
         // still be null, and the signature and table rows below handle that.
         var mm = BiocideVisitHelper.GecerliMm(app, tarih.Length > 0 ? tarih : TextFormat.Bugun());
-        var ureunler = app.Db.Satirlar(
+        var urunler = app.Db.Satirlar(
             "SELECT k.*, u.`ticari_ad`, u.`urun_tipi`, u.`formulasyon` FROM `ziyaret_uygulama` k LEFT JOIN `urun` u ON u.`id` = k.`urun_id` WHERE k.`ziyaret_id` = ? ORDER BY k.`id`", z.Id);
 
         // The watermark is set only for the pending state, so approved or rejected forms print
@@ -83,7 +84,7 @@ public static class BkBelgeler
         // antidote is printed once.
         var antidotlar = new OrderedDictionary<string, string>();
         var satirlar = new List<IReadOnlyList<string>>();
-        foreach (var k in ureunler)
+        foreach (var k in urunler)
         {
             var ozet = new List<string>();
             // Area, volume and station count are listed only when positive, and an empty summary
@@ -213,13 +214,13 @@ public static class BkBelgeler
             K(k.Metin("not")),
         }), new[] { 4, 5 });
 
-        var ureunler = app.Db.Satirlar(
+        var urunler = app.Db.Satirlar(
             "SELECT k.*, u.`ticari_ad` FROM `ziyaret_uygulama` k LEFT JOIN `urun` u ON u.`id` = k.`urun_id` WHERE k.`ziyaret_id` = ? ORDER BY k.`id`", z.Id);
-        if (ureunler.Count > 0)
+        if (urunler.Count > 0)
         {
             b.Bolum("Uygulanan ürünler");
             b.Tablo(new[] { "Ürün", "Hedef zararlı", "Yöntem", "Yer", "Preparat (ml/g)" },
-                ureunler.Select(k => new[]
+                urunler.Select(k => new[]
                 {
                     K(k.Metin("ticari_ad")),
                     Cevir.Bos(k["zararli_id"]) ? "—" : K(app.GorunumAdi("zararli", k.Tam("zararli_id"))),
@@ -309,7 +310,7 @@ public static class BkBelgeler
 
         // The responsible manager is the one valid today, which is the end of the period. It is
         // not whoever was in charge at the time of each visit.
-        var bugun = BiocideVisitHelper.GecerliMm(app, bit);
+        var mm = BiocideVisitHelper.GecerliMm(app, bit);
         b.Bolum("1. Firma yetki belgeleri");
         var izinBit = BiocideVisitHelper.Tarih(app.SektorAyar("izin_belge_bitis", ""));
         var sigorta = BiocideVisitHelper.Tarih(app.SektorAyar("sigorta_bitis", ""));
@@ -319,8 +320,8 @@ public static class BkBelgeler
             ("Biyosidal ürün uygulama izin belgesi", K(Bos(BiocideVisitHelper.Metin(app.SektorAyar("izin_belge_no", "")))) +
                 (izinBit.Length > 0 ? " · geçerlilik " + TextFormat.TarihBicim(izinBit) : string.Empty)),
             ("Mesleki sorumluluk sigortası", sigorta.Length > 0 ? "Bitiş " + TextFormat.TarihBicim(sigorta) : "—"),
-            ("Mesul müdür", bugun == null ? "Tanımlı değil" : K(bugun.Metin("ad_soyad") + " · " + app.Goster("personel", "meslek", bugun["meslek"]) +
-                " · Belge " + bugun.Metin("mesul_mudur_belge_no") + (Cevir.Bos(bugun["mesul_mudur_belge_gecerlilik"]) ? string.Empty : " (" + TextFormat.TarihBicim(bugun["mesul_mudur_belge_gecerlilik"]) + ")"))),
+            ("Mesul müdür", mm == null ? "Tanımlı değil" : K(mm.Metin("ad_soyad") + " · " + app.Goster("personel", "meslek", mm["meslek"]) +
+                " · Belge " + mm.Metin("mesul_mudur_belge_no") + (Cevir.Bos(mm["mesul_mudur_belge_gecerlilik"]) ? string.Empty : " (" + TextFormat.TarihBicim(mm["mesul_mudur_belge_gecerlilik"]) + ")"))),
         });
         b.Paragraf("**Bu tesiste uygulama yapan personel**");
         var personel = app.Db.Satirlar(
@@ -369,10 +370,10 @@ public static class BkBelgeler
         b.Paragraf(K(BiocideVisitHelper.KrokiLejanti(isi)), vurgulu: true);
 
         // Only stations marked active are listed, in station-number order.
-        var iceren = app.Db.Satirlar("SELECT * FROM `istasyon` WHERE `tesis_id` = ? AND `durum` = 'aktif' ORDER BY `no`", tid);
-        b.Bolum($"4. İstasyon listesi ({iceren.Count})");
+        var istasyonlar = app.Db.Satirlar("SELECT * FROM `istasyon` WHERE `tesis_id` = ? AND `durum` = 'aktif' ORDER BY `no`", tid);
+        b.Bolum($"4. İstasyon listesi ({istasyonlar.Count})");
         Tablo(b, new[] { "No", "Tip", "Bölüm", "Yem", "Kurulum", "Son kontrol", "" },
-            iceren.Select(i => new[]
+            istasyonlar.Select(i => new[]
             {
                 $"**{K(i.Metin("no"))}**", K(BiocideVisitHelper.StationTypeName(i["tip"])), K(i.Metin("bolum")), K(app.Goster("istasyon", "yem_tipi", i["yem_tipi"])),
                 TextFormat.TarihBicim(i["kurulum_tarihi"]), K((Cevir.Bos(i["son_durum"]) ? "—" : BiocideVisitHelper.SonucAdi(i["son_durum"])) + (Cevir.Bos(i["son_kontrol"]) ? string.Empty : " · " + TextFormat.TarihBicim(i["son_kontrol"]))),
@@ -422,10 +423,10 @@ public static class BkBelgeler
         b.Paragraf("Son üç ziyaret eğilimi: **" + (trend == null ? "Yeterli veri yok" : BiocideVisitHelper.TrendAdi(trend)) + "**.");
 
         b.Bolum("7. Kullanılan biyosidal ürünler");
-        var ureunler = app.Db.Satirlar(
+        var urunler = app.Db.Satirlar(
             "SELECT u.*, COALESCE(SUM(k.`preparat_miktar`), 0) AS prep, COUNT(*) AS n FROM `ziyaret_uygulama` k JOIN `ziyaret` z ON z.`id` = k.`ziyaret_id` JOIN `urun` u ON u.`id` = k.`urun_id` WHERE z.`tesis_id` = ? AND z.`durum` = 'tamamlandi' AND z.`planlanan_tarih` >= ? AND u.`tur` = 'biyosidal' GROUP BY u.`id` ORDER BY u.`ticari_ad`", tid, bas);
         Tablo(b, new[] { "Ürün", "Ruhsat no / geçerlilik", "Aktif madde", "PT", "Gıda alanına uygun", "SDS", "Kullanım" },
-            ureunler.Select(u => new[]
+            urunler.Select(u => new[]
             {
                 K(u.Metin("ticari_ad")), K((u.Metin("ruhsat_no") + (Cevir.Bos(u["ruhsat_bitis"]) ? string.Empty : " · " + TextFormat.TarihBicim(u["ruhsat_bitis"]))).Trim()),
                 K((u.Metin("aktif_madde") + " " + u.Metin("aktif_madde_orani")).Trim()), K(u.Metin("urun_tipi")),
@@ -450,14 +451,14 @@ public static class BkBelgeler
             }), "Dönemde bulgu yok.");
 
         b.Not($"Bu dosya {TextFormat.TarihBicim(bit)} tarihinde {K(BiocideVisitHelper.Metin(app.Ayar("firma_adi")))} kayıtlarından üretilmiştir. Ziyaret ve form kayıtları tamamlandıktan sonra kilitlenir; değişiklikler işlem kaydında tutulur.");
-        b.Imzalar(new[] { new Imza("Mesul müdür", bugun?.Metin("ad_soyad")), new Imza("Tesis yetkilisi", t.Metin("yetkili_ad")) });
+        b.Imzalar(new[] { new Imza("Mesul müdür", mm?.Metin("ad_soyad")), new Imza("Tesis yetkilisi", t.Metin("yetkili_ad")) });
     }
 
     static void Tablo(BelgeIcerigi b, IReadOnlyList<string> basliklar, IEnumerable<string[]> satirlar, string bos)
     {
         // The rows are materialised once so the empty check and the table use the same
         // enumeration. A lazy query is therefore not run twice.
-        var liste = satirlar.Select(s => (IReadOnlyList<string>)s).ToList();
+        var liste = satirlar.ToList();
         // An empty row set prints the given message in place of a table with no body.
         if (liste.Count == 0) b.Paragraf(bos, vurgulu: true);
         else b.Tablo(basliklar, liste);
@@ -469,7 +470,7 @@ public static class BkBelgeler
         var rev = KrokiSayfasi.RevizyonMetni(app, t);
         // The heat-map suffix is added to the title only for the "isi" mode. Any other mode is
         // titled as a plain sketch.
-        var b = CY.Arayuz.BelgeServisi.Yazici(app, "Tesis krokisi" + (mod == "isi" ? " — ısı haritası" : string.Empty),
+        var b = BelgeServisi.Yazici(app, "Tesis krokisi" + (mod == "isi" ? " — ısı haritası" : string.Empty),
             t.Metin("ad") + " · " + rev, null, Saat.Bugun, true);
         var kroki = BiocideVisitHelper.KrokiHesapla(app, t, mod, bas, bit);
         b.Kutu(t.Metin("ad") + " — " + app.GorunumAdi("musteri", t.Tam("musteri_id")),
@@ -478,10 +479,10 @@ public static class BkBelgeler
         b.Paragraf(K(BiocideVisitHelper.KrokiLejanti(kroki)), vurgulu: true);
         // Stations without coordinates cannot be drawn, so they are named here for the reader.
         if (kroki.Konumsuz.Count > 0) b.Paragraf("Krokide konumu girilmemiş istasyonlar: " + K(string.Join(", ", kroki.Konumsuz)), vurgulu: true);
-        var iceren = app.Db.Satirlar("SELECT * FROM `istasyon` WHERE `tesis_id` = ? AND `durum` = 'aktif' ORDER BY `no`", t.Id);
-        b.Bolum($"İstasyon listesi ({iceren.Count})");
+        var istasyonlar = app.Db.Satirlar("SELECT * FROM `istasyon` WHERE `tesis_id` = ? AND `durum` = 'aktif' ORDER BY `no`", t.Id);
+        b.Bolum($"İstasyon listesi ({istasyonlar.Count})");
         Tablo(b, new[] { "No", "Tip", "Bölüm", "Yem", "Son durum", "Son kontrol", "" },
-            iceren.Select(i => new[]
+            istasyonlar.Select(i => new[]
             {
                 $"**{K(i.Metin("no"))}**", K(BiocideVisitHelper.StationTypeName(i["tip"])), K(i.Metin("bolum")),
                 i.Metin("yem_tipi") == "toksik" ? "Toksik" : i.Metin("yem_tipi") == "monitor" ? "Monitör" : "—",
@@ -490,22 +491,22 @@ public static class BkBelgeler
             }), "İstasyon yok.");
         // The file name is built from a sanitised facility name, so names containing path
         // characters still give a valid file name.
-        CY.Arayuz.DisaAktar.Pdf(app, b, "kroki-" + BelgeBicim.GuvenliDosyaAdi(t.Metin("ad")));
+        DisaAktar.Pdf(app, b, "kroki-" + BelgeBicim.GuvenliDosyaAdi(t.Metin("ad")));
     }
 
     // ---- Numaralı istasyon etiketleri ----
     public static void EtiketPdf(Uygulama app, Kayit t)
     {
-        var b = CY.Arayuz.BelgeServisi.Yazici(app, "İstasyon etiketleri", t.Metin("ad"), null, Saat.Bugun, false);
+        var b = BelgeServisi.Yazici(app, "İstasyon etiketleri", t.Metin("ad"), null, Saat.Bugun, false);
         var firma = (BiocideVisitHelper.Metin(app.Ayar("firma_adi")) + " " + TextFormat.TelefonBicim(BiocideVisitHelper.Metin(app.Ayar("firma_telefon")))).Trim();
         b.Not("Etiketteki kod saha ekranında \"İstasyon etiket kodu\" alanına yazılınca istasyonun kontrol kartı açılır.");
-        var iceren = app.Db.Satirlar("SELECT * FROM `istasyon` WHERE `tesis_id` = ? AND `durum` = 'aktif' ORDER BY `no`", t.Id);
-        if (iceren.Count == 0) b.Paragraf("İstasyon yok.");
+        var istasyonlar = app.Db.Satirlar("SELECT * FROM `istasyon` WHERE `tesis_id` = ? AND `durum` = 'aktif' ORDER BY `no`", t.Id);
+        if (istasyonlar.Count == 0) b.Paragraf("İstasyon yok.");
         else
         {
             // Each cell carries the station code used by the field screen lookup. Toxic-bait
             // stations get the poison warning, and all others get the monitoring-point warning.
-            var hucreler = iceren.Select(i => $"**{K(i.Metin("no"))}**\n{K(BiocideVisitHelper.StationTypeName(i["tip"]))}\n{K(t.Metin("ad"))}\nKod: **{K(i.Metin("qr_kod"))}**\n" +
+            var hucreler = istasyonlar.Select(i => $"**{K(i.Metin("no"))}**\n{K(BiocideVisitHelper.StationTypeName(i["tip"]))}\n{K(t.Metin("ad"))}\nKod: **{K(i.Metin("qr_kod"))}**\n" +
                 (i.Metin("yem_tipi") == "toksik" ? "**DİKKAT ZEHİRLİ YEM — DOKUNMAYINIZ**" : "**İZLEME NOKTASI — DOKUNMAYINIZ**") + $"\n{K(firma)} · Zehir Danışma {K(Uzem(app))}").ToList();
             var satirlar = new List<IReadOnlyList<string>>();
             // Labels go four per row, with the last row padded with empty cells. For example, 10
@@ -515,6 +516,6 @@ public static class BkBelgeler
             // Four equal column weights keep the labels the same width.
             b.Tablo(new[] { "Etiket", "Etiket", "Etiket", "Etiket" }, satirlar, null, null, new float[] { 1, 1, 1, 1 }, 110);
         }
-        CY.Arayuz.DisaAktar.Pdf(app, b, "istasyon-etiketleri-" + BelgeBicim.GuvenliDosyaAdi(t.Metin("ad")));
+        DisaAktar.Pdf(app, b, "istasyon-etiketleri-" + BelgeBicim.GuvenliDosyaAdi(t.Metin("ad")));
     }
 }

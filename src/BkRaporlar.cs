@@ -255,7 +255,7 @@ public static class BkRaporlar
                 + "k.`miktar`, u.`ticari_ad`, u.`birim` FROM `stok_fis_kalem` k JOIN `stok_fis` f ON f.`id` = k.`stok_fis_id` "
                 + "JOIN `urun` u ON u.`id` = k.`urun_id` WHERE k.`lot_no` = ? ORDER BY f.`tarih`, f.`id`", secili);
             var sat = new List<object[]>();
-            var tesisToplam = new OrderedDictionary<string, decimal>();
+            var musteriToplam = new OrderedDictionary<string, decimal>();
             foreach (var h in hareketler)
             {
                 object yer = "";
@@ -272,10 +272,10 @@ public static class BkRaporlar
                             BiocideVisitHelper.Metin(z["form_no"]).Length > 0 ? z.Metin("form_no") : z.Metin("ziyaret_no"));
                         // Totals are keyed by customer title only. Several sites of one customer
                         // are merged, and so are different customers that share the same title.
-                        string tesis = z.Metin("unvan");
+                        string unvan = z.Metin("unvan");
                         // The movement quantity is added as stored, whatever the slip type. Only
                         // movements linked to a visit that still exists are counted.
-                        tesisToplam[tesis] = (tesisToplam.TryGetValue(tesis, out var cur) ? cur : 0) + h.Ondalik("miktar");
+                        musteriToplam[unvan] = (musteriToplam.TryGetValue(unvan, out var cur) ? cur : 0) + h.Ondalik("miktar");
                     }
                 }
                 sat.Add([TextFormat.TarihBicim(h["tarih"]), h.Metin("fis_no"), Ui.SecimRozeti(app, "stok_fis", "tur", h["tur"]),
@@ -290,7 +290,7 @@ public static class BkRaporlar
                 onSatir: i => Gezgin.Ac("stok_fis", hareketler[i].Id), bos: "Bu lot için hareket yok."), 1000),
                 $"Lot {secili} hareketleri"));
             kok.Children.Add(Ui.Kart(Ui.Tablo(["Müşteri", "Kullanılan:sag"],
-                tesisToplam.Select(kv => new object[] { kv.Key, BiocideVisitHelper.FormatNumber(kv.Value, 4) }),
+                musteriToplam.Select(kv => new object[] { kv.Key, BiocideVisitHelper.FormatNumber(kv.Value, 4) }),
                 bos: "Bu lot henüz müşteride kullanılmadı."), "Geri çağırma: lotun kullanıldığı müşteriler"));
         }
         // SKT'si 60 gün içinde dolan ya da geçmiş stok (depolar arası).
@@ -368,7 +368,7 @@ public static class BkRaporlar
                 n.ToString(Inv), TextFormat.ParaBicim(tah), TextFormat.ParaBicim(z["sarf"]), TextFormat.ParaBicim(z["isc"]),
                 kar < 0 ? Ui.Rozet(TextFormat.ParaBicim(kar), "kirmizi", true) : Ui.Kalin(TextFormat.ParaBicim(kar)),
                 n > 0 ? TextFormat.ParaBicim(BiocideVisitHelper.RoundHalfAway(kar / n, 2)) : "—",
-                sap is { } d ? (object)(d > 15 ? Ui.Rozet("+%" + d, "sari", true) : (d > 0 ? "+" : "") + "%" + d) : "—"]);
+                sap is { } d ? (d > 15 ? Ui.Rozet("+%" + d, "sari", true) : (d > 0 ? "+" : "") + "%" + d) : "—"]);
         }
         kok.Children.Add(Ui.Izgara(
         [

@@ -1,6 +1,6 @@
+using System.Globalization;
 using System.Linq;
 using CY.Arayuz;
-using CY.Belge;
 using CY.Veri;
 
 namespace BiyoKroki;
@@ -8,7 +8,7 @@ namespace BiyoKroki;
 /// <summary>Biyosidal programı otomatik testleri.</summary>
 public static class BkTestler
 {
-    private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
     /// <summary>
     /// This returns the lowest matching id. Callers check the result against &gt; 0 or != 0, so 0
@@ -30,10 +30,10 @@ public static class BkTestler
             ["gida_alani"] = gida ? 1 : 0, ["aktif"] = 1 }, null, null, KaydetSecenek.SessizSecenek);
     }
 
-    private static bool HataMi(System.Action f, string parca)
+    private static bool HataMi(Action f, string parca)
     {
         try { f(); return false; }
-        catch (Hata e) { return TextFormat.TrKucuk(e.Message).Contains(TextFormat.TrKucuk(parca), System.StringComparison.Ordinal); }
+        catch (Hata e) { return TextFormat.TrKucuk(e.Message).Contains(TextFormat.TrKucuk(parca), StringComparison.Ordinal); }
     }
 
     /// <summary>
@@ -70,17 +70,17 @@ public static class BkTestler
             var zararli = Bul(app, "zararli", "ad", "Tahtakurusu");
             var zid = app.Kaydet("ziyaret", new Kayit { ["tesis_id"] = tesis, ["planlanan_tarih"] = TextFormat.Bugun(), ["durum"] = "planlandi" },
                 null, new[] { Kalem(urun, zararli, "pulverizasyon", 200, 50) });
-            var tk = app.Db.Satir("SELECT * FROM `ziyaret_uygulama` WHERE `ziyaret_id` = ?", zid);
+            var kalem = app.Db.Satir("SELECT * FROM `ziyaret_uygulama` WHERE `ziyaret_id` = ?", zid);
             // A rate of 50 ml per 100 m² over 200 m² gives 100 ml of product. Water at the
             // library's 5 L per 100 m² gives 10 L. The stock deduction is 100 ml expressed as 0.1
             // L.
-            app.Dogrula(tk != null && System.Math.Abs(tk.Ondalik("preparat_miktar") - 100m) < 0.001m,
-                "Preparat 200 m² × 50 ml/100 m² = 100 ml olmalı, bulunan: " + (tk?.Metin("preparat_miktar") ?? "-"));
-            app.Dogrula(System.Math.Abs(tk.Ondalik("su_l") - 10m) < 0.001m, "Su 200 m² × 5 L/100 m² = 10 L olmalı, bulunan: " + tk.Metin("su_l"));
-            app.Dogrula(System.Math.Abs(tk.Ondalik("miktar_birim") - 0.1m) < 0.00001m, "Stoktan düşecek miktar 0,1 L olmalı, bulunan: " + tk.Metin("miktar_birim"));
+            app.Dogrula(kalem != null && Math.Abs(kalem.Ondalik("preparat_miktar") - 100m) < 0.001m,
+                "Preparat 200 m² × 50 ml/100 m² = 100 ml olmalı, bulunan: " + (kalem?.Metin("preparat_miktar") ?? "-"));
+            app.Dogrula(Math.Abs(kalem.Ondalik("su_l") - 10m) < 0.001m, "Su 200 m² × 5 L/100 m² = 10 L olmalı, bulunan: " + kalem.Metin("su_l"));
+            app.Dogrula(Math.Abs(kalem.Ondalik("miktar_birim") - 0.1m) < 0.00001m, "Stoktan düşecek miktar 0,1 L olmalı, bulunan: " + kalem.Metin("miktar_birim"));
             // A 10% active ingredient applied to 100 of product gives 10 g.
-            app.Dogrula(System.Math.Abs(tk.Ondalik("aktif_madde_g") - 10m) < 0.001m, "Aktif madde %10 × 100 = 10 g olmalı, bulunan: " + tk.Metin("aktif_madde_g"));
-            app.Dogrula(tk.Metin("ruhsat_no") == "2020/0688" && tk.Tam("havalandirma_saat") == 6,
+            app.Dogrula(Math.Abs(kalem.Ondalik("aktif_madde_g") - 10m) < 0.001m, "Aktif madde %10 × 100 = 10 g olmalı, bulunan: " + kalem.Metin("aktif_madde_g"));
+            app.Dogrula(kalem.Metin("ruhsat_no") == "2020/0688" && kalem.Tam("havalandirma_saat") == 6,
                 "Ruhsat no ve giriş yasağı süresi kütüphaneden gelmeli.");
         });
 
@@ -99,7 +99,7 @@ public static class BkTestler
                 null, new[] { Kalem(urun, zararli, "pulverizasyon", 100, 30, null, "Mutfak kapalıyken boş alanda uygulama") });
             var z = app.Bul("ziyaret", zid);
             app.Dogrula(z.Metin("mm_onay_durum") == "bekliyor", "Gerekçeyle geçilen ziyaret mesul müdür onayına düşmeli, bulunan: " + z.Metin("mm_onay_durum"));
-            app.Dogrula(z.Metin("uyarilar").Contains("Mesul müdür gerekçesiyle", System.StringComparison.Ordinal), "Uyarılarda gerekçeyle geçiş yazmalı.");
+            app.Dogrula(z.Metin("uyarilar").Contains("Mesul müdür gerekçesiyle", StringComparison.Ordinal), "Uyarılarda gerekçeyle geçiş yazmalı.");
         });
 
         d.Test("Tamamlanan ziyaret form numarası alır, kilitlenir ve araç stoğundan FEFO ile düşer", app =>
@@ -120,7 +120,7 @@ public static class BkTestler
             app.Kaydet("ziyaret", new Kayit { ["durum"] = "tamamlandi", ["alinan_onlemler"] = "kkd_kullanildi" }, zid);
 
             var z = app.Bul("ziyaret", zid);
-            app.Dogrula(z.Metin("form_no").StartsWith("UIF-", System.StringComparison.Ordinal) && z.Tam("kilitli") == 1
+            app.Dogrula(z.Metin("form_no").StartsWith("UIF-", StringComparison.Ordinal) && z.Tam("kilitli") == 1
                 && z.Metin("mm_onay_durum") == "bekliyor", "Form no, kilit ve mesul müdür onayı bekleniyordu.");
             var sarf = app.Db.Satirlar("SELECT k.* FROM `stok_fis_kalem` k JOIN `stok_fis` f ON f.`id` = k.`stok_fis_id` WHERE f.`ziyaret_id` = ? AND f.`tur` = 'sarf'", zid);
             // Only one consumption line may be written, and it must come from lotlar[0]. This
@@ -130,7 +130,7 @@ public static class BkTestler
             var toplamSonra = BiocideVisitHelper.StokBakiye(app, depo, urun).Sum(l => l.Miktar);
             // The gel dose is 0.2 g per point over 25 points, which is 5 g. Stock is held in kg,
             // so the combined balance across lots must drop by exactly 0.005.
-            app.Dogrula(System.Math.Abs(toplamOnce - toplamSonra - 0.005m) < 0.00001m,
+            app.Dogrula(Math.Abs(toplamOnce - toplamSonra - 0.005m) < 0.00001m,
                 "25 nokta × 0,2 g = 5 g (0,005 kg) düşmeli, düşen: " + (toplamOnce - toplamSonra).ToString(Inv));
             app.Dogrula(z.Metin("garanti_bitis") == TextFormat.TarihEkle(TextFormat.Bugun(), 90, "day"), "Sözleşmesiz işte hamamböceği garantisi 90 gün olmalı.");
             var degismedi = HataMi(() => app.Kaydet("ziyaret", new Kayit { ["teknisyen_id"] = Bul(app, "personel", "ad_soyad", "Can Aydın") }, zid), "kilitli");
@@ -173,7 +173,7 @@ public static class BkTestler
             // clamps.
             var hedef = Saat.Bugun.AddDays(1 - Saat.Bugun.Day).AddMonths(-2);
             var donem = hedef.ToString("yyyy-MM", Inv);
-            var gun = System.DateTime.DaysInMonth(hedef.Year, hedef.Month);
+            var gun = DateTime.DaysInMonth(hedef.Year, hedef.Month);
             var sid = app.Kaydet("sozlesme", new Kayit { ["musteri_id"] = musteri, ["tesis_id"] = tesis, ["durum"] = "aktif", ["fiyat_tipi"] = "aylik_sabit",
                 ["baslangic"] = donem + "-16", ["kdv_orani"] = 20 }, null, new[] { new Kayit { ["hizmet"] = "kemirgen_izleme", ["periyot_gun"] = 30, ["aylik_tutar"] = 3000 } });
             var satirlar = BiocideVisitHelper.TahakkukSatirlari(app, donem);
@@ -182,13 +182,13 @@ public static class BkTestler
             // For a 30-day month that is 3000 × 15 / 30 = 1500.00, and for a 31-day month 3000 ×
             // 16 / 31 = 1548.39.
             var beklenen = BiocideVisitHelper.RoundHalfAway(3000m * (gun - 15) / gun, 2);   // 16 işaretinden ay sonuna kıst tahakkuk
-            app.Dogrula(s != null && System.Math.Abs(s.Tutar - beklenen) < 0.01m,
+            app.Dogrula(s != null && Math.Abs(s.Tutar - beklenen) < 0.01m,
                 "Kıst tahakkuk " + beklenen.ToString(Inv) + " olmalı, bulunan: " + (s?.Tutar.ToString(Inv) ?? "-"));
             app.Dogrula(BiocideVisitHelper.TahakkukOlustur(app, satirlar, new[] { "s" + sid }, null) == 1, "Tahakkuk cariye yazılmalı.");
             // The balance is expected to include 20% VAT on the prorated amount, matching
             // kdv_orani = 20, rounded half away from zero to two decimals. The looser 0.02
             // tolerance absorbs rounding done separately per line.
-            app.Dogrula(System.Math.Abs(BiocideVisitHelper.MusteriBakiye(app, musteri) - BiocideVisitHelper.RoundHalfAway(beklenen * 1.2m, 2)) < 0.02m,
+            app.Dogrula(Math.Abs(BiocideVisitHelper.MusteriBakiye(app, musteri) - BiocideVisitHelper.RoundHalfAway(beklenen * 1.2m, 2)) < 0.02m,
                 "Müşteri bakiyesi KDV dahil tahakkuk kadar olmalı.");
             // A second manual accrual for the same contract and period must be rejected, no matter
             // what amount is given.
@@ -268,7 +268,7 @@ public static class BkTestler
             var bit = TextFormat.TarihEkle(basla, 27, "day");
             var oneri = BiocideVisitHelper.PlanOnerileri(app, basla, bit, sid);
             app.Dogrula(oneri.Count >= 3, "Dört haftada en az üç ziyaret önerilmeli, bulunan: " + oneri.Count);
-            app.Dogrula(oneri.All(o => System.DateTime.ParseExact(o.Tarih, "yyyy-MM-dd", Inv).DayOfWeek is not (System.DayOfWeek.Saturday or System.DayOfWeek.Sunday)),
+            app.Dogrula(oneri.All(o => DateTime.ParseExact(o.Tarih, "yyyy-MM-dd", Inv).DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday)),
                 "Öneriler hafta sonuna düşmemeli.");
             app.Dogrula(BiocideVisitHelper.PlanOlustur(app, oneri) == oneri.Count, "Önerilerin tamamı ziyarete dönüşmeli.");
             // Running it again over an already planned range must propose nothing, which guards
@@ -278,14 +278,14 @@ public static class BkTestler
 
         d.Test("Garanti süresindeki şikâyet çağrısı ücretsiz garanti ziyareti olur", app =>
         {
-            // The variable holds a site id, not a visit id. The new complaint visit is opened on
+            // The new complaint visit is opened on
             // the site of a visit whose warranty is still running.
-            var zid = app.Db.DegerTam("SELECT `tesis_id` FROM `ziyaret` WHERE `durum` = 'tamamlandi' AND `garanti_bitis` >= ? ORDER BY `id` DESC LIMIT 1", TextFormat.Bugun());
-            app.Dogrula(zid != 0, "Garantisi süren tamamlanmış bir ziyaret bulunmalı.");
-            var yeni = app.Kaydet("ziyaret", new Kayit { ["tesis_id"] = zid, ["kaynak"] = "sikayet", ["planlanan_tarih"] = TextFormat.Bugun(), ["durum"] = "planlandi",
+            var tesis = app.Db.DegerTam("SELECT `tesis_id` FROM `ziyaret` WHERE `durum` = 'tamamlandi' AND `garanti_bitis` >= ? ORDER BY `id` DESC LIMIT 1", TextFormat.Bugun());
+            app.Dogrula(tesis != 0, "Garantisi süren tamamlanmış bir ziyaret bulunmalı.");
+            var yeni = app.Kaydet("ziyaret", new Kayit { ["tesis_id"] = tesis, ["kaynak"] = "sikayet", ["planlanan_tarih"] = TextFormat.Bugun(), ["durum"] = "planlandi",
                 ["ucretli"] = 1, ["ucret"] = 800 });
             var z = app.Bul("ziyaret", yeni);
-            app.Dogrula(z.Metin("kaynak") == "garanti" && z.Tam("ucretli") == 0 && z.Metin("notlar").Contains("garantisi", System.StringComparison.Ordinal),
+            app.Dogrula(z.Metin("kaynak") == "garanti" && z.Tam("ucretli") == 0 && z.Metin("notlar").Contains("garantisi", StringComparison.Ordinal),
                 "Şikâyet garanti ziyaretine dönüşüp ücretsiz olmalı.");
         });
 
