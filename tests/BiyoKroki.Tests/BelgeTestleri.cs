@@ -1,5 +1,4 @@
 using System.Globalization;
-using BiyoKroki;
 using CY.Arayuz;
 using CY.Belge;
 using CY.Veri;

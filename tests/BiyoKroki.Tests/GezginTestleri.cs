@@ -15,8 +15,7 @@ public class GezginTestleri(DemoOrtami ortam)
         var senaryolar = new BiyoKrokiSektoru().EkranSenaryolari(app)
             .ToDictionary(s => s.Ad, s => new SayfaBaglami(Gezgin.Parametreler(s.Parametreler)));
 
-        var basladi = senaryolar["sayfa-saha-ziyaret"].Id;
-        Assert.Equal("basladi", app.Bul("ziyaret", basladi ?? 0)?.Metin("durum"));
+        Assert.Equal("basladi", app.Bul("ziyaret", senaryolar["sayfa-saha-ziyaret"].Id ?? 0)?.Metin("durum"));
         Assert.NotEmpty(app.Bul("ziyaret", senaryolar["sayfa-saha-tamamlandi"].Id ?? 0)!.Metin("form_no"));
         var isi = senaryolar["sayfa-kroki-isi"];
         Assert.Equal(("isi", true), (isi.Al("mod"), Cevir.Tam(isi.Al("tesis")) > 0));

@@ -1,4 +1,3 @@
-using BiyoKroki;
 using CY.Veri;
 using Xunit;
 

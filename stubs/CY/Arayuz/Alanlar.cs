@@ -3,6 +3,8 @@
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Media;
 using System.Windows.Shapes;
 
 namespace CY.Arayuz;
@@ -51,9 +53,9 @@ public sealed class SecimAlani : AlanTemeli
         nokta.SetValue(HeightProperty, 9d);
         nokta.SetValue(MarginProperty, new Thickness(0, 0, 6, 0));
         nokta.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
-        nokta.SetValue(Shape.FillProperty, new System.Windows.Media.SolidColorBrush(RenkAraclari.Coz(renk)));
+        nokta.SetValue(Shape.FillProperty, new SolidColorBrush(RenkAraclari.Coz(renk)));
         var yazi = new FrameworkElementFactory(typeof(TextBlock));
-        yazi.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding());
+        yazi.SetBinding(TextBlock.TextProperty, new Binding());
         var satir = new FrameworkElementFactory(typeof(StackPanel));
         satir.SetValue(OrientationProperty, Orientation.Horizontal);
         satir.AppendChild(nokta);

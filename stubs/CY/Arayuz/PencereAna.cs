@@ -263,14 +263,14 @@ sealed class PencereAna : Window, IPencere
         foreach (var a in v.Alanlar.Values)
         {
             var deger = k[a.Ad];
-            UIElement d = a.Tur == "ref" && a.Tablo is { } hedef && _app.Varliklar.ContainsKey(hedef) && !Cevir.Bos(deger)
+            var d = a.Tur == "ref" && a.Tablo is { } hedef && _app.Varliklar.ContainsKey(hedef) && !Cevir.Bos(deger)
                 ? Baglanti(Goster(_app, tablo, a, deger), () => Ac(hedef, Cevir.Tam(deger)))
                 : a.Tur == "dosya" && !Cevir.NullVeyaBos(deger)
                     ? Baglanti(Cevir.Metin(deger), () => Ileti.Baglanti(_app.DosyaYolu(Cevir.Metin(deger))))
                     : Yazi(Goster(_app, tablo, a, deger) is { Length: > 0 } s ? s : "—");
             var etiket = Ui.Ipucu(a.Etiket);
             etiket.Margin = new Thickness(0, 3, 12, 3);
-            ((FrameworkElement)d).Margin = new Thickness(0, 3, 0, 3);
+            d.Margin = new Thickness(0, 3, 0, 3);
             Satir(alanlar, etiket, d);
         }
         kok.Children.Add(Kart(alanlar));

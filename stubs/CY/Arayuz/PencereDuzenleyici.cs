@@ -77,15 +77,15 @@ sealed class PencereDuzenleyici : Window
         if (v.Kalem is { } kalemTablo)
         {
             _kalemler = [];
-            var kv = app.Varlik(kalemTablo);
-            var kolonlar = kv.Alanlar.Values.Where(a => a.Ad != tablo + "_id" && a.Ad != kv.Numara).ToList();
+            var kalemVarlik = app.Varlik(kalemTablo);
+            var kolonlar = kalemVarlik.Alanlar.Values.Where(a => a.Ad != tablo + "_id" && a.Ad != kalemVarlik.Numara).ToList();
             var basliklar = new StackPanel { Orientation = Orientation.Horizontal };
             foreach (var a in kolonlar) basliklar.Children.Add(new TextBlock { Text = a.Etiket, Width = 156, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
             var kalemAlani = new StackPanel();
             kalemAlani.Children.Add(basliklar);
             kalemAlani.Children.Add(_kalemPaneli);
-            foreach (var k in id is { } i2 ? app.Kalemler(tablo, i2) : new List<Kayit>()) KalemEkle(kalemTablo, kolonlar, k);
-            var baslik = Yazi(kv.Baslik, 15, true);
+            foreach (var k in id is { } kayitId ? app.Kalemler(tablo, kayitId) : new List<Kayit>()) KalemEkle(kalemTablo, kolonlar, k);
+            var baslik = Yazi(kalemVarlik.Baslik, 15, true);
             baslik.Margin = new Thickness(0, 16, 0, 6);
             kok.Children.Add(baslik);
             kok.Children.Add(new ScrollViewer { Content = kalemAlani, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled });

@@ -66,7 +66,7 @@ static class PencereOrtak
         ust.Children.Add(aksiyonlar);
         var basliklar = new StackPanel();
         if (s.Baslik is { Length: > 0 } b) basliklar.Children.Add(new TextBlock { Text = b, FontSize = 20, FontWeight = FontWeights.SemiBold });
-        if (s.AltBaslik is { Length: > 0 } a2) basliklar.Children.Add(Yazi(a2));
+        if (s.AltBaslik is { Length: > 0 } altBaslik) basliklar.Children.Add(Yazi(altBaslik));
         ust.Children.Add(basliklar);
         var panel = new StackPanel();
         panel.Children.Add(ust);

@@ -3,6 +3,7 @@
 using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
+using CY.Veri;
 
 namespace CY.Arayuz;
 
@@ -43,7 +44,7 @@ public static class RenkAraclari
         ["mavi"] = "#2563eb", ["mor"] = "#7c3aed", ["gri"] = "#6b7280",
     };
 
-    /// <summary>Bilinmeyen ad gri olur.</summary>
+    /// <summary>Bilinmeyen ad olduğu gibi WPF renk adı ya da #rrggbb olarak çözülür.</summary>
     public static Color Coz(string renk) => (Color)ColorConverter.ConvertFromString(Adlar.GetValueOrDefault(renk, renk));
 }
 
@@ -52,5 +53,5 @@ public static class Alan
 {
     /// <summary>"31.12.2026" ya da "2026-12-31" gibi bir tarihi "yyyy-MM-dd" yapar; tarih değilse null.</summary>
     public static string? TarihCoz(string? metin)
-        => CY.Veri.Cevir.Tarih(metin)?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        => Cevir.Tarih(metin)?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 }

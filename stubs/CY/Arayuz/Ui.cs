@@ -5,6 +5,7 @@
 // ikincil, hayalet, basari, tehlike.
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using CY.Veri;
@@ -58,7 +59,7 @@ public static class Ui
         foreach (var p in parcalar)
         {
             var (metin, kalin) = p is ValueTuple<string, bool> v ? v : (Convert.ToString(p) ?? "", false);
-            t.Inlines.Add(new System.Windows.Documents.Run(metin) { FontWeight = kalin ? FontWeights.SemiBold : FontWeights.Normal });
+            t.Inlines.Add(new Run(metin) { FontWeight = kalin ? FontWeights.SemiBold : FontWeights.Normal });
         }
         return t;
     }
@@ -181,7 +182,7 @@ public static class Ui
                 ust.Children.Add(aksiyon);
             }
             ust.Children.Add(Dikey(2, baslik is null ? null : Yazi(baslik, false, 15, true, true),
-                aciklama is null ? null : Yazi(aciklama, true, 12, false, true)));
+                aciklama is null ? null : Ipucu(aciklama)));
             govde.Children.Add(ust);
         }
         govde.Children.Add(icerik);
@@ -405,14 +406,13 @@ public static class Ui
         int satir = -1, sutun = 12;
         foreach (var (alan, genislik) in alanlar)
         {
-            var g = genislik;
-            if (sutun + g > 12) { izgara.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); satir++; sutun = 0; }
+            if (sutun + genislik > 12) { izgara.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); satir++; sutun = 0; }
             alan.Margin = new Thickness(6, 0, 6, 10);
             Grid.SetRow(alan, satir);
             Grid.SetColumn(alan, sutun);
-            Grid.SetColumnSpan(alan, g);
+            Grid.SetColumnSpan(alan, genislik);
             izgara.Children.Add(alan);
-            sutun += g;
+            sutun += genislik;
         }
         return izgara;
     }
@@ -534,10 +534,10 @@ public sealed class IzgaraPaneli : Panel
         double y = 0;
         for (var bas = 0; bas < InternalChildren.Count; bas += s)
         {
-            var son2 = Math.Min(bas + s, InternalChildren.Count);
+            var bitis = Math.Min(bas + s, InternalChildren.Count);
             double satirBoy = 0;
-            for (var i = bas; i < son2; i++) satirBoy = Math.Max(satirBoy, InternalChildren[i].DesiredSize.Height);
-            for (var i = bas; i < son2; i++) InternalChildren[i].Arrange(new Rect((i - bas) * (en + Bosluk), y, en, satirBoy));
+            for (var i = bas; i < bitis; i++) satirBoy = Math.Max(satirBoy, InternalChildren[i].DesiredSize.Height);
+            for (var i = bas; i < bitis; i++) InternalChildren[i].Arrange(new Rect((i - bas) * (en + Bosluk), y, en, satirBoy));
             y += satirBoy + Bosluk;
         }
         return son;

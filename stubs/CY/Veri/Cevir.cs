@@ -1,4 +1,5 @@
 // Stand-in for the shared shell CY (CY.Veri): conversions of loose values (database cells, form input) to text, numbers and dates.
+using System.Collections;
 using System.Globalization;
 
 namespace CY.Veri;
@@ -72,7 +73,7 @@ public static class Cevir
         string s => s.Length == 0 || s == "0",
         bool b => !b,
         long or int or short or byte or decimal or double or float => Ondalik(x) == 0,
-        System.Collections.ICollection c => c.Count == 0,
+        ICollection c => c.Count == 0,
         _ => false,
     };
 

@@ -154,7 +154,7 @@ public sealed class Uygulama
     /// <summary>Saklı göreli dosya yolunu veri klasörü altında çözer.</summary>
     public string DosyaYolu(string goreliYol) => Path.GetFullPath(Path.Combine(Klasor, goreliYol));
 
-    /// <summary>Satırın görünen adı (tanımdaki görünüm alanı, yoksa numara alanı; kullanıcıda ad).</summary>
+    /// <summary>Satırın görünen adı (tanımdaki görünüm alanı, yoksa "#" + id; kullanıcıda ad).</summary>
     public string GorunumAdi(string tablo, long id)
     {
         var v = Varlik(tablo);

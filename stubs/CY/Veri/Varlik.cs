@@ -1,4 +1,5 @@
 // Stand-in for the shared shell CY (CY.Veri): the sector's entity definitions, read from its Varliklar.json.
+using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -27,7 +28,7 @@ public sealed class VarlikTanimi
     public AlanTanimi? Alan(string alan) => Alanlar.TryGetValue(alan, out var a) ? a : null;
 
     /// <summary>Programın gömülü Varliklar.json kaynağını okur.</summary>
-    public static OrderedDictionary<string, VarlikTanimi> Oku(System.Reflection.Assembly derleme)
+    public static OrderedDictionary<string, VarlikTanimi> Oku(Assembly derleme)
     {
         using var akis = derleme.GetManifestResourceStream("Varliklar.json")
             ?? throw new InvalidOperationException("Varliklar.json kaynağı bulunamadı.");

@@ -1,4 +1,6 @@
 // Stand-in for the shared shell CY (CY.Veri): the list query the list screen shows, and the translation of a Kosul into SQL.
+using System.Collections;
+
 namespace CY.Veri;
 
 public sealed class ListeIstegi
@@ -38,7 +40,7 @@ public sealed class VeriMotoru
             var alan = $"`{p[0]}`";
             var op = p.Length > 1 ? p[1].Trim() : "=";
             if (!Islecler.Contains(op)) throw new ArgumentException("Geçersiz koşul işleci: " + anahtar);
-            if (deger is System.Collections.IEnumerable dizi and not string)
+            if (deger is IEnumerable dizi and not string)
             {
                 var ogeler = dizi.Cast<object?>().ToList();
                 args.AddRange(ogeler);
