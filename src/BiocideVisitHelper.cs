@@ -397,7 +397,7 @@ public static partial class BiocideVisitHelper
     public static string RenderSketchSvg(KrokiVerisi v)
     {
         var svg = new StringBuilder();
-        const double Genislik = 1000.0, Yukseklik = 620.0;
+        const double Genislik = BkArayuz.KrokiGenislik, Yukseklik = BkArayuz.KrokiYukseklik;
         svg.Append(Inv, $"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{Genislik:0}\" height=\"{Yukseklik:0}\" viewBox=\"0 0 {Genislik:0} {Yukseklik:0}\">");
         svg.Append("<rect x=\"1\" y=\"1\" width=\"998\" height=\"618\" rx=\"10\" fill=\"#f8fafc\" stroke=\"#cbd5e1\" stroke-width=\"2\"/>");
         if (v.ResimYolu is not null)
